@@ -1,0 +1,47 @@
+using System;
+using System.Windows.Forms;
+using System.Collections;
+using Microsoft.WindowsCE.Forms;
+using OpenNETCF;
+using Microsoft.WindowsMobile.PocketOutlook;
+
+namespace AlvoVik
+{
+	public class LayoutSet : Module
+	{
+		public const string name		= "layout-set";
+		
+		public override string moduleName
+		{
+			get
+			{
+				return name;
+			}
+		}
+
+		public override ArrayList GetAllClient()
+		{
+			try
+			{
+				ArrayList directories	= new ArrayList();
+				Hashtable parameters	= new Hashtable();
+				parameters[File.keyRegex]	= @"(?i).*\.home.xml$";
+				directories.Add(@"\Application Data");
+				parameters[File.keyDirectory]	= directories;
+				parameters[File.keyNodeName]	= name;
+				ArrayList results			= File.NodeList(parameters);
+				return results;
+			}
+			catch(Exception e)
+			{
+				Logger.Log("layout-set.GetAllClient", e);
+			}
+			return null;
+		}
+
+		public void Reconcile()
+		{
+			Reconcile(true, true);
+		}
+	}
+}
