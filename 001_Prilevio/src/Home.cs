@@ -16,6 +16,7 @@ namespace Prilevio
 	using OpenNETCF.Web;
 	using OpenNETCF.Windows.Forms;
 	using OpenNETCF.Win32;
+	using Device = AlvoVik;
 
 	public partial class Home : Form, OpenNETCF.Windows.Forms.IMessageFilter
 	{
@@ -62,12 +63,12 @@ namespace Prilevio
 		private int KeyRepeatTick = 0;
 		private static int FormActivationTime = 0;
 		private System.Windows.Forms.MainMenu mainMenu1;
-		private OpenNETCF.Windows.Forms.EnhancedPictureBox AvatarControl;
-		private OpenNETCF.Windows.Forms.EnhancedLabel UsernameControl;
-		private OpenNETCF.Windows.Forms.EnhancedLabel UserStatusControl;
+		private EnhancedPictureBox AvatarControl;
+		private EnhancedLabel UsernameControl;
+		private EnhancedLabel UserStatusControl;
 		private System.Windows.Forms.TextBox UserStatusEditControl;
 		private System.Windows.Forms.Label UserStatusSystemControl;
-		private OpenNETCF.Windows.Forms.EnhancedSyncStatus SyncControl;
+		private EnhancedSyncStatus SyncControl;
 		private System.Windows.Forms.MenuItem AboutMenu;
 		private System.Windows.Forms.MenuItem OptionsMenu;
 		private System.Windows.Forms.MenuItem ExitMenu;
@@ -78,11 +79,11 @@ namespace Prilevio
 		private System.Windows.Forms.MainMenu MainMenuForStatus;
 		private System.Windows.Forms.MenuItem ViewPhotosMenu;
 		private System.Windows.Forms.MenuItem PrivacyModeMenu;
-		private OpenNETCF.Windows.Forms.EnhancedLabel DashcastLabel;
+		private EnhancedLabel DashcastLabel;
 		private PictureStrip DashcastPictureStrip;
-		private OpenNETCF.Windows.Forms.EnhancedLabel MediaLabel;
+		private EnhancedLabel MediaLabel;
 		public PictureStrip MediaPictureStrip;
-		private OpenNETCF.Windows.Forms.EnhancedLabel NoMediaLabel;
+		private EnhancedLabel NoMediaLabel;
 		private System.Windows.Forms.Timer SplashTimer;
 
 		public Home()
@@ -129,7 +130,7 @@ namespace Prilevio
 		{
 			try
 			{
-				((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).OnClick(null);
+				((EnhancedControl)this.HasFocus).OnClick(null);
 			}
 			catch {}
 		}
@@ -634,7 +635,7 @@ namespace Prilevio
 							this.OptionsMenu.Enabled = false;
 							break;
 						case SyncStatus.NotSynced:
-							if (Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.manual)
+							if (Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.Manual)
 								sync_message = "Manual sync";
 							else
 								sync_message = "Not in sync";
@@ -989,8 +990,8 @@ namespace Prilevio
 			else
 			{
 				this.Menu = this.mainMenu1;
-				if (this.miLeft.Text != ((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).ActionText)
-					this.miLeft.Text = ((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).ActionText;
+				if (this.miLeft.Text != ((EnhancedControl)this.HasFocus).ActionText)
+					this.miLeft.Text = ((EnhancedControl)this.HasFocus).ActionText;
 			}
 			this.SuspendLayout = false;
 		}
@@ -1064,7 +1065,7 @@ namespace Prilevio
 				SettingsMainForm form = new SettingsMainForm();
 				// Switching from manual to automatic transfer marks state as not reconciled, so
 				// the next sync reconciles fully.
-				if (form.ShowDialog() == DialogResult.OK && Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.automatic && before == Device.Configuration.DataTransferSetting.manual)
+				if (form.ShowDialog() == DialogResult.OK && Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.Automatic && before == Device.Configuration.DataTransferSetting.Manual)
 					Device.State.reconciled = false;
 				form.Dispose();
 				UpdateUI();
@@ -1081,7 +1082,7 @@ namespace Prilevio
 		{
 			// Closing is refused while automatic transfer is on, unless exit was requested through
 			// Client, so the sync keeps running.
-			if (!Client.ExitApplication && Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.automatic)
+			if (!Client.ExitApplication && Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.Automatic)
 			{
 				Device.Logger.Log("Client.Panels_Closing blocking application exit - not user initiated.");
 				e.Cancel = true;
@@ -1363,7 +1364,7 @@ namespace Prilevio
 				// The sync control is never activated by the center key; it is reached through the
 				// left soft key instead.
 				if (this.HasFocus != this.SyncControl)
-					((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).OnClick(null);
+					((EnhancedControl)this.HasFocus).OnClick(null);
 			}
 			catch {}
 		}
@@ -1429,8 +1430,8 @@ namespace Prilevio
 
 			// The left soft key always shows the action of the focused control. This cast assumes
 			// every focusable control is an EnhancedControl.
-			if (this.miLeft.Text != ((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).ActionText)
-				this.miLeft.Text = ((OpenNETCF.Windows.Forms.EnhancedControl)this.HasFocus).ActionText;
+			if (this.miLeft.Text != ((EnhancedControl)this.HasFocus).ActionText)
+				this.miLeft.Text = ((EnhancedControl)this.HasFocus).ActionText;
 		}
 
 		#endregion

@@ -21,8 +21,8 @@ namespace Prilevio
 
         public Hashtable Properties;
         public Size ImageSize;
-        public Size ThumbnailSize;
-        public Size FullViewSize;
+        public static Size ThumbnailSize;
+        public static Size FullViewSize;
         public Image Image;
         private Stream BackingStream;
         public Image Thumbnail;

@@ -12,6 +12,8 @@ using AlvoVik;
 
 using OpenNETCF.Threading;
 using OpenNETCF;
+using Action = AlvoVik.Action;
+using EventWaitHandle = OpenNETCF.Threading.EventWaitHandle;
 
 namespace Prilevio
 {
@@ -166,8 +168,7 @@ namespace Prilevio
                 }
                 catch (Exception e) { }
 
-                // Presumably clears the startup shortcut until login succeeds; it is set again
-                // after the welcome flow.
+                // Makes sure the startup shortcut exists; the welcome flow writes it anew.
                 Client.SetStartupShortcut(false);
                 Panels panels;
                 if (arguments.Length > 0 && arguments[0] == "devicestartup")
@@ -339,10 +340,10 @@ namespace Prilevio
                 {
                     // Switching from manual to automatic clears the reconciled flag so the next
                     // sync pass starts a reconcile at once.
-                    if (settings.ShowDialog() == DialogResult.OK && Configuration.DataTransfer == Configuration.DataTransferSetting.automatic)
+                    if (settings.ShowDialog() == DialogResult.OK && Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic)
                     {
                         userCancelled = false;
-                        if (previousdt == Configuration.DataTransferSetting.manual)
+                        if (previousdt == Configuration.DataTransferSetting.Manual)
                         {//set it to re-sync so the user can immediately see results...?
                             State.reconciled = false;
                         }
@@ -594,7 +595,7 @@ namespace Prilevio
                         syncLogicBlock = false;
                         return;
                     }
-                    else if (State.ResyncStatus == AlvoVik.State.ResyncState.conflicted)
+                    else if (State.ResyncStatus == AlvoVik.State.ResyncState.Conflicted)
                     {
                         this.Text = "Prilevio";
                         Show();
@@ -604,9 +605,9 @@ namespace Prilevio
                         Cursor.Current = Cursors.Default;
                         Resync resync = new Resync();
                         resync.Resolve();
-                        // Any state other than active after resolving means the user did not
+                        // Any state other than Completed after resolving means the user did not
                         // accept the resync, so the app closes.
-                        if (State.ResyncStatus != AlvoVik.State.ResyncState.active)
+                        if (State.ResyncStatus != AlvoVik.State.ResyncState.Completed)
                         {
                             Logger.Log("Resync.Conflicted terminated");
                             Client.Exit();
@@ -629,7 +630,7 @@ namespace Prilevio
                     if (State.Authenticated && !State.syncing && !State.reconciled && !userCancelled)
                     {
                         if (ForceReconcileAfterAuthenticate
-                            || Configuration.DataTransfer == Configuration.DataTransferSetting.automatic)
+                            || Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic)
                         {
                             if (autoSyncRetryCount > 0)
                             {
@@ -641,7 +642,7 @@ namespace Prilevio
                                 }
                                 else
                                 {
-                                    State.Reconcile(true);
+                                    State.Reconcile(true, false);
                                 }
                                 ForceReconcileAfterAuthenticate = false;
                             }
@@ -935,7 +936,7 @@ namespace Prilevio
         {
             try
             {
-                if (!Client.ExitApplication && Configuration.DataTransfer == Configuration.DataTransferSetting.automatic)
+                if (!Client.ExitApplication && Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic)
                 {
                     Logger.Log("Client.Panels_Closing blocking application exit - not user initiated.");
                     e.Cancel = true;
@@ -954,7 +955,7 @@ namespace Prilevio
         {
             try
             {
-                if (Configuration.DataTransfer == Configuration.DataTransferSetting.automatic)
+                if (Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic)
                 {
                     DateTime now = DateTime.Now;
                     // e.g. now 22:15:30 with hour 3 gives tomorrow 03:15:30, an interval of about
@@ -979,7 +980,7 @@ namespace Prilevio
             {
                 Logger.Log("SyncTimer tick");
 
-                if (Configuration.DataTransfer == Configuration.DataTransferSetting.automatic
+                if (Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic
                     && !State.syncing)
                 {
                     if (!State.reconciled || State.SyncErrorCount > 0)
@@ -1010,7 +1011,7 @@ namespace Prilevio
                 State.ServerUnavailable = false;
                 ServerRetryTimer.Enabled = false;
 
-                if (Configuration.DataTransfer == Configuration.DataTransferSetting.automatic)
+                if (Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic)
                 {
                     ResetAutoRetryCount();
                     ForceReconcileAfterAuthenticate = true;

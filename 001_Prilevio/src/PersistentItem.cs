@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using AlvoVik;
+using File = System.IO.File;
 using Microsoft.WindowsCE.Forms;
 
 

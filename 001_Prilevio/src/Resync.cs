@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Microsoft.WindowsCE.Forms;
 
 using AlvoVik;
+using Device = AlvoVik;
 
 namespace Prilevio
 {

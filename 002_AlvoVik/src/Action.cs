@@ -619,7 +619,7 @@ namespace AlvoVik
             try {
                 /// We are doing resync, ignore all updates 
                 /// until reconciliation is complete
-                if (State.ResyncStatus != State.ResyncState.Synced) return;
+                if (State.ResyncStatus != State.ResyncState.Ok) return;
                    
                 /// is this a media request?
                 bool fHighPri = true;                

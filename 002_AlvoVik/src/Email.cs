@@ -17,6 +17,7 @@ namespace AlvoVik
 		private const string	keyAuthPassword	= "authentication-password";
 		private const string	keyDomainName	= "domain-name";	//Optional
 		private const string	keyEmailReply	= "email-reply";
+		private const string	keyCharacteristic	= "characteristic";
 		
 		public const string		name	= "email";
 

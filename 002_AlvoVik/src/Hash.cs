@@ -169,10 +169,10 @@ namespace AlvoVik
 		{
 			try
 			{
-				if(File.Exists(filename))
+				if(System.IO.File.Exists(filename))
 				{
 					// read file contents
-					StreamReader sr = File.OpenText(filename);
+					StreamReader sr = System.IO.File.OpenText(filename);
 					string data = sr.ReadToEnd();
 					sr.Close();
 			

@@ -35,7 +35,7 @@ namespace AlvoVik
 		public const string name		= "logger";
 
 		public enum DebugLevel
-		{ Info, Error };
+		{ Info, Error, Critical, NOTICEABLE };
 
 		public static DebugLevel	m_debugLevel;
 		private static string		logfile			= @"\PrilevioDebugLog.txt";	// overwritten in EnsureSetup

@@ -1,4 +1,5 @@
 using System;
+using Device = AlvoVik;
 using System.Collections;
 using System.IO;
 using System.Xml;
@@ -197,7 +198,7 @@ namespace AlvoVik
 			{
                 // The cast needs keyFile to hold a string. A missing or null path makes
                 // File.Exists return false, giving "File not found".
-                if (File.Exists((string)item[keyFile]))
+                if (System.IO.File.Exists((string)item[keyFile]))
 				{
                     Logger.Log("playing " + item[keyFile].ToString());
 					// Only a lowercase .wav suffix goes to AudioPlayer. Any other file, including

@@ -1,4 +1,5 @@
 using System;
+using Device = AlvoVik;
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Text;

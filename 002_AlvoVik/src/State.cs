@@ -64,7 +64,7 @@ namespace AlvoVik
         public static bool PrivacyMode = true;
 
         // state
-		public enum ResyncState { Ok, Conflicted, UseServer, UseDevice };
+		public enum ResyncState { Ok, Conflicted, UseServer, UseDevice, Cancelled, Completed };
         public static ResyncState ResyncStatus = ResyncState.Ok;
 
 		public static int CountContactsServer = 0;
