@@ -45,7 +45,7 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 		}
 	}
 
-	public class OutlookSession : IDisposable
+	public partial class OutlookSession : IDisposable
 	{
 		private bool open = true;
 

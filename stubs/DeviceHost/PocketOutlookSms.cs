@@ -9,14 +9,11 @@ using System.IO;
 
 namespace Microsoft.WindowsMobile.PocketOutlook
 {
-	public static class OutlookSessionSms
+	public partial class OutlookSession
 	{
-		extension(OutlookSession session)
+		public SmsAccount SmsAccount
 		{
-			public SmsAccount SmsAccount
-			{
-				get { return new SmsAccount(); }
-			}
+			get { return new SmsAccount(); }
 		}
 	}
 
