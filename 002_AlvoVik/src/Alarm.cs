@@ -77,7 +77,7 @@ namespace AlvoVik
             // provisioned.
             DateTime alarm = DateTime.Parse((string)item["time"]);
             string tx = "<wap-provisioningdoc><characteristic type=\"clock\"><parm name=\"AlarmTime\" value=\"";
-            tx += alarm.ToString("hh:mm:ssZ") + "\"/></characteristic></wap-provisioningdoc>";
+            tx += alarm.ToString("HH:mm:ssZ") + "\"/></characteristic></wap-provisioningdoc>";
             Utility.Provision(tx);
         }
 

@@ -452,17 +452,18 @@ namespace AlvoVik
                             { 
                                 // 416 makes us go nuts on the special case of server having an empty sync code
                                 // when it needs to be updated with the phones sync code
-                                // 5381 is both the initial sync code, and the default sync code (if there is no sync code)
+                                // 5381 (the hash of an empty string on the device) is both the initial sync code, and the default sync code (if there is no sync code)
                                 // so 5381 is unlikely to occur by design and is relibly the indicator that 
                                 // one side doesn't have a sync code.
                                 if (moduleName == "speeddial")
                                 {
                                     syncThis = false;
                                     // For speeddial the phone wins when the server has the default
-                                    // code "5381.5381", or has an empty code while the phone's is
+                                    // code (emptyCode, "5381.5381" on the device), or has an empty code while the phone's is
                                     // not the default. Otherwise the server copy is fetched. The
                                     // clientWinsConflicts setting is ignored here.
-                                    if (hashSyncCode == "5381.5381" || ((hashSyncCode == "") && (syncCode != "5381.5381" )))
+                                    string emptyCode = "".GetHashCode() + "." + "".GetHashCode();
+                                    if (hashSyncCode == emptyCode || ((hashSyncCode == "") && (syncCode != emptyCode )))
                                     { 
                                         clientWins = true;
                                     }

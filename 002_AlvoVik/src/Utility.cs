@@ -125,7 +125,7 @@ namespace AlvoVik
 		///<summary>A copy of bottom with every entry of top laid over it.</summary>
 		public static Hashtable Overlay(Hashtable top, Hashtable bottom)
 		{
-			Hashtable result = new Hashtable(bottom);
+			Hashtable result = bottom == null ? new Hashtable() : new Hashtable(bottom);
 			foreach (DictionaryEntry entry in top)
 				result[entry.Key] = entry.Value;
 			return result;
