@@ -130,7 +130,7 @@ namespace Tests
 				Hashtable reported = alarm.get(null);
 				Assert.Equal(Module.valueTrue, reported["enabled"]);
 				Assert.Equal("19:30:00", reported["time"]);
-				Assert.True(Wait.Until(() => server.Saw("POST /alarms")), "alarm not reported");
+				Assert.True(Wait.Until(() => Count(server, "POST /alarms") == 2), "alarm not reported");
 			}
 		}
 

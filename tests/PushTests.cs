@@ -123,7 +123,7 @@ namespace Tests
 				Alert alert = (Alert)State.GetModuleObject(State.keyAlert);
 				while (alert.Count() > 0) alert.get(null);
 				Configuration.deviceLogfile = true;
-				Command.Process("<package><module>alert</module><method>created</method><parameters><parameter><title>A</title></parameter><parameter><title>B</title></parameter></parameters></package>"
+				Command.Process("<ack/><package><module>alert</module><method>created</method><parameters><parameter><title>A</title></parameter><parameter><title>B</title></parameter></parameters></package>"
 					+ "<package><module>logger</module><method>configure</method><parameters><parameter><device-log-file>false</device-log-file></parameter></parameters></package>\0");
 				Assert.Equal(2, alert.Count());
 				Assert.False(Configuration.deviceLogfile);
