@@ -89,7 +89,7 @@ namespace AlvoVik
 				{
 					bool	newFile	= false;
 					string	codeBase	= Assembly.GetExecutingAssembly().GetName().CodeBase;
-					logfile				= Path.GetDirectoryName(codeBase) + baseFilename;
+					logfile				= Path.GetDirectoryName(new Uri(codeBase).LocalPath) + baseFilename;
 					if(System.IO.File.Exists(logfile))
 					{
 						//if a logfile is too big, copy it to the old logfiles directory and make a new one
