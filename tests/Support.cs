@@ -59,8 +59,10 @@ namespace Tests
 			}
 		}
 
+		/// <summary>Also drops the push link, so its backoff does not hold up the next test's sign-in.</summary>
 		public void Dispose()
 		{
+			AlvoVik.Command.Disconnect();
 			try { process.Kill(); } catch { }
 		}
 
