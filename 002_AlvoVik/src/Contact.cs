@@ -1358,7 +1358,9 @@ namespace AlvoVik
 								ArrayList arrayI = (ArrayList)item2[endKey];
 								String key = entry.Key.ToString();
 
-                                arrayI.Add(itemIn.Properties[key]);
+                                // The numbered key goes after the plain one (Home2 after Home), as
+                                // SetArrayFields reads the list back.
+                                arrayI.Insert(Utility.IndexOfFirstNumber(key) == -1 ? 0 : arrayI.Count, itemIn.Properties[key]);
 							}
 							else
 							{

@@ -1,0 +1,190 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using AlvoVik;
+using Xunit;
+using Action = AlvoVik.Action;
+using Pim = Microsoft.WindowsMobile.PocketOutlook;
+
+namespace Tests
+{
+	/// <summary>J15-J17: contacts two-way, live changes, resync conflict, against the server stand-in.</summary>
+	public class ContactTests
+	{
+		/// <summary>A fresh device folder, the library started as Client.Initialize starts it with
+		/// contacts on, and signed in as alice.</summary>
+		static Contact Start(TestServer server, bool signIn = true)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			Environment.CurrentDirectory = dir;
+			Hashtable options = new Hashtable();
+			options[State.keyContact] = State.valueOn;
+			options[Configuration.keyDataTransfer] = Configuration.valueDataTransferAutomatic;
+			Configuration.Configure(options);
+			if (!State.initialized)
+				State.Initialize(options);
+			State.outlook = new Pim.OutlookSession();
+			if (State.GetModuleObject(State.keyContact) != null)
+				State.GetModuleObject(State.keyContact).Close();
+			State.SetModuleObject(State.keyContact, null);
+			State.ResyncStatus = State.ResyncState.Ok;
+			State.syncing = State.stopSyncing = State.exitApplication = false;
+			State.ConfigureModules(options);
+			Action.SetDevServer(server.Url);
+			Configuration.deviceGuid = null;
+			State.SetLogin("alice");
+			State.SetEncryptedPassword(State.EncryptPassword("pw"));
+			State.Authenticated = State.AuthenticationFailed = false;
+			if (signIn)
+				Action.Authenticate(false);
+			return (Contact)State.GetModuleObject(State.keyContact);
+		}
+
+		/// <summary>A contact saved by another program on the device.</summary>
+		static int AddDeviceContact(string first, string last, string email, string picture = null)
+		{
+			Pim.Contact c = new Pim.Contact();
+			c.FirstName = first;
+			c.LastName = last;
+			c.Email1Address = email;
+			if (picture != null)
+				c.SetPicture(picture);
+			c.Update();
+			return int.Parse(c.ItemId.ToString());
+		}
+
+		static string Picture(Color color)
+		{
+			string file = Path.GetFullPath("pic" + color.Name + ".jpg");
+			using (Bitmap b = new Bitmap(40, 40))
+			{
+				using (Graphics g = Graphics.FromImage(b)) g.Clear(color);
+				b.Save(file, System.Drawing.Imaging.ImageFormat.Jpeg);
+			}
+			return file;
+		}
+
+		/// <summary>Reconciles as Panels does, then waits until the queued actions went out.</summary>
+		static void Sync()
+		{
+			State.reconciled = false;
+			State.Reconcile(false, true);
+			Assert.True(Wait.Until(() => State.reconciled, 40), "sync not finished");
+		}
+
+		/// <summary>Another device of alice, known to the server before any contact is there.</summary>
+		sealed class OtherDevice
+		{
+			readonly string url, session;
+
+			public OtherDevice(TestServer server)
+			{
+				url = server.Url;
+				string answer = Call("POST", "/sessions", "<session><login>alice</login><password>pw</password><device_guid>other</device_guid></session>");
+				session = answer.Substring(answer.IndexOf("<session-id>") + 12, 32);
+			}
+
+			public void Upload(string path, string file)
+			{
+				using (WebClient web = new WebClient())
+					web.UploadFile(url + path + "?_session_id=" + session, file);
+			}
+
+			public string Call(string verb, string path, string body)
+			{
+				using (WebClient web = new WebClient())
+				{
+					web.Headers["Content-Type"] = "application/xml";
+					string u = url + path + (session == null ? "" : (path.Contains("?") ? "&" : "?") + "_session_id=" + session);
+					return verb == "GET" ? web.DownloadString(u) : web.UploadString(u, verb, body);
+				}
+			}
+		}
+
+		[Fact]
+		public void ReconcileSendsDeviceContactsAndFetchesServerOnes()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				OtherDevice other = new OtherDevice(server);
+				Start(server);
+				string carol = other.Call("POST", "/contacts.xml", "<contact><first-name>Carol</first-name><emails>carol@example.org</emails></contact>");
+				other.Upload("/contacts/" + Between(carol, "<id>", "<") + "/media.xml", Picture(Color.Blue));
+				int ann = AddDeviceContact("Ann", "Lee", "ann@example.org", Picture(Color.Red));
+				AddDeviceContact("Bob", "Ray", "bob@example.org");
+				Sync();
+				Assert.True(Wait.Until(() => server.Saw("POST /contacts/" + ann + "/media")));
+				string onServer = other.Call("GET", "/contacts.xml", null);
+				Assert.Contains("<first-name>Ann</first-name><unique-id>" + ann + "</unique-id>", onServer);
+				Assert.Contains("<emails>bob@example.org</emails>", onServer);
+				Assert.Contains("-medium.jpg</src><unique-id>", onServer);
+				Assert.Equal(3, Contact.DeviceCount());
+				Pim.Contact linked = Find("Carol");
+				Assert.Equal("1", linked.Properties[Contact.keyPrilevioId]);
+				Assert.Equal("carol@example.org", linked.Email1Address);
+				Assert.True(Wait.Until(() => Find("Carol").Picture != null));
+				Assert.Contains("<unique-id>" + linked.ItemId + "</unique-id>", other.Call("GET", "/contacts.xml?ids=1", null));
+			}
+		}
+
+		/// <summary>Every field of the ContactFieldMap goes to the server and comes back the same.</summary>
+		[Fact]
+		public void FieldsRoundTripAndSecondSyncSendsNothing()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				OtherDevice other = new OtherDevice(server);
+				Start(server);
+				Pim.Contact dan = new Pim.Contact();
+				dan.FirstName = "Dan";
+				dan.LastName = "Ek";
+				dan.JobTitle = "Pilot";
+				dan.Email1Address = "dan@example.org";
+				dan.Email2Address = "d@example.org";
+				dan.MobileTelephoneNumber = "555 1";
+				dan.HomeTelephoneNumber = "555 2";
+				dan.Home2TelephoneNumber = "555 3";
+				dan.HomeAddressCity = "Oslo";
+				dan.Birthday = new DateTime(1980, 5, 6);
+				dan.Properties["Body"] = "notes";
+				dan.Update();
+				Sync();
+				Assert.True(Wait.Until(() => server.Saw("POST /contacts")));
+				string record = other.Call("GET", "/contacts.xml", null);
+				Assert.Contains("<mobile>555 1</mobile>", record);
+				Assert.Contains("<city>Oslo</city>", record);
+				Assert.Contains("<job-title>Pilot</job-title>", record);
+				record = Regex.Replace(Between(record, "<contact>", "</contact>"), "<(id|unique-id|sync-code)>[^<]*</[^>]*>", "");
+				other.Call("POST", "/contacts.xml", "<contact>" + record.Replace("Dan", "Eve") + "</contact>");
+				Sync();
+				Pim.Contact eve = Find("Eve");
+				foreach (string field in new[] { "LastName", "JobTitle", "Email1Address", "Email2Address", "MobileTelephoneNumber", "HomeTelephoneNumber", "Home2TelephoneNumber", "HomeAddressCity", "Birthday", "Body" })
+					Assert.Equal(dan.Properties[field], eve.Properties[field]);
+
+				int before = server.Log.Length;
+				Sync();
+				Thread.Sleep(1000);
+				Assert.Equal("GET /contacts", server.Log.ToString().Substring(before).Trim());
+			}
+		}
+
+		static Pim.Contact Find(string first)
+		{
+			for (int i = 0; i < State.outlook.Contacts.Items.Count; i++)
+				if (State.outlook.Contacts.Items[i].FirstName == first)
+					return State.outlook.Contacts.Items[i];
+			return null;
+		}
+
+		static string Between(string s, string a, string b)
+		{
+			int i = s.IndexOf(a) + a.Length;
+			return s.Substring(i, s.IndexOf(b, i) - i);
+		}
+	}
+}
