@@ -17,22 +17,22 @@ namespace Tests
 	{
 		/// <summary>A fresh device folder, the library started as Client.Initialize starts it with
 		/// contacts on, and signed in as alice.</summary>
-		static Contact Start(TestServer server, bool signIn = true)
+		static Contact Start(TestServer server, bool signIn = true, System.Windows.Forms.Form form = null)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			Environment.CurrentDirectory = dir;
+			if (form == null)
+				NewDevice();
 			Hashtable options = new Hashtable();
 			options[State.keyContact] = State.valueOn;
 			options[Configuration.keyDataTransfer] = Configuration.valueDataTransferAutomatic;
+			options["form"] = form;
 			Configuration.Configure(options);
 			if (!State.initialized)
 				State.Initialize(options);
-			State.outlook = new Pim.OutlookSession();
 			if (State.GetModuleObject(State.keyContact) != null)
 				State.GetModuleObject(State.keyContact).Close();
 			State.SetModuleObject(State.keyContact, null);
 			State.ResyncStatus = State.ResyncState.Ok;
+			State.CountContactsServer = 0;
 			State.syncing = State.stopSyncing = State.exitApplication = false;
 			State.ConfigureModules(options);
 			Action.SetDevServer(server.Url);
@@ -43,6 +43,17 @@ namespace Tests
 			if (signIn)
 				Action.Authenticate(false);
 			return (Contact)State.GetModuleObject(State.keyContact);
+		}
+
+		/// <summary>An empty device folder; the store is read at once, so the other folder's contacts are
+		/// not taken as changes while a form gets the store's messages.</summary>
+		static void NewDevice()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			Environment.CurrentDirectory = dir;
+			State.outlook = new Pim.OutlookSession();
+			Assert.Equal(0, State.outlook.Contacts.Items.Count);
 		}
 
 		/// <summary>A contact saved by another program on the device.</summary>
@@ -170,6 +181,144 @@ namespace Tests
 				Sync();
 				Thread.Sleep(1000);
 				Assert.Equal("GET /contacts", server.Log.ToString().Substring(before).Trim());
+			}
+		}
+
+		/// <summary>Another program on the device writing the contact store (locked as the stand-in locks it).</summary>
+		static void OtherProgram(Action<System.Xml.Linq.XElement> change)
+		{
+			while (true)
+				using (FileStream file = new FileStream("pim.xml", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+				{
+					try { file.Lock(0, 1); } catch (IOException) { Thread.Sleep(10); continue; }
+					System.Xml.Linq.XElement root = System.Xml.Linq.XElement.Parse(new StreamReader(file).ReadToEnd());
+					change(root);
+					byte[] bytes = System.Text.Encoding.UTF8.GetBytes(root.ToString());
+					file.SetLength(0);
+					file.Write(bytes, 0, bytes.Length);
+					return;
+				}
+		}
+
+		[Fact]
+		public void LiveChangesGoBothWays()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				OtherDevice other = new OtherDevice(server);
+				NewDevice();
+				System.Windows.Forms.Form form = null;
+				Thread ui = new Thread(() => { form = new System.Windows.Forms.Form(); OpenNETCF.Windows.Forms.ApplicationEx.Run(form); });
+				ui.SetApartmentState(ApartmentState.STA);
+				ui.Start();
+				Assert.True(Wait.Until(() => form != null && form.IsHandleCreated));
+				try
+				{
+					Wait.OnUi(form, () => Start(server, true, form));
+					Assert.True(Wait.Until(() => Command.Connected()));
+					OtherProgram(root => root.Add(new System.Xml.Linq.XElement("contact", new System.Xml.Linq.XAttribute("id", 50),
+						new System.Xml.Linq.XElement("p", new System.Xml.Linq.XAttribute("n", "FirstName"), "Gus"))));
+					Assert.True(Wait.Until(() => server.Saw("POST /contacts")));
+					OtherProgram(root => root.Element("contact").Add(new System.Xml.Linq.XElement("p", new System.Xml.Linq.XAttribute("n", "JobTitle"), "Cook")));
+					Assert.True(Wait.Until(() => server.Saw("PUT /contacts/50")));
+					Assert.Contains("<job-title>Cook</job-title>", other.Call("GET", "/contacts.xml", null));
+					OtherProgram(root => root.Element("contact").Remove());
+					Assert.True(Wait.Until(() => server.Saw("DELETE /contacts/50")));
+					Assert.Equal("<contacts/>", other.Call("GET", "/contacts.xml", null));
+
+					string fay = Between(other.Call("POST", "/contacts.xml", "<contact><first-name>Fay</first-name></contact>"), "<id>", "<");
+					Assert.True(Wait.Until(() => Find("Fay") != null));
+					Assert.True(Wait.Until(() => other.Call("GET", "/contacts.xml", null).Contains("<unique-id>")));
+					Assert.Single(Regex.Matches(other.Call("GET", "/contacts.xml", null), "Fay"));
+					other.Call("PUT", "/contacts/" + fay + ".xml", "<contact><job-title>Boss</job-title></contact>");
+					Assert.True(Wait.Until(() => Find("Fay").JobTitle == "Boss"));
+					other.Call("DELETE", "/contacts/" + fay + ".xml", "");
+					Assert.True(Wait.Until(() => Contact.DeviceCount() == 0));
+					Assert.False(server.Saw("POST /contacts/batch"));
+				}
+				finally
+				{
+					Wait.OnUi(form, () => form.Close());
+				}
+			}
+		}
+
+		static T Field<T>(object o, string name)
+		{
+			return (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+		}
+
+		/// <summary>A device that synced with another account meets alice's contacts: resolved through
+		/// Resync.Resolve as Panels runs it, then signed in again and synced.</summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ResyncConflictKeepsTheChosenSide(bool keepServer)
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				OtherDevice other = new OtherDevice(server);
+				other.Call("POST", "/contacts/batch.xml", "<contacts><contact><first-name>Carol</first-name></contact><contact><first-name>Dan</first-name></contact></contacts>");
+				Start(server, false);
+				foreach (string name in new[] { "Ann", "Bob" })
+				{
+					Pim.Contact c = new Pim.Contact();
+					c.FirstName = name;
+					c.Properties[Contact.keyPrilevioId] = "7";
+					c.Update();
+				}
+				Configuration.deviceGuid = "old-device";
+				Prilevio.Client.Set("device_guid", null);
+				Action.Authenticate(false);
+				Assert.Equal(State.ResyncState.Conflicted, State.ResyncStatus);
+				Assert.Equal(2, State.CountContactsServer);
+
+				Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
+				ui.SetApartmentState(ApartmentState.STA);
+				ui.Start();
+				Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
+				Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miNext").PerformClick());
+				Prilevio.ResyncChooseForm choose = Wait.ForForm<Prilevio.ResyncChooseForm>();
+				Wait.OnUi(choose, () =>
+				{
+					Field<System.Windows.Forms.RadioButton>(choose, keepServer ? "ServerRadio" : "DeviceRadio").Checked = true;
+					Field<System.Windows.Forms.MenuItem>(choose, "NextMenu").PerformClick();
+				});
+				Assert.True(ui.Join(20000));
+				Assert.Equal(State.ResyncState.Completed, State.ResyncStatus);
+				Assert.True(server.Saw("POST /sync/resync/" + (keepServer ? "server" : "device")));
+				Assert.Equal(keepServer ? 0 : 2, Contact.DeviceCount());
+				Assert.Equal("old-device", Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Prilevio").GetValue("device_guid"));
+
+				State.ResyncStatus = State.ResyncState.Ok;
+				Action.Authenticate(false);
+				Assert.True(State.Authenticated);
+				Sync();
+				string names = string.Join(",", Array.ConvertAll(new[] { "Ann", "Bob", "Carol", "Dan" }, n => Find(n) == null ? "" : n));
+				Assert.Equal(keepServer ? ",,Carol,Dan" : "Ann,Bob,,", names);
+				Assert.True(Wait.Until(() => other.Call("GET", "/contacts.xml", null).Split(new[] { "<unique-id>" }, StringSplitOptions.None).Length == 3));
+			}
+		}
+
+		[Fact]
+		public void ResyncCancelledLeavesBothSides()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				new OtherDevice(server).Call("POST", "/contacts.xml", "<contact><first-name>Carol</first-name></contact>");
+				Start(server, false);
+				AddDeviceContact("Ann", "Lee", null);
+				Action.Authenticate(false);
+				Assert.Equal(State.ResyncState.Conflicted, State.ResyncStatus);
+				Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
+				ui.SetApartmentState(ApartmentState.STA);
+				ui.Start();
+				Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
+				Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miExit").PerformClick());
+				Assert.True(ui.Join(20000));
+				Assert.Equal(State.ResyncState.Cancelled, State.ResyncStatus);
+				Assert.False(server.Saw("/sync/resync"));
+				Assert.Equal(1, Contact.DeviceCount());
 			}
 		}
 
