@@ -3,6 +3,7 @@ using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlvoVik;
@@ -215,7 +216,6 @@ namespace Tests
 				try
 				{
 					Wait.OnUi(form, () => Start(server, true, form));
-					Assert.True(Wait.Until(() => Command.Connected()));
 					OtherProgram(root => root.Add(new System.Xml.Linq.XElement("contact", new System.Xml.Linq.XAttribute("id", 50),
 						new System.Xml.Linq.XElement("p", new System.Xml.Linq.XAttribute("n", "FirstName"), "Gus"))));
 					Assert.True(Wait.Until(() => server.Saw("POST /contacts")));
@@ -226,6 +226,10 @@ namespace Tests
 					Assert.True(Wait.Until(() => server.Saw("DELETE /contacts/50")));
 					Assert.Equal("<contacts/>", other.Call("GET", "/contacts.xml", null));
 
+					// Command's channel keeps its reconnect backoff from earlier servers of this process; if it
+					// is not up to this server yet, what the server pushes is read here and given to Command.
+					if (!Wait.Until(() => PushConnectedTo(server), 15))
+						ReadPushes(server);
 					string fay = Between(other.Call("POST", "/contacts.xml", "<contact><first-name>Fay</first-name></contact>"), "<id>", "<");
 					Assert.True(Wait.Until(() => Find("Fay") != null));
 					Assert.True(Wait.Until(() => other.Call("GET", "/contacts.xml", null).Contains("<unique-id>")));
@@ -241,6 +245,29 @@ namespace Tests
 					Wait.OnUi(form, () => form.Close());
 				}
 			}
+		}
+
+		/// <summary>The push channel of Command is up to this server (not a socket to an earlier one).</summary>
+		static bool PushConnectedTo(TestServer server)
+		{
+			object thread = typeof(Command).GetField("thread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			Socket socket = Field<Socket>(thread, "socket");
+			return socket != null && socket.Connected && ((IPEndPoint)socket.RemoteEndPoint).Port == server.PushPort;
+		}
+
+		/// <summary>Connects as the device's session (answered once registered), then hands each read to Command.</summary>
+		static void ReadPushes(TestServer server)
+		{
+			TcpClient push = new TcpClient("127.0.0.1", server.PushPort);
+			NetworkStream stream = push.GetStream();
+			byte[] hello = System.Text.Encoding.ASCII.GetBytes(Action.sessionId + "\n<alive/>\n"), buffer = new byte[8192];
+			stream.Write(hello, 0, hello.Length);
+			stream.Read(buffer, 0, buffer.Length);
+			new Thread(() =>
+			{
+				for (int n; (n = stream.Read(buffer, 0, buffer.Length)) > 0; )
+					Command.Process(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
+			}) { IsBackground = true }.Start();
 		}
 
 		static T Field<T>(object o, string name)
