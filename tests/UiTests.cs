@@ -1,0 +1,161 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using AlvoVik;
+using Microsoft.Win32;
+using Prilevio;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+using Action = AlvoVik.Action;
+
+namespace Tests
+{
+	/// <summary>The program started once in this process as a first-time user, as Panels.Main runs it.</summary>
+	public sealed class ProgramRun : IDisposable
+	{
+		public readonly TestServer Server = new TestServer("alice:pw");
+		public readonly string Folder = Path.Combine(Path.GetTempPath(), "ui-" + Guid.NewGuid().ToString("N"));
+		public readonly Thread Main;
+
+		public ProgramRun()
+		{
+			Directory.CreateDirectory(Folder);
+			Environment.CurrentDirectory = Folder;
+			Registry.CurrentUser.DeleteSubKeyTree("Software\\Prilevio", false);
+			Client.Set("devserver", Server.Url);
+			Client.Set("devmode", "on");
+			Client.ExitApplication = State.exitApplication = Action.banned = false;
+			State.reconciled = State.syncing = State.stopSyncing = false;
+			State.Authenticated = State.AuthenticationFailed = State.ServerUnavailable = false;
+			State.ResyncStatus = State.ResyncState.Ok;
+			Main = new Thread(() => typeof(Panels).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
+			Main.SetApartmentState(ApartmentState.STA);
+			Main.Start();
+		}
+
+		public Home Home { get { return (Home)typeof(Home).GetField("HomeForm", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); } }
+
+		public void Dispose()
+		{
+			try { if (Main.IsAlive) Wait.OnUi(Home, Client.Exit); } catch { }
+			Main.Join(15000);
+			Server.Dispose();
+		}
+	}
+
+	/// <summary>Runs the tests of a class in the order of their names.</summary>
+	public class ByName : ITestCaseOrderer
+	{
+		public System.Collections.Generic.IEnumerable<T> OrderTestCases<T>(System.Collections.Generic.IEnumerable<T> cases) where T : ITestCase
+		{
+			return System.Linq.Enumerable.OrderBy(cases, c => c.TestMethod.Method.Name);
+		}
+	}
+
+	/// <summary>J1-J14, J26: the program as a user meets it, one run for the class, the steps in order.</summary>
+	[TestCaseOrderer("Tests.ByName", "Tests")]
+	public class UiTests : IClassFixture<ProgramRun>
+	{
+		readonly ProgramRun run;
+		Home home { get { return run.Home; } }
+
+		public UiTests(ProgramRun run)
+		{
+			this.run = run;
+		}
+
+		static T Field<T>(object o, string name)
+		{
+			return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
+		}
+
+		/// <summary>Clicks a menu item of a form on its UI thread, without waiting for a dialog it opens.</summary>
+		static void Click(Form form, string item)
+		{
+			form.BeginInvoke((System.Action)(() => Field<MenuItem>(form, item).PerformClick()));
+		}
+
+		string Status { get { return Field<EnhancedSyncStatus>(home, "SyncControl").Text; } }
+
+		/// <summary>Answers the message box the program shows, as the user presses result.</summary>
+		static void Answer(DialogResult result)
+		{
+			Form box = null;
+			Assert.True(Wait.Until(() => (box = Array.Find(new System.Collections.Generic.List<Form>(System.Linq.Enumerable.OfType<Form>(Application.OpenForms)).ToArray(), f => f.GetType().Name.Contains("MessageBox"))) != null, 10), "no message box");
+			box.Invoke((System.Action)(() => box.DialogResult = result));
+		}
+
+		[Fact]
+		public void J01_FirstStartShowsWelcomeAndASecondStartEnds()
+		{
+			Wait.ForForm<WelcomeForm>();
+			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + typeof(Panels).Assembly.Location + "\"");
+			info.WorkingDirectory = run.Folder;
+			info.UseShellExecute = false;
+			using (Process second = Process.Start(info))
+			{
+				Assert.True(second.WaitForExit(20000), "second start did not end");
+			}
+			Assert.True(System.IO.File.Exists(Path.Combine(run.Folder, "PrilevioStart.event")));
+			Assert.True(run.Main.IsAlive);
+		}
+
+		[Fact]
+		public void J02_FirstRunSignsInThroughWelcomeAndSignInForm()
+		{
+			Click(Wait.ForForm<WelcomeForm>(), "NextMenu");
+			SignInForm signIn = Wait.ForForm<SignInForm>();
+			signIn.Invoke((System.Action)(() =>
+			{
+				Field<TextBox>(signIn, "tbPhone").Text = "alice";
+				Field<TextBox>(signIn, "tbPassword").Text = "pw";
+			}));
+			Click(signIn, "miDone");
+			Assert.True(Wait.Until(() => home != null && home.Visible && Status == "Connected and in sync", 60), Status);
+			Assert.True(run.Server.Saw("POST /sessions"));
+			Assert.Equal("alice", Registry.CurrentUser.OpenSubKey("Software\\Prilevio").GetValue("login"));
+		}
+
+		Panels panels { get { return (Panels)typeof(Home).GetField("SyncForm", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); } }
+
+		void InSync()
+		{
+			Assert.True(Wait.Until(() => Status == "Connected and in sync" && !State.syncing, 60), Status);
+		}
+
+		[Fact]
+		public void J09_PrivacyModeIsToggledAndStored()
+		{
+			bool was = State.PrivacyMode;
+			Click(home, "PrivacyModeMenu");
+			Assert.True(Wait.Until(() => State.PrivacyMode != was));
+			Assert.Equal(was ? "false" : "true", Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("privacy"));
+			Click(home, "PrivacyModeMenu");
+			Assert.True(Wait.Until(() => State.PrivacyMode == was));
+		}
+
+		[Fact]
+		public void J13_AboutShowsTheVersion()
+		{
+			Click(home, "AboutMenu");
+			About about = Wait.ForForm<About>();
+			Assert.StartsWith("Version ", Field<Label>(about, "VersionLabel").Text);
+			Click(about, "DoneMenu");
+			Assert.True(Wait.Until(() => Wait.Open<About>() == null));
+		}
+
+		/// <summary>J4, run last: it ends the program.</summary>
+		[Fact]
+		public void J99_ExitWithConfirmEndsTheProgram()
+		{
+			Click(home, "ExitMenu");
+			Answer(DialogResult.OK);
+			Assert.True(run.Main.Join(20000), "Panels.Main did not return");
+			Assert.True(State.exitApplication);
+		}
+	}
+}
