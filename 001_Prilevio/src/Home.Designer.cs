@@ -235,6 +235,7 @@ namespace Prilevio
 		{
 			SyncForm.SyncStatusChanged += new SyncEventHandler( this.SyncForm_SyncStatusChanged );
 			AlvoVik.State.RemoteUserUpdated.changed += new AlvoVik.StateChangeEventHandler( this.RemoteUserUpdated_changed );
+			AlvoVik.State.PushServerConnectedEvent.changed += ( s, a ) => this.BeginInvoke( new EventHandler( this.UpdateSyncMessaging ) );
 			AlvoVik.State.MediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.MediaCreatedEvent_changed );
 			AlvoVik.State.RemoteMediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.MediaCreatedEvent_changed );
 			AlvoVik.State.RemoteMediaUpdatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.RemoteMediaUpdatedEvent_changed );
