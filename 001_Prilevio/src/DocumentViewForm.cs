@@ -409,9 +409,11 @@ namespace Prilevio
 
                 Items.ItemChanged += new MediaItemChangedEventHandler(Items_ItemChanged);
                 this.Picture.Visible = false;
-                this.Picture.Bounds = this.Bounds;
-                // The picture leaves 60 px at the bottom of the form for the title.
-                this.Picture.Height = this.Bottom - 60;
+                this.Picture.Bounds = this.ClientRectangle;
+                // The picture leaves 60 px at the bottom of the form for the title, and follows
+                // the form when it goes full screen.
+                this.Picture.Height = this.ClientSize.Height - 60;
+                this.Picture.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
                 this.Picture.Visible = true;
                 this.Picture.BackColor = Color.Black;
                 this.FadeLabel.ShadowColor = Color.Black;

@@ -205,7 +205,9 @@ namespace Prilevio
 			// Home
 			// 
 			this.BackColor = Color.FromArgb( 236, 236, 236 );
-			this.ClientSize = new Size( 240, 266 );
+			// Like a form on the device, Home fills the screen's working area.
+			this.StartPosition = FormStartPosition.Manual;
+			this.Bounds = Screen.PrimaryScreen.WorkingArea;
 			this.Controls.Add( this.UserStatusSystemControl );
 			this.Controls.Add( this.UserStatusEditControl );
 			this.Controls.Add( this.UserStatusControl );

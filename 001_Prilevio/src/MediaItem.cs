@@ -190,6 +190,9 @@ namespace Prilevio
                 {
                     Utility.Yield();
                     Image = new Bitmap(input);
+                    // A photo larger than the screen is scaled to the screen's width.
+                    if (Image.Width * Image.Height > MaxPixelsInImage)
+                        CreateFullView();
                     Utility.Yield();
                 }
 

@@ -56,7 +56,7 @@ namespace Prilevio
 		private string FilePath(string extension) {
 			if (key != null && key.IndexOfAny(new char[] { '\\', '/', ':' }) >= 0)
 				throw new ArgumentException("Key must be a plain file name", "key");
-			return Location + "\\" + key + "." + extension;
+			return Path.Combine(Location, key + "." + extension);
 		}
 		public void WriteProperties() {
 			try {
