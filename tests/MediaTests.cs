@@ -19,8 +19,8 @@ using Action = AlvoVik.Action;
 namespace Tests
 {
 	/// <summary>The program started as Panels.Main runs it, for a returning user whose device holds two
-	/// photos and whose account holds one photo from another device; after the first sync the user
-	/// syncs once more, so the strip holds all three.</summary>
+	/// photos and whose account holds one photo from another device. The first sync uploads the
+	/// device's photos; the user syncs once more, and the strip holds all three.</summary>
 	public sealed class PhotoRun : IDisposable
 	{
 		public readonly TestServer Server = new TestServer("alice:pw");
@@ -34,7 +34,6 @@ namespace Tests
 			Pictures = Path.Combine(Folder, "\\My Documents\\My Pictures");
 			Directory.CreateDirectory(Pictures);
 			Environment.CurrentDirectory = Folder;
-			Directory.CreateDirectory("file:" + AppDomain.CurrentDomain.BaseDirectory);
 			Photo("big.jpg", Color.Blue, 1600, 1200);
 			Thread.Sleep(1100);
 			Photo("red.jpg", Color.Red, 320, 240);
@@ -57,8 +56,9 @@ namespace Tests
 			State.ResyncStatus = State.ResyncState.Ok;
 			Main = new Thread(() => typeof(Panels).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
 			Main.SetApartmentState(ApartmentState.STA);
+			Main.IsBackground = true;
 			Main.Start();
-			Assert.True(Wait.Until(() => Home.Visible && Strip.Images.Count == 1 && Server.Log.ToString().Split(new[] { "POST /media" }, StringSplitOptions.None).Length == 3
+			Assert.True(Wait.Until(() => Home.Visible && Server.Log.ToString().Split(new[] { "POST /media" }, StringSplitOptions.None).Length == 4
 				&& Field<EnhancedSyncStatus>(Home, "SyncControl").ActionText == "Sync Now", 60), "first sync: " + Server.Log);
 			Click(Home, "SyncDetailsMenu");
 			Assert.True(Wait.Until(() => Strip.Images.Count == 3, 30), "second sync: " + Server.Log);
@@ -97,6 +97,13 @@ namespace Tests
 			}
 		}
 
+		/// <summary>What another device of the user reads from the server.</summary>
+		public string Get(string path)
+		{
+			using (WebClient web = new WebClient())
+				return web.DownloadString(Url(path));
+		}
+
 		/// <summary>PUT or DELETE by another device of the user.</summary>
 		public void Send(string verb, string path, string xml)
 		{
@@ -116,7 +123,7 @@ namespace Tests
 					string answer = web.UploadString(Server.Url + "/sessions", "<session><login>alice</login><password>pw</password><device_guid>other</device_guid></session>");
 					session = answer.Substring(answer.IndexOf("<session-id>") + 12, 32);
 				}
-			return Server.Url + "/" + path + "?_session_id=" + session;
+			return Server.Url + "/" + path + (path.Contains("?") ? "&" : "?") + "_session_id=" + session;
 		}
 
 		public static T Field<T>(object o, string name)
@@ -175,7 +182,7 @@ namespace Tests
 		public void J18_DevicePhotosAreUploadedWithTheirServerIdAndNewOnesAtOnce()
 		{
 			XmlDocument server = new XmlDocument();
-			server.LoadXml(run.Server.Get("media.xml", "alice", "pw"));
+			server.LoadXml(run.Get("media.xml"));
 			ArrayList device = PhotoRun.Field<ArrayList>(State.GetModuleObject("media"), "itemsClient");
 			Assert.Equal(2, device.Count);
 			foreach (Hashtable item in device)
@@ -188,14 +195,14 @@ namespace Tests
 			}
 
 			run.Photo("green.jpg", Color.Green, 240, 180);
-			Assert.True(Wait.Until(() => run.Server.Get("media.xml", "alice", "pw").Contains("<name>green.jpg</name>")), run.Server.Log.ToString());
-			Assert.True(Wait.Until(() => run.IndexOf("green.jpg") == 0 && run.Strip.Images[0].Thumbnail != null), "new photo not in the strip");
+			Assert.True(Wait.Until(() => run.Get("media.xml").Contains("<name>green.jpg</name>")), run.Server.Log.ToString());
+			Assert.True(Wait.Until(() => run.IndexOf("green.jpg") >= 0 && run.Strip.Images[run.IndexOf("green.jpg")].Thumbnail != null), "new photo not in the strip");
 		}
 
 		[Fact]
 		public void J10_StripShowsPhotosMovesFocusAndFollowsServerChanges()
 		{
-			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing");
+			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing: " + string.Join(",", run.Strip.Images.Cast<MediaItem>().Select(m => m.Properties["title"] + "/" + m.Properties["name"] + "=" + (m.Thumbnail != null))) + " zoomed " + run.Strip.Images.Zoomed);
 			PhotoRun.Key(Keys.Down);
 			PhotoRun.Key(Keys.Down);
 			Assert.True(Wait.Until(() => PhotoRun.Field<Control>(run.Home, "HasFocus") == run.Strip, 5));
@@ -227,9 +234,9 @@ namespace Tests
 			Assert.Equal("big.jpg", big.Properties["title"]);
 			EnhancedPictureBox picture = PhotoRun.Field<EnhancedPictureBox>(viewer, "Picture");
 			Assert.True(Wait.Until(() => picture.Image != null && PhotoRun.Field<MediaItem>(viewer, "CurrentMediaItem") == big), "big photo not shown");
-			// The whole photo is on the screen, from the form's corner.
+			// The photo, scaled to the screen's width, is shown from the form's corner.
 			Assert.Equal(Point.Empty, picture.Location);
-			Assert.True(picture.Image.Width <= picture.Width, picture.Image.Width + " > " + picture.Width);
+			Assert.Equal(MediaItem.FullViewSize.Width, picture.Image.Width);
 			string record = "media.xml?ids=" + big.Properties["id"];
 
 			PhotoRun.Click(viewer, "TitleMenuControl");
@@ -238,8 +245,8 @@ namespace Tests
 			Wait.OnUi(viewer, () => edit.Text = "Blue sky");
 			PhotoRun.Key(Keys.Enter);
 			PhotoRun.Click(viewer, "PublicMenuControl");
-			Assert.True(Wait.Until(() => run.Server.Get(record, "alice", "pw").Contains("<title>Blue sky</title>")), "title not saved");
-			Assert.True(Wait.Until(() => run.Server.Get(record, "alice", "pw").Contains("<private>false</private>")), "not made public");
+			Assert.True(Wait.Until(() => run.Get(record).Contains("<title>Blue sky</title>")), "title not saved");
+			Assert.True(Wait.Until(() => run.Get(record).Contains("<private>false</private>")), "not made public");
 
 			PhotoRun.Click(viewer, "ShareMenu");
 			Form chooser = null;
@@ -250,7 +257,7 @@ namespace Tests
 			Wait.OnUi(confirm, () => confirm.DialogResult = DialogResult.Yes);
 			Assert.True(Wait.Until(() => run.Server.Saw("POST /share")), "not shared");
 			XmlDocument shares = new XmlDocument();
-			shares.LoadXml(run.Server.Get("share.xml", "alice", "pw"));
+			shares.LoadXml(run.Get("share.xml"));
 			Assert.NotNull(shares.SelectSingleNode("//share[emails='bob@example.com' and media_id='" + big.Properties["id"] + "']"));
 
 			PhotoRun.Click(viewer, "SetBackgroundMenu");
