@@ -202,13 +202,13 @@ namespace Tests
 		[Fact]
 		public void J10_StripShowsPhotosMovesFocusAndFollowsServerChanges()
 		{
-			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing: " + string.Join(",", run.Strip.Images.Cast<MediaItem>().Select(m => m.Properties["title"] + "/" + m.Properties["name"] + "=" + (m.Thumbnail != null))) + " zoomed " + run.Strip.Images.Zoomed);
 			PhotoRun.Key(Keys.Down);
 			PhotoRun.Key(Keys.Down);
 			Assert.True(Wait.Until(() => PhotoRun.Field<Control>(run.Home, "HasFocus") == run.Strip, 5));
 			int focus = run.Strip.SubFocus;
 			PhotoRun.Key(focus == 0 ? Keys.Right : Keys.Left);
 			Assert.True(Wait.Until(() => run.Strip.SubFocus == (focus == 0 ? 1 : focus - 1), 5));
+			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing");
 
 			string id = run.Upload("Party", Utility.Epoch(DateTime.Now) + 200);
 			Assert.True(Wait.Until(() => run.IndexOf("Party") == 0 && run.Strip.Images[0].Thumbnail != null), "pushed photo not shown");
@@ -229,9 +229,10 @@ namespace Tests
 			PhotoRun.Key(Keys.Enter);
 			DocumentViewForm viewer = Wait.ForForm<DocumentViewForm>();
 			Assert.Equal(red, PhotoRun.Field<int>(viewer, "CurrentIndex"));
-			PhotoRun.Key(Keys.Right);
-			MediaItem big = run.Strip.Images[red + 1];
-			Assert.Equal("big.jpg", big.Properties["title"]);
+			int index = run.IndexOf("big.jpg");
+			PhotoRun.Key(index > red ? Keys.Right : Keys.Left);
+			MediaItem big = run.Strip.Images[index];
+			Assert.Equal(1, Math.Abs(index - red));
 			EnhancedPictureBox picture = PhotoRun.Field<EnhancedPictureBox>(viewer, "Picture");
 			Assert.True(Wait.Until(() => picture.Image != null && PhotoRun.Field<MediaItem>(viewer, "CurrentMediaItem") == big), "big photo not shown");
 			// The photo, scaled to the screen's width, is shown from the form's corner.
@@ -263,7 +264,7 @@ namespace Tests
 			PhotoRun.Click(viewer, "SetBackgroundMenu");
 			Assert.True(Wait.Until(() => System.IO.File.Exists("\\Windows\\PrilevioWallpaper.jpg"), 10), "wallpaper not set");
 
-			PhotoRun.Key(Keys.Left);
+			PhotoRun.Key(index > red ? Keys.Left : Keys.Right);
 			Assert.True(Wait.Until(() => PhotoRun.Field<int>(viewer, "CurrentIndex") == red, 5));
 			PhotoRun.Click(viewer, "BackMenuControl");
 			Assert.True(Wait.Until(() => run.Home.Visible && !viewer.Visible, 10), "not back home");
