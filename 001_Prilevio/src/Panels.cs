@@ -297,8 +297,6 @@ namespace Prilevio
                 SyncTimer.Tick += new System.EventHandler(SyncTimer_Tick);
 
                 Home = new Home();
-                Home.StartPosition = FormStartPosition.Manual;
-                Home.Bounds = Screen.PrimaryScreen.WorkingArea;
                 Home.HomeForm = Home;
                 Home.SyncForm = this;
                 if (Client.LaunchInBackground)
