@@ -349,6 +349,39 @@ namespace Tests
 			}
 		}
 
+		/// <summary>With contact sync off the user only confirms, and the device side is kept.</summary>
+		[Fact]
+		public void ResyncWithContactSyncOffKeepsTheDevice()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				new OtherDevice(server).Call("POST", "/contacts.xml", "<contact><first-name>Carol</first-name></contact>");
+				Start(server, false);
+				AddDeviceContact("Ann", "Lee", null);
+				Action.Authenticate(false);
+				Assert.Equal(State.ResyncState.Conflicted, State.ResyncStatus);
+				Prilevio.Client.SetOption(State.keyContact, State.valueOff);
+				try
+				{
+					Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
+					ui.SetApartmentState(ApartmentState.STA);
+					ui.Start();
+					Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
+					Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miNext").PerformClick());
+					Prilevio.ResyncWithoutContacts without = Wait.ForForm<Prilevio.ResyncWithoutContacts>();
+					Wait.OnUi(without, () => Field<System.Windows.Forms.MenuItem>(without, "miNext").PerformClick());
+					Assert.True(ui.Join(20000));
+					Assert.Equal(State.ResyncState.Completed, State.ResyncStatus);
+					Assert.True(server.Saw("POST /sync/resync/device"));
+					Assert.Equal(1, Contact.DeviceCount());
+				}
+				finally
+				{
+					Prilevio.Client.SetOption(State.keyContact, State.valueOn);
+				}
+			}
+		}
+
 		static Pim.Contact Find(string first)
 		{
 			for (int i = 0; i < State.outlook.Contacts.Items.Count; i++)
