@@ -202,13 +202,14 @@ namespace Tests
 		[Fact]
 		public void J10_StripShowsPhotosMovesFocusAndFollowsServerChanges()
 		{
+			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing");
+			Assert.True(run.IndexOf("Beach") < run.IndexOf("red.jpg") && run.IndexOf("red.jpg") < run.IndexOf("big.jpg"), "not newest first");
 			PhotoRun.Key(Keys.Down);
 			PhotoRun.Key(Keys.Down);
 			Assert.True(Wait.Until(() => PhotoRun.Field<Control>(run.Home, "HasFocus") == run.Strip, 5));
 			int focus = run.Strip.SubFocus;
 			PhotoRun.Key(focus == 0 ? Keys.Right : Keys.Left);
 			Assert.True(Wait.Until(() => run.Strip.SubFocus == (focus == 0 ? 1 : focus - 1), 5));
-			Assert.True(Wait.Until(() => { foreach (MediaItem m in run.Strip.Images) if (m.Thumbnail == null) return false; return true; }), "a thumbnail is missing");
 
 			string id = run.Upload("Party", Utility.Epoch(DateTime.Now) + 200);
 			Assert.True(Wait.Until(() => run.IndexOf("Party") == 0 && run.Strip.Images[0].Thumbnail != null), "pushed photo not shown");

@@ -399,7 +399,6 @@ namespace Prilevio {
 						}
 					}
 				}
-			}
 
 			// Reached only when every item is newer, so the new one goes at the end.
 			value.Changed +=
@@ -407,6 +406,7 @@ namespace Prilevio {
 			int newindex = List.Add(value);
 			Recenter = true;
 			return newindex;
+			}
 		}
 
 		public int IndexOf(MediaItem value) {
