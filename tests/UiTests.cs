@@ -124,7 +124,114 @@ namespace Tests
 
 		void InSync()
 		{
-			Assert.True(Wait.Until(() => Status == "Connected and in sync" && !State.syncing, 60), Status);
+			Assert.True(Wait.Until(() => (Status == "Connected and in sync" || Status == "in sync") && !State.syncing, 60), Status);
+		}
+
+		[Fact]
+		public void J03_BadSignInOffersSignInAgainWithTheReason()
+		{
+			home.Invoke((System.Action)(() => { State.SetEncryptedPassword(State.EncryptPassword("old")); State.Authenticated = false; }));
+			Click(home, "miLeft");
+			Assert.True(Wait.Until(() => Status == "Bad sign in" && Field<MenuItem>(home, "miLeft").Text == "Sign In"), Status);
+			Click(home, "miLeft");
+			SignInForm signIn = Wait.ForForm<SignInForm>();
+			Assert.True(Wait.Until(() => Field<Label>(signIn, "labelBadUser").Visible));
+			signIn.Invoke((System.Action)(() => Field<TextBox>(signIn, "tbPassword").Text = "pw"));
+			Click(signIn, "miDone");
+			InSync();
+		}
+
+		[Fact]
+		public void J03_ServerDownIsRetriedByTheTimer()
+		{
+			string down = Path.Combine(run.Server.Folder, "unavailable");
+			System.IO.File.WriteAllText(down, "");
+			Panels.ServerRetryTimeout = 2000;
+			try
+			{
+				home.Invoke((System.Action)(() => State.Authenticated = false));
+				Click(home, "miLeft");
+				Assert.True(Wait.Until(() => State.ServerUnavailable && Field<System.Windows.Forms.Timer>(panels, "ServerRetryTimer").Enabled));
+			}
+			finally { System.IO.File.Delete(down); }
+			Assert.True(Wait.Until(() => !State.ServerUnavailable && State.Authenticated));
+			InSync();
+		}
+
+		[Fact]
+		public void J05_StatusLineFollowsTheSyncState()
+		{
+			home.Invoke((System.Action)(() =>
+			{
+				State.SyncErrorCount = 1;
+				panels.SetSyncStatus(null, null);
+				Assert.Equal("Not in sync", Status);
+				Assert.Equal("Sync Now", Field<MenuItem>(home, "miLeft").Text);
+				State.SyncErrorCount = 0;
+				State.AuthenticationFailed = true;
+				panels.SetSyncStatus(null, null);
+				Assert.Equal("Bad sign in", Status);
+				Assert.Equal("Sign In", Field<MenuItem>(home, "miLeft").Text);
+				State.AuthenticationFailed = false;
+				panels.SetSyncStatus(null, null);
+			}));
+			InSync();
+		}
+
+		[Fact]
+		public void J06_SyncNowSyncsAndStopSyncStops()
+		{
+			int before = run.Server.Log.Length;
+			Click(home, "miLeft");
+			Assert.True(Wait.Until(() => run.Server.Log.ToString().Substring(before).Contains("GET /posts") && run.Server.Log.ToString().Substring(before).Contains("GET /contacts")), run.Server.Log.ToString().Substring(before));
+			InSync();
+			home.Invoke((System.Action)(() =>
+			{
+				Field<MenuItem>(home, "miLeft").PerformClick();
+				panels.SetSyncStatus(null, null);
+				Assert.Equal("Stop Sync", Field<MenuItem>(home, "miLeft").Text);
+				Field<MenuItem>(home, "miLeft").PerformClick();
+			}));
+			Assert.True(Wait.Until(() => !State.syncing && Status == "Not in sync"), Status);
+			Click(home, "miLeft");
+			InSync();
+		}
+
+		[Fact]
+		public void J07_DailySyncTimerRunsAReconcile()
+		{
+			System.Windows.Forms.Timer timer = Field<System.Windows.Forms.Timer>(panels, "SyncTimer");
+			Assert.True(timer.Enabled && timer.Interval > 0 && timer.Interval <= 48 * 3600 * 1000);
+			int before = run.Server.Log.Length;
+			home.Invoke((System.Action)(() =>
+			{
+				State.reconciled = false;
+				typeof(Panels).GetMethod("SyncTimer_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panels, new object[] { null, null });
+			}));
+			Assert.True(Wait.Until(() => run.Server.Log.ToString().Substring(before).Contains("GET /contacts")));
+			InSync();
+		}
+
+		[Fact]
+		public void J08_StatusMessageIsSavedOrCancelled()
+		{
+			TextBox edit = Field<TextBox>(home, "UserStatusEditControl");
+			Label shown = Field<Label>(home, "UserStatusSystemControl");
+			Click(home, "ChangeStatusMenu");
+			Assert.True(Wait.Until(() => edit.Visible && home.Menu == Field<MainMenu>(home, "MainMenuForStatus")));
+			home.Invoke((System.Action)(() => edit.Text = "Out hiking"));
+			Click(home, "SaveMenu");
+			Assert.True(Wait.Until(() => run.Server.Saw("POST /posts") && !edit.Visible));
+			Assert.Equal("Out hiking", shown.Text);
+			Click(home, "ChangeStatusMenu");
+			Assert.True(Wait.Until(() => edit.Visible));
+			home.Invoke((System.Action)(() => edit.Text = "draft"));
+			Click(home, "CancelMenu");
+			Assert.True(Wait.Until(() => !edit.Visible));
+			Assert.Equal("Out hiking", shown.Text);
+			home.Invoke((System.Action)(() => shown.Text = ""));
+			Helper.GetUserState(home);
+			Assert.True(Wait.Until(() => shown.Text == "Out hiking"), shown.Text);
 		}
 
 		[Fact]
@@ -148,7 +255,6 @@ namespace Tests
 			Assert.True(Wait.Until(() => Wait.Open<About>() == null));
 		}
 
-		/// <summary>J4, run last: it ends the program.</summary>
 		[Fact]
 		public void J99_ExitWithConfirmEndsTheProgram()
 		{

@@ -163,7 +163,6 @@ namespace Prilevio
       labelBadUser.Visible = AlvoVik.State.AuthenticationFailed;
       Font f = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular);
       labelBadUser.Font = f;
-      f.Dispose();
       if (!AlvoVik.Utility.IsPocketPC())
         labelGetAtPrilevio.Height += 10;
     }
