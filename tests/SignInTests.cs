@@ -8,6 +8,8 @@ namespace Tests
 	{
 		static void SignIn(TestServer server, string login, string password)
 		{
+			if (!State.initialized)
+				State.Initialize(new System.Collections.Hashtable());
 			Action.SetDevServer(server.Url);
 			State.SetLogin(login);
 			State.SetEncryptedPassword(State.EncryptPassword(password));
