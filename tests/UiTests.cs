@@ -217,11 +217,12 @@ namespace Tests
 		{
 			TextBox edit = Field<TextBox>(home, "UserStatusEditControl");
 			Label shown = Field<Label>(home, "UserStatusSystemControl");
+			Assert.True(Wait.Until(Command.Connected, 90), "status editing needs the push channel");
 			Click(home, "ChangeStatusMenu");
-			Assert.True(Wait.Until(() => edit.Visible && home.Menu == Field<MainMenu>(home, "MainMenuForStatus")));
+			Assert.True(Wait.Until(() => edit.Visible && home.Menu == Field<MainMenu>(home, "MainMenuForStatus")), "edit");
 			home.Invoke((System.Action)(() => edit.Text = "Out hiking"));
 			Click(home, "SaveMenu");
-			Assert.True(Wait.Until(() => run.Server.Saw("POST /posts") && !edit.Visible));
+			Assert.True(Wait.Until(() => run.Server.Saw("POST /posts") && !edit.Visible), "posted " + run.Server.Saw("POST /posts"));
 			Assert.Equal("Out hiking", shown.Text);
 			Click(home, "ChangeStatusMenu");
 			Assert.True(Wait.Until(() => edit.Visible));
