@@ -300,11 +300,7 @@ namespace Tests
 				Assert.Equal(State.ResyncState.Conflicted, State.ResyncStatus);
 				Assert.Equal(2, State.CountContactsServer);
 
-				Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
-				ui.SetApartmentState(ApartmentState.STA);
-				ui.Start();
-				Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
-				Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miNext").PerformClick());
+				Thread ui = ResolveFromStart("miNext");
 				Prilevio.ResyncChooseForm choose = Wait.ForForm<Prilevio.ResyncChooseForm>();
 				Wait.OnUi(choose, () =>
 				{
@@ -337,11 +333,7 @@ namespace Tests
 				AddDeviceContact("Ann", "Lee", null);
 				Action.Authenticate(false);
 				Assert.Equal(State.ResyncState.Conflicted, State.ResyncStatus);
-				Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
-				ui.SetApartmentState(ApartmentState.STA);
-				ui.Start();
-				Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
-				Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miExit").PerformClick());
+				Thread ui = ResolveFromStart("miExit");
 				Assert.True(ui.Join(20000));
 				Assert.Equal(State.ResyncState.Cancelled, State.ResyncStatus);
 				Assert.False(server.Saw("/sync/resync"));
@@ -363,11 +355,7 @@ namespace Tests
 				Prilevio.Client.SetOption(State.keyContact, State.valueOff);
 				try
 				{
-					Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
-					ui.SetApartmentState(ApartmentState.STA);
-					ui.Start();
-					Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
-					Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, "miNext").PerformClick());
+					Thread ui = ResolveFromStart("miNext");
 					Prilevio.ResyncWithoutContacts without = Wait.ForForm<Prilevio.ResyncWithoutContacts>();
 					Wait.OnUi(without, () => Field<System.Windows.Forms.MenuItem>(without, "miNext").PerformClick());
 					Assert.True(ui.Join(20000));
@@ -380,6 +368,18 @@ namespace Tests
 					Prilevio.Client.SetOption(State.keyContact, State.valueOn);
 				}
 			}
+		}
+
+		/// <summary>Resync.Resolve on a UI thread of its own, as Panels runs it, with the user's choice
+		/// on ResyncStart made.</summary>
+		static Thread ResolveFromStart(string menuItem)
+		{
+			Thread ui = new Thread(() => new Prilevio.Resync().Resolve());
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.Start();
+			Prilevio.ResyncStart start = Wait.ForForm<Prilevio.ResyncStart>();
+			Wait.OnUi(start, () => Field<System.Windows.Forms.MenuItem>(start, menuItem).PerformClick());
+			return ui;
 		}
 
 		static Pim.Contact Find(string first)
