@@ -23,8 +23,6 @@ namespace Tests
 			if (!State.initialized || State.exitApplication)
 			{
 				State.exitApplication = false;
-				Signal.Initialize(); // the push thread's signals, as State.Initialize makes them first
-				SignIn(server); // signed in before the dispatcher starts, so its first pass does not sleep 10 s
 				Assert.True(State.Initialize(null));
 			}
 			SignIn(server);
