@@ -79,6 +79,12 @@ namespace Tests
 			form.BeginInvoke((System.Action)(() => Field<MenuItem>(form, item).PerformClick()));
 		}
 
+		/// <summary>Clicks a control on its UI thread, as the user's tap does.</summary>
+		static void Press(Control control)
+		{
+			control.Invoke((System.Action)(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty })));
+		}
+
 		string Status { get { return Field<EnhancedSyncStatus>(home, "SyncControl").Text; } }
 
 		/// <summary>Answers the message box the program shows, as the user presses result.</summary>
@@ -244,6 +250,88 @@ namespace Tests
 			Assert.Equal(was ? "false" : "true", Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("privacy"));
 			Click(home, "PrivacyModeMenu");
 			Assert.True(Wait.Until(() => State.PrivacyMode == was));
+		}
+
+		/// <summary>Opens Options from Home, as the Options menu does.</summary>
+		SettingsMainForm Settings()
+		{
+			Click(home, "OptionsMenu");
+			return Wait.ForForm<SettingsMainForm>();
+		}
+
+		static void Done(Form form, string item)
+		{
+			Click(form, item);
+			Assert.True(Wait.Until(() => !form.Visible), form.Text + " did not close");
+		}
+
+		[Fact]
+		public void J12_SettingsStoreTheItemsAndManualToAutomaticReconciles()
+		{
+			SettingsMainForm settings = Settings();
+			Assert.NotNull(State.GetModuleObject(State.keyCall));
+			Click(settings, "ItemsMenu");
+			ItemsToSyncForm items = Wait.ForForm<ItemsToSyncForm>();
+			Assert.True(Wait.Until(() => Field<System.Collections.Hashtable>(items, "options") == Client.Options), "not loaded");
+			Press(Field<CheckBox>(items, "checkCalls"));
+			Press(Field<CheckBox>(items, "checkMedia"));
+			Done(items, "miDone");
+			Assert.True(Wait.Until(() => "off".Equals(Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("call"))), "calls not stored");
+			Assert.True(Wait.Until(() => State.GetModuleObject(State.keyCall) == null), "calls still on");
+			Assert.NotNull(State.GetModuleObject(State.keyContact));
+
+			Press(Field<RadioButton>(settings, "ManualRadio"));
+			Done(settings, "DoneMenu");
+			Assert.Equal(Configuration.DataTransferSetting.Manual, Configuration.DataTransfer);
+			Assert.Equal("manual", Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("data-transfer"));
+
+			int before = run.Server.Log.Length;
+			settings = Settings();
+			Press(Field<RadioButton>(settings, "AutomaticRadio"));
+			Done(settings, "DoneMenu");
+			Assert.True(Wait.Until(() => run.Server.Log.ToString().Substring(before).Contains("GET /contacts"), 60), "no reconcile");
+			InSync();
+			Assert.Null(State.GetModuleObject(State.keyCall));
+		}
+
+		[Fact]
+		public void J14_NoMediaLabelSwitchesPhotosOn()
+		{
+			Control label = Field<Control>(home, "NoMediaLabel");
+			Assert.True(Wait.Until(() => label.Visible), "no-media label not shown");
+			home.BeginInvoke((System.Action)(() => typeof(Home).GetMethod("NoMediaLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(home, new object[] { label, EventArgs.Empty })));
+			Answer(DialogResult.Yes);
+			Assert.True(Wait.Until(() => Client.MediaViewEnabled && State.GetModuleObject(State.keyMedia) != null && !label.Visible && Field<Control>(home, "MediaPictureStrip").Visible), "media not switched on");
+			Assert.Equal("on", Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("media"));
+		}
+
+		[Fact]
+		public void J26_DevelopmentFormTools()
+		{
+			SettingsMainForm settings = Settings();
+			Assert.True(Field<MenuItem>(settings, "DevelopmentMenu").Visible);
+			Click(settings, "DevelopmentMenu");
+			Development development = Wait.ForForm<Development>();
+
+			Click(development, "miShowLog");
+			TextBox log = Field<TextBox>(development, "browser");
+			Assert.True(Wait.Until(() => log.Text.Length > 0 && System.IO.File.ReadAllText(Logger.logfile).StartsWith(log.Text.Substring(0, 100))), "log not shown");
+
+			Click(development, "miUploadLog");
+			Assert.True(Wait.Until(() => run.Server.Saw("POST /device_logs")), "log not uploaded");
+
+			new Microsoft.WindowsMobile.PocketOutlook.Contact { FirstName = "Erase", LastName = "Me" }.Update();
+			Assert.True(Contact.DeviceCount() > 0);
+			Click(development, "miEraseAllContacts");
+			Assert.True(Wait.Until(() => Contact.DeviceCount() == 0), "contacts left");
+
+			Click(development, "miHeartbeat2Minutes");
+			Assert.True(Wait.Until(() => Configuration.HeartbeatInterval == 120000));
+
+
+			Done(development, "miDone");
+			Done(settings, "DoneMenu");
+			InSync();
 		}
 
 		[Fact]

@@ -435,9 +435,9 @@ namespace Prilevio
 		private void miShowLog_Click(object sender, System.EventArgs e)
 		{
 			browser.Zoom = 1;
-			// Opens the debug log from the device root through the file scheme, shown at zoom 1 so
-			// its lines stay readable on the small screen.
-			browser.Navigate(@"file://\PrilevioDebugLog.txt");
+			// Opens the debug log where the logger writes it through the file scheme, shown at zoom 1
+			// so its lines stay readable on the small screen.
+			browser.Navigate("file://" + Logger.logfile);
 			browser.Focus();
 		}
 

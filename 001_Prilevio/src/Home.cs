@@ -1063,10 +1063,13 @@ namespace Prilevio
 			{
 				Device.Configuration.DataTransferSetting before = Device.Configuration.DataTransfer;
 				SettingsMainForm form = new SettingsMainForm();
-				// Switching from manual to automatic transfer marks state as not reconciled, so
-				// the next sync reconciles fully.
+				// Switching from manual to automatic transfer marks state as not reconciled and
+				// raises the event even when it already was, so a full reconcile starts now.
 				if (form.ShowDialog() == DialogResult.OK && Device.Configuration.DataTransfer == Device.Configuration.DataTransferSetting.Automatic && before == Device.Configuration.DataTransferSetting.Manual)
+				{
 					Device.State.reconciled = false;
+					Device.State.ReconciledEvent.Trigger();
+				}
 				form.Dispose();
 				UpdateUI();
 			}

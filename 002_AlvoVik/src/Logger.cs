@@ -38,7 +38,7 @@ namespace AlvoVik
 		{ Info, Error, Critical, NOTICEABLE };
 
 		public static DebugLevel	m_debugLevel;
-		private static string		logfile			= @"\PrilevioDebugLog.txt";	// overwritten in EnsureSetup
+		public static string		logfile			= @"\PrilevioDebugLog.txt";	// overwritten in EnsureSetup
 		private const string		baseFilename	= @"\PrilevioDebugLog.txt";
 		private const string		oldLogfiles		= "OldLogfiles";
 
