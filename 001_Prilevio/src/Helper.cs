@@ -65,6 +65,33 @@ namespace Prilevio
 		/// <summary>
 		/// A copy of the image scaled by factor.
 		/// </summary>
+		/// <summary>
+		/// Doubles each control's font on big-font screens and its height on high-resolution ones.
+		/// </summary>
+		public static void ScaleControls(Form form)
+		{
+			foreach (Control ctrl in form.Controls)
+			{
+				ctrl.Font = new Font(ctrl.Font.Name, Client.BigFonts ? ctrl.Font.Size * 2 : ctrl.Font.Size, ctrl.Font.Style);
+				ctrl.Height = Client.Hires ? ctrl.Height * 2 : ctrl.Height;
+			}
+		}
+
+		/// <summary>
+		/// Stacks the form's controls top to bottom across its full width.
+		/// </summary>
+		public static void StackControls(Form form)
+		{
+			int top = 2;
+			foreach (Control ctrl in form.Controls)
+			{
+				ctrl.Left = 2;
+				ctrl.Width = form.ClientSize.Width - 4;
+				ctrl.Top = top;
+				top += ctrl.Height;
+			}
+		}
+
 		public static Image ResizeImage(Image image, float factor)
 		{
 			Bitmap resized = new Bitmap((int)(image.Width * factor), (int)(image.Height * factor));

@@ -16,24 +16,13 @@ namespace Prilevio
 			this.AutomaticRadio.Checked = Configuration.DataTransfer == Configuration.DataTransferSetting.Automatic;
 			this.ManualRadio.Checked = !this.AutomaticRadio.Checked;
 			this.DevelopmentMenu.Visible = Client.DevMode;
-			foreach ( Control ctrl in Controls )
-			{
-				ctrl.Font = new System.Drawing.Font( ctrl.Font.Name, Client.BigFonts ? ctrl.Font.Size * 2 : ctrl.Font.Size, ctrl.Font.Style );
-				ctrl.Height = Client.Hires ? ctrl.Height * 2 : ctrl.Height;
-			}
+			Helper.ScaleControls( this );
 			SettingsMainForm_Resize( sender, e );
 		}
 
 		private void SettingsMainForm_Resize( object sender, EventArgs e )
 		{
-			int top = 2;
-			foreach ( Control ctrl in Controls )
-			{
-				ctrl.Left = 2;
-				ctrl.Width = ClientSize.Width - 4;
-				ctrl.Top = top;
-				top += ctrl.Height;
-			}
+			Helper.StackControls( this );
 		}
 
 		private void DoneMenu_Click( object sender, EventArgs e )
