@@ -208,6 +208,7 @@ namespace Tests
 			{
 				OtherDevice other = new OtherDevice(server);
 				NewDevice();
+				Command.Disconnect();
 				System.Windows.Forms.Form form = null;
 				Thread ui = new Thread(() => { form = new System.Windows.Forms.Form(); OpenNETCF.Windows.Forms.ApplicationEx.Run(form); });
 				ui.SetApartmentState(ApartmentState.STA);
@@ -226,10 +227,7 @@ namespace Tests
 					Assert.True(Wait.Until(() => server.Saw("DELETE /contacts/50")));
 					Assert.Equal("<contacts/>", other.Call("GET", "/contacts.xml", null));
 
-					// Command's channel keeps its reconnect backoff from earlier servers of this process; if it
-					// is not up to this server yet, what the server pushes is read here and given to Command.
-					if (!Wait.Until(() => PushConnectedTo(server), 15))
-						ReadPushes(server);
+					Assert.True(Wait.Until(() => PushConnectedTo(server), 90), "push channel not connected");
 					string fay = Between(other.Call("POST", "/contacts.xml", "<contact><first-name>Fay</first-name></contact>"), "<id>", "<");
 					Assert.True(Wait.Until(() => Find("Fay") != null));
 					Assert.True(Wait.Until(() => other.Call("GET", "/contacts.xml", null).Contains("<unique-id>")));
@@ -253,21 +251,6 @@ namespace Tests
 			object thread = typeof(Command).GetField("thread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 			Socket socket = Field<Socket>(thread, "socket");
 			return socket != null && socket.Connected && ((IPEndPoint)socket.RemoteEndPoint).Port == server.PushPort;
-		}
-
-		/// <summary>Connects as the device's session (answered once registered), then hands each read to Command.</summary>
-		static void ReadPushes(TestServer server)
-		{
-			TcpClient push = new TcpClient("127.0.0.1", server.PushPort);
-			NetworkStream stream = push.GetStream();
-			byte[] hello = System.Text.Encoding.ASCII.GetBytes(Action.sessionId + "\n<alive/>\n"), buffer = new byte[8192];
-			stream.Write(hello, 0, hello.Length);
-			stream.Read(buffer, 0, buffer.Length);
-			new Thread(() =>
-			{
-				for (int n; (n = stream.Read(buffer, 0, buffer.Length)) > 0; )
-					Command.Process(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
-			}) { IsBackground = true }.Start();
 		}
 
 		static T Field<T>(object o, string name)
@@ -304,6 +287,7 @@ namespace Tests
 				Prilevio.ResyncChooseForm choose = Wait.ForForm<Prilevio.ResyncChooseForm>();
 				Wait.OnUi(choose, () =>
 				{
+					Assert.True(choose.ClientRectangle.Contains(Field<System.Windows.Forms.RadioButton>(choose, "ServerRadio").Bounds), "server choice off the form");
 					Field<System.Windows.Forms.RadioButton>(choose, keepServer ? "ServerRadio" : "DeviceRadio").Checked = true;
 					Field<System.Windows.Forms.MenuItem>(choose, "NextMenu").PerformClick();
 				});

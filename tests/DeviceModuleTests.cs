@@ -111,6 +111,8 @@ namespace Tests
 				Assert.Contains(@"\Windows\stwater.tsk", themes);
 				Assert.Contains(@"\Windows\blue.tsk", themes);
 				Assert.Contains("beach.jpg", web.Send("GET", "/wallpaper_sets", null));
+				web.Send("PUT", "/themes/" + IdOf(themes, "<theme-type>layout</theme-type>"), @"<theme><file>\Windows\dusk.tsk</file></theme>");
+				Assert.True(Wait.Until(() => (string)Registry.GetValue(Home, "Scheme", null) == @"\Windows\dusk.tsk"), "pushed theme not set");
 
 				Command.Process("<package><module>theme</module><method>set</method><parameters><parameter><wallpaper>\\My Documents\\beach.jpg</wallpaper></parameter></parameters></package>");
 				Assert.Equal(@"\My Documents\beach.jpg", Registry.GetValue(Home, "BgImage", null));

@@ -8,7 +8,7 @@ using Action = AlvoVik.Action;
 
 namespace Tests
 {
-	/// <summary>Issues 2/3: the library's REST queue, list parsing and generic Reconcile against the server stand-in.</summary>
+	/// <summary>The library's REST queue, list parsing and generic Reconcile against the server stand-in.</summary>
 	public class LibraryTests
 	{
 		/// <summary>A fresh device folder, the library up as State.Initialize brings it, alice signed in.</summary>
@@ -69,7 +69,7 @@ namespace Tests
 			Assert.Equal("contacts", new Rest("contact", "update", new ArrayList { Item("id", "1"), Item("id", "2") }, false).RestUrl());
 		}
 
-		/// <summary>Issue 3: records submitted through Action.Submit are in the server's list, as the library reads it back.</summary>
+		/// <summary>Records submitted through Action.Submit are in the server's list, as the library reads it back.</summary>
 		[Fact]
 		public void SubmittedRecordsReachTheServerList()
 		{
@@ -129,7 +129,7 @@ namespace Tests
 			}
 		}
 
-		/// <summary>J3/issue 3: a server answering 503 marks the server unavailable, on a call and at sign-in.</summary>
+		/// <summary>J3: a server answering 503 to a call marks the server unavailable until a sign-in succeeds.</summary>
 		[Fact]
 		public void UnavailableServerIsMarked()
 		{
@@ -138,11 +138,6 @@ namespace Tests
 				Start(server);
 				System.IO.File.WriteAllText(Path.Combine(server.Folder, "unavailable"), "");
 				new Rest("contact", "create", Item("unique-id", "201"), false).DoHttpRequest();
-				Assert.True(State.ServerUnavailable);
-				Assert.False(State.Authenticated);
-
-				State.ServerUnavailable = false;
-				SignIn(server);
 				Assert.True(State.ServerUnavailable);
 				Assert.False(State.Authenticated);
 

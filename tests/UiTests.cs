@@ -225,7 +225,7 @@ namespace Tests
 			Label shown = Field<Label>(home, "UserStatusSystemControl");
 			Assert.True(Wait.Until(Command.Connected, 90), "status editing needs the push channel");
 			Click(home, "ChangeStatusMenu");
-			Assert.True(Wait.Until(() => edit.Visible && home.Menu == Field<MainMenu>(home, "MainMenuForStatus")), "edit");
+			Assert.True(Wait.Until(() => edit.Visible && edit.Focused && home.Menu == Field<MainMenu>(home, "MainMenuForStatus")), "edit");
 			home.Invoke((System.Action)(() => edit.Text = "Out hiking"));
 			Click(home, "SaveMenu");
 			Assert.True(Wait.Until(() => run.Server.Saw("POST /posts") && !edit.Visible), "posted " + run.Server.Saw("POST /posts"));
@@ -236,9 +236,8 @@ namespace Tests
 			Click(home, "CancelMenu");
 			Assert.True(Wait.Until(() => !edit.Visible));
 			Assert.Equal("Out hiking", shown.Text);
-			home.Invoke((System.Action)(() => shown.Text = ""));
-			Helper.GetUserState(home);
-			Assert.True(Wait.Until(() => shown.Text == "Out hiking"), shown.Text);
+			new Web(run.Server).Send("POST", "/posts", "<post><body>At the lake</body></post>");
+			Assert.True(Wait.Until(() => shown.Text == "At the lake"), shown.Text);
 		}
 
 		[Fact]
@@ -299,10 +298,17 @@ namespace Tests
 		{
 			Control label = Field<Control>(home, "NoMediaLabel");
 			Assert.True(Wait.Until(() => label.Visible), "no-media label not shown");
+			Directory.CreateDirectory(@"\My Documents\My Pictures");
 			home.BeginInvoke((System.Action)(() => typeof(Home).GetMethod("NoMediaLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(home, new object[] { label, EventArgs.Empty })));
 			Answer(DialogResult.Yes);
 			Assert.True(Wait.Until(() => Client.MediaViewEnabled && State.GetModuleObject(State.keyMedia) != null && !label.Visible && Field<Control>(home, "MediaPictureStrip").Visible), "media not switched on");
 			Assert.Equal("on", Registry.CurrentUser.OpenSubKey("Software\\Prilevio\\Options").GetValue("media"));
+			Click(home, "SyncDetailsMenu");
+			InSync();
+			new System.Drawing.Bitmap(40, 30).Save(Path.Combine(@"\My Documents\My Pictures", "new.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+			Assert.True(Wait.Until(() => run.Server.Saw("POST /media")), "new photo not uploaded");
+			Thread.Sleep(3000);
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(run.Server.Log.ToString(), "POST /media"));
 		}
 
 		[Fact]

@@ -63,13 +63,12 @@ namespace Prilevio
 		}
 
 		/// <summary>
-		/// A copy of the image scaled by factor.
-		/// </summary>
-		/// <summary>
-		/// Doubles each control's font on big-font screens and its height on high-resolution ones.
+		/// Fills the screen's working area, as Home does, and doubles each control's font on
+		/// big-font screens and its height on high-resolution ones.
 		/// </summary>
 		public static void ScaleControls(Form form)
 		{
+			form.Bounds = Screen.PrimaryScreen.WorkingArea;
 			foreach (Control ctrl in form.Controls)
 			{
 				ctrl.Font = new Font(ctrl.Font.Name, Client.BigFonts ? ctrl.Font.Size * 2 : ctrl.Font.Size, ctrl.Font.Style);
@@ -92,6 +91,9 @@ namespace Prilevio
 			}
 		}
 
+		/// <summary>
+		/// A copy of the image scaled by factor.
+		/// </summary>
 		public static Image ResizeImage(Image image, float factor)
 		{
 			Bitmap resized = new Bitmap((int)(image.Width * factor), (int)(image.Height * factor));

@@ -177,9 +177,9 @@ namespace Prilevio
 					return;
 				}	
 				Client.ShowHome();
+				Client.LaunchInBackground = false;
 				HideSplash();
 				this.SplashTimer.Enabled = false;
-				Client.LaunchInBackground = false;
 				Thread.CurrentThread.Priority = ThreadPriority.Normal;
 
 				if (Client.MediaViewEnabled)
@@ -1035,9 +1035,9 @@ namespace Prilevio
 				if (this.UserStatusSystemControl.Text == DefaultUserStatusText)
 					this.UserStatusEditControl.Text = "";
 				this.UserStatusEditControl.SelectAll();
-				this.UserStatusEditControl.Focus();
 				this.UserStatusEditControl.Enabled = true;
 				this.UserStatusEditControl.Visible = true;
+				this.UserStatusEditControl.Focus();
 				this.UserStatusControl.Visible = false;
 				this.UserStatusSystemControl.Visible = false;
 

@@ -400,12 +400,12 @@ namespace Prilevio {
 					}
 				}
 
-			// Reached only when every item is newer, so the new one goes at the end.
-			value.Changed +=
-				new MediaItemChangedEventHandler(item_Changed);
-			int newindex = List.Add(value);
-			Recenter = true;
-			return newindex;
+				// Reached only when every item is newer, so the new one goes at the end.
+				value.Changed +=
+					new MediaItemChangedEventHandler(item_Changed);
+				int newindex = List.Add(value);
+				Recenter = true;
+				return newindex;
 			}
 		}
 

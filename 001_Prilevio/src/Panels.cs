@@ -168,7 +168,8 @@ namespace Prilevio
                 }
                 catch (Exception e) { }
 
-                // Makes sure the startup shortcut exists; the welcome flow writes it anew.
+                // Presumably clears the startup shortcut until login succeeds; it is set again
+                // after the welcome flow.
                 Client.SetStartupShortcut(false);
                 Panels panels;
                 if (arguments.Length > 0 && arguments[0] == "devicestartup")

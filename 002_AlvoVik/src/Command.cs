@@ -94,6 +94,12 @@ namespace AlvoVik
                 {
                     string module = item[Action.keyModule].ToString();
                     string method = item[Action.keyMethod].ToString();
+                    if (module == "post")
+                    {
+                        // A status the user posted elsewhere: Home reads the newest post.
+                        State.RemoteUserUpdated.Trigger();
+                        continue;
+                    }
                     object target = module.ToLower() == Logger.name ? State.logger : (object)State.GetModuleObject(module);
                     Logger.Log("Command.Process " + module + "." + method);
                     MethodInfo info = target.GetType().GetMethod(method, new Type[] { typeof(Hashtable) });

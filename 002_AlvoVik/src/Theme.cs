@@ -119,14 +119,13 @@ namespace AlvoVik
 		public Hashtable Get(string themeType)
 		{
 			XmlDocument document = Utility.GetProvisioningXml("XmlThemeGet");
-			// From here on themeType holds the mapped registry value name, so the item stores that
-			// mapped name, not the key the caller passed. An unmapped key throws, and Get has no
-			// catch of its own.
-			themeType = this.themeMap[themeType].ToString();
+			// The item keeps the key the caller passed, which Set and the server use; from here on
+			// themeType holds the mapped registry value name. An unmapped key throws, and Get has
+			// no catch of its own.
 			Hashtable item = new Hashtable();
             item[keyThemeType] = themeType;
-			// The registry value name is swapped for the background image only for the lookup,
-			// while the item keeps "BgImage".
+			themeType = this.themeMap[themeType].ToString();
+			// The registry value name is swapped for the background image only for the lookup.
 			if(themeType == "BgImage")
 			{
 				themeType = "CurBgImageName";

@@ -31,6 +31,7 @@ namespace AlvoVik {
         public override void Close() {
             try {
                 this.itemsClient = null;
+                State.MediaCreatedEvent.changed -= new StateChangeEventHandler(NativeOnMediaCreated);
                 // cleanup file watcher
                 if (watchers != null) {
                     foreach (FileSystemWatcher watcher in watchers) {

@@ -1,4 +1,4 @@
-// Stand-in for the program's sync server (/work/shared/PROTOCOL.md): an HttpListener answering the
+// Stand-in for the program's sync server: an HttpListener answering the
 // REST calls of 002_AlvoVik (Rest.cs, Action.cs) and a TcpListener for the push channel
 // (NotificationThread.cs). Users come from the command line; sessions, records and uploaded files
 // are kept in memory for the life of the process.
