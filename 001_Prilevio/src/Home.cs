@@ -179,6 +179,8 @@ namespace Prilevio
 				Client.ShowHome();
 				Client.LaunchInBackground = false;
 				HideSplash();
+				// The sync status may have changed while the form had no window to show it.
+				UpdateUI();
 				this.SplashTimer.Enabled = false;
 				Thread.CurrentThread.Priority = ThreadPriority.Normal;
 
