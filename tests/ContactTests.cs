@@ -208,7 +208,6 @@ namespace Tests
 			{
 				OtherDevice other = new OtherDevice(server);
 				NewDevice();
-				Command.Disconnect();
 				System.Windows.Forms.Form form = null;
 				Thread ui = new Thread(() => { form = new System.Windows.Forms.Form(); OpenNETCF.Windows.Forms.ApplicationEx.Run(form); });
 				ui.SetApartmentState(ApartmentState.STA);

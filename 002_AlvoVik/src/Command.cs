@@ -94,6 +94,7 @@ namespace AlvoVik
                 {
                     string module = item[Action.keyModule].ToString();
                     string method = item[Action.keyMethod].ToString();
+                    Logger.Log("Command.Process " + module + "." + method);
                     if (module == "post")
                     {
                         // A status the user posted elsewhere: Home reads the newest post.
@@ -101,7 +102,6 @@ namespace AlvoVik
                         continue;
                     }
                     object target = module.ToLower() == Logger.name ? State.logger : (object)State.GetModuleObject(module);
-                    Logger.Log("Command.Process " + module + "." + method);
                     MethodInfo info = target.GetType().GetMethod(method, new Type[] { typeof(Hashtable) });
                     if (info == null)
                         target.GetType().GetMethod(method, Type.EmptyTypes).Invoke(target, null);
