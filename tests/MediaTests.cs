@@ -20,7 +20,7 @@ namespace Tests
 {
 	/// <summary>The program started as Panels.Main runs it, for a returning user whose device holds two
 	/// photos and whose account holds one photo from another device. The first sync uploads the
-	/// device's photos; the user syncs once more, and the strip holds all three.</summary>
+	/// device's photos and shows the account's; the user syncs once more, and the strip holds all three.</summary>
 	public sealed class PhotoRun : IDisposable
 	{
 		public readonly TestServer Server = new TestServer("alice:pw");
@@ -60,6 +60,7 @@ namespace Tests
 			Main.Start();
 			Assert.True(Wait.Until(() => Home.Visible && Server.Log.ToString().Split(new[] { "POST /media" }, StringSplitOptions.None).Length == 4
 				&& Field<EnhancedSyncStatus>(Home, "SyncControl").ActionText == "Sync Now", 60), "first sync: " + Server.Log);
+			Assert.True(Wait.Until(() => IndexOf("Beach") != -1, 10), "the account's photo is not in the strip after the first sync");
 			Click(Home, "SyncDetailsMenu");
 			Assert.True(Wait.Until(() => Strip.Images.Count == 3, 30), "second sync: " + Server.Log);
 		}

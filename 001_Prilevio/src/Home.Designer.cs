@@ -238,8 +238,6 @@ namespace Prilevio
 			SyncForm.SyncStatusChanged += new SyncEventHandler( this.SyncForm_SyncStatusChanged );
 			AlvoVik.State.RemoteUserUpdated.changed += new AlvoVik.StateChangeEventHandler( this.RemoteUserUpdated_changed );
 			AlvoVik.State.PushServerConnectedEvent.changed += ( s, a ) => this.BeginInvoke( new EventHandler( this.UpdateSyncMessaging ) );
-			AlvoVik.State.MediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.MediaCreatedEvent_changed );
-			AlvoVik.State.RemoteMediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.MediaCreatedEvent_changed );
 			AlvoVik.State.RemoteMediaUpdatedEvent.changed += new AlvoVik.StateChangeEventHandler( this.RemoteMediaUpdatedEvent_changed );
 			this.MediaPictureStrip.Images.ItemChanged += new MediaItemChangedEventHandler( this.media_Changed );
 			this.Gesture.MouseGesture += new MouseGestureEventHandler( this.Gesture_MouseGesture );

@@ -43,8 +43,9 @@ namespace Prilevio
 		MenuItem miLeft;
 		MenuItem miRight;
 		private bool UserMediaStarted = false;
+		private bool UserMediaRead = false;
 		private object locker = new object();
-		private Queue NewMediaItems = new Queue();
+		private static Queue NewMediaItems = new Queue();
 		private const String keyPrivacy = "privacy";
 
 		public Bitmap BackgroundImage;
@@ -336,6 +337,9 @@ namespace Prilevio
 
 				Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
 				MediaPictureStrip.Images.Initialize();
+				// Photos that arrived before the list was read have waited in the queue.
+				this.UserMediaRead = true;
+				AddNewMedia(null);
 				if (MediaPictureStrip.Images.Count > 0)
 				{
 					this.MediaPictureStrip.SubFocus = 0;
@@ -772,18 +776,24 @@ namespace Prilevio
 			}
 		}
 
-		private void MediaCreatedEvent_changed(Object sender, Device.StateChangeEventArgs args)
+		/// <summary>
+		/// Panels subscribes this before the first sign-in, so photos of a sync that ends before
+		/// Home exists wait in the queue too.
+		/// </summary>
+		internal static void MediaCreatedEvent_changed(Object sender, Device.StateChangeEventArgs args)
 		{
 			Device.Logger.Log("[UI] Home.MediaCreatedEvent");
 			Hashtable media = (Hashtable)((Hashtable)args.newValue).Clone();
-			// The queue count is read before taking the lock. A new pump is started when the queue
-			// was empty or no pump is running, so at most one extra pump is usually started.
-			bool empty_queue = this.NewMediaItems.Count == 0;
-			lock(this.NewMediaItems) {
-				this.NewMediaItems.Enqueue(media);
+			// The queue count is read before taking the lock. Once StartUserMedia has read the strip's
+			// list, a new pump is started when the queue was empty or no pump is running, so at most
+			// one extra pump is usually started.
+			bool empty_queue = NewMediaItems.Count == 0;
+			lock(NewMediaItems) {
+				NewMediaItems.Enqueue(media);
 			}
-			if (this.NewMediaItems.Count <= 0 || empty_queue || !this.NewMediaPumping)
-				ThreadPool.QueueUserWorkItem(new WaitCallback(AddNewMedia));
+			Home home = HomeForm;
+			if (home != null && home.UserMediaRead && (NewMediaItems.Count <= 0 || empty_queue || !home.NewMediaPumping))
+				ThreadPool.QueueUserWorkItem(new WaitCallback(home.AddNewMedia));
 		}
 
 		private void AddNewMedia(object sender)
@@ -796,7 +806,7 @@ namespace Prilevio
 				while (NewMediaItems.Count > 0 && !Client.ExitApplication)
 				{
 					Hashtable media = null;
-					lock(this.NewMediaItems) {
+					lock(NewMediaItems) {
 						media = (Hashtable)NewMediaItems.Dequeue();
 					}
 					if (media != null)

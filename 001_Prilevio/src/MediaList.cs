@@ -225,7 +225,6 @@ namespace Prilevio {
 								Utility.Yield();
 							}
 							CurrentCenter = myCenter;
-							Recenter = false;
 						}
 					}
 					Logger.Log("[UI] center stop");

@@ -259,6 +259,9 @@ namespace Prilevio
                 Action.SetDevServer(Client.DevServer);
 
                 State.AuthenticatedEvent.changed += new AlvoVik.StateChangeEventHandler(AuthenticatedEvent_changed);
+                // Photos are queued from the first sign-in on; Home shows them once it has read its list.
+                State.MediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler(Home.MediaCreatedEvent_changed);
+                State.RemoteMediaCreatedEvent.changed += new AlvoVik.StateChangeEventHandler(Home.MediaCreatedEvent_changed);
                 Client.Initialize(this);
 
                 if (Home.Dashcasts)
