@@ -317,10 +317,10 @@ namespace AlvoVik
                 if (socket != null)
                 {
                     Logger.Log("NotificationThread.heartbeat sending heartbeat");
-                    socket.Send(Encoding.ASCII.GetBytes("<alive/>\n"));
                     // Cleared by the read callback when an ack arrives; still true after
                     // WaitForAckTimeout means the server did not answer.
                     WaitingForAck = true;
+                    socket.Send(Encoding.ASCII.GetBytes("<alive/>\n"));
                     Logger.Log("NotificationThread.heartbeat sent heartbeat");
                     return true;
                 }
