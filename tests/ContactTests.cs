@@ -144,6 +144,45 @@ namespace Tests
 			}
 		}
 
+		/// <summary>Server contacts whose picture cannot be fetched or read, or whose birthday is no date, come
+		/// to the device with their other fields, and hold up neither the pictures after them nor the next sync.</summary>
+		[Fact]
+		public void BadPicturesAndDatesHoldNothingUp()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				OtherDevice other = new OtherDevice(server);
+				Start(server);
+				other.Call("POST", "/contacts.xml", "<contact><first-name>Ivy</first-name><src>http://bad host/ivy.jpg</src></contact>");
+				string hal = other.Call("POST", "/contacts.xml", "<contact><first-name>Hal</first-name></contact>");
+				System.IO.File.WriteAllText("hal.jpg", "not a picture");
+				other.Upload("/contacts/" + Between(hal, "<id>", "<") + "/media.xml", Path.GetFullPath("hal.jpg"));
+				other.Call("POST", "/contacts.xml", "<contact><first-name>Jo</first-name><last-name>Ek</last-name><birthday>soon</birthday><job-title>Cook</job-title><emails>jo@example.org</emails></contact>");
+				string carol = other.Call("POST", "/contacts.xml", "<contact><first-name>Carol</first-name></contact>");
+				other.Upload("/contacts/" + Between(carol, "<id>", "<") + "/media.xml", Picture(Color.Blue));
+				State.Reconcile(false, true);
+				Assert.True(Wait.Until(() => Find("Carol").Picture != null, 40), "the picture after the bad ones");
+				Assert.Equal("Ek Cook jo@example.org", Find("Jo").LastName + " " + Find("Jo").JobTitle + " " + Find("Jo").Email1Address);
+				Thread next = new Thread(() => State.Reconcile(false, true));
+				next.Start();
+				Assert.True(next.Join(60000), "the next sync is held up");
+			}
+		}
+
+		[Fact]
+		public void DeleteEmptyContactsKeepsTheOthers()
+		{
+			using (TestServer server = new TestServer("alice:pw"))
+			{
+				Start(server, false);
+				AddDeviceContact("Ann", null, null);
+				AddDeviceContact(null, null, null);
+				Contact.DeleteEmptyContacts();
+				Assert.Equal(1, Contact.DeviceCount());
+				Assert.NotNull(Find("Ann"));
+			}
+		}
+
 		/// <summary>Every field of the ContactFieldMap goes to the server and comes back the same.</summary>
 		[Fact]
 		public void FieldsRoundTripAndSecondSyncSendsNothing()

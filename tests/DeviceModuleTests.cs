@@ -125,14 +125,16 @@ namespace Tests
 			using (TestServer server = new TestServer("alice:pw"))
 			{
 				Phone.SignIn(server, State.keyAlarm);
+				System.IO.File.WriteAllText("provisioning.txt", "clock\tAlarmOn\t1\nclock\tAlarmTime\t06:00:00\n");
 				Assert.True(Wait.Until(() => Command.Connected()), "push channel not connected");
 				new Web(server).Send("POST", "/alarms", "<alarm><enabled>true</enabled><time>19:30:00</time></alarm>");
-				Assert.True(Wait.Until(() => System.IO.File.Exists("provisioning.txt") && System.IO.File.ReadAllText("provisioning.txt").Contains("AlarmTime")), "alarm not provisioned");
+				Assert.True(Wait.Until(() => System.IO.File.ReadAllText("provisioning.txt").Contains("AlarmTime\t19:30:00")), "alarm not provisioned");
 				Alarm alarm = (Alarm)State.GetModuleObject(State.keyAlarm);
 				Hashtable reported = alarm.get(null);
 				Assert.Equal(Module.valueTrue, reported["enabled"]);
 				Assert.Equal("19:30:00", reported["time"]);
 				Assert.True(Wait.Until(() => Count(server, "POST /alarms") == 2), "alarm not reported");
+				Assert.DoesNotContain("06:00:00", new Web(server).Send("GET", "/alarms", null));
 			}
 		}
 

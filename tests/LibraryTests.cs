@@ -76,7 +76,7 @@ namespace Tests
 			using (TestServer server = new TestServer("alice:pw"))
 			{
 				Start(server);
-				string notes = "<b>Ann & co</b>", title = new string('t', 150);
+				string notes = "<b>Ann & co</b> <![CDATA[x]]>", title = new string('t', 150);
 				Submit("contact", "create", Item("unique-id", "101", "sync-code", "s1", "first-name", "Ann", "notes-data", notes, "job-title", title));
 				Submit("contact", "create", Item("unique-id", "102", "sync-code", "s2"), Item("unique-id", "103", "sync-code", "s3"));
 				Submit("contact", "create", Item("first-name", "Bob"));
@@ -127,6 +127,22 @@ namespace Tests
 				Assert.Equal(13, Regex.Matches(list, "<bookmark>").Count);
 				Assert.Contains("http://changed.example/", list);
 			}
+		}
+
+		/// <summary>What the device log keeps for get and GetAll, the size of a multipart field, and the values
+		/// of a nested table.</summary>
+		[Fact]
+		public void LogEntriesFieldSizeAndTableValues()
+		{
+			Logger.Log("kept entry");
+			Assert.Contains("kept entry", Logger.GetAll(100000));
+			MemoryStream written = new MemoryStream();
+			MultiPartFormOutputStream form = new MultiPartFormOutputStream(written, "b1");
+			form.writeField("media[title]", "Beach");
+			Assert.Equal(written.Length, form.getWriteFieldSize("media[title]", "Beach"));
+			Hashtable table = Item("a", "x");
+			table["b"] = Item("c", "y");
+			Assert.Equal(2, Hash.ValuesToString(table).Length);
 		}
 
 		/// <summary>J3: a server answering 503 to a call marks the server unavailable until a sign-in succeeds.</summary>

@@ -151,6 +151,15 @@ namespace Tests
 			Thread.Sleep(300);
 		}
 
+		/// <summary>A stroke of the stylus along y from x1 to x2, through the program's message filters.</summary>
+		public static void Stroke(int x1, int x2, int y)
+		{
+			OpenNETCF.Windows.Forms.ApplicationEx.Post(0x201, IntPtr.Zero, (IntPtr)((y << 16) | x1));
+			OpenNETCF.Windows.Forms.ApplicationEx.Post(0x200, IntPtr.Zero, (IntPtr)((y << 16) | (x1 + x2) / 2));
+			OpenNETCF.Windows.Forms.ApplicationEx.Post(0x202, IntPtr.Zero, (IntPtr)((y << 16) | x2));
+			Thread.Sleep(300);
+		}
+
 		public int IndexOf(string name)
 		{
 			for (int i = 0; i < Strip.Images.Count; i++)
@@ -266,10 +275,12 @@ namespace Tests
 			PhotoRun.Click(viewer, "SetBackgroundMenu");
 			Assert.True(Wait.Until(() => System.IO.File.Exists("\\Windows\\PrilevioWallpaper.jpg"), 10), "wallpaper not set");
 
-			PhotoRun.Key(index > red ? Keys.Left : Keys.Right);
+			PhotoRun.Stroke(index > red ? 40 : 200, index > red ? 200 : 40, 100);
 			Assert.True(Wait.Until(() => PhotoRun.Field<int>(viewer, "CurrentIndex") == red, 5));
 			PhotoRun.Click(viewer, "BackMenuControl");
 			Assert.True(Wait.Until(() => run.Home.Visible && !viewer.Visible, 10), "not back home");
+			PhotoRun.Stroke(200, 40, 100);
+			Assert.Equal(red, PhotoRun.Field<int>(viewer, "CurrentIndex"));
 		}
 
 		static Form FormTitled(string text)

@@ -169,6 +169,11 @@ namespace Tests
 		{
 			home.Invoke((System.Action)(() =>
 			{
+				ProgressBar bar = Field<ProgressBar>(panels, "controlSyncProgress");
+				panels.syncProgress = 30;
+				panels.SetProgressBar();
+				Assert.Equal(Math.Max(bar.Maximum / 15, bar.Maximum - 30), bar.Value);
+				panels.syncProgress = 0;
 				State.SyncErrorCount = 1;
 				panels.SetSyncStatus(null, null);
 				Assert.Equal("Not in sync", Status);

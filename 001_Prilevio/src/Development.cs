@@ -450,8 +450,8 @@ namespace Prilevio
 			// Sized once to the client area at load; it does not follow later resizes.
 			browser.Bounds = this.ClientRectangle;
 
-			// Subscribes to the shared logger, which then holds a reference to this form after it
-			// closes, because nothing here removes the handler.
+			// Subscribes to the shared logger; Done removes the handler, so a closed form is not
+			// held by the logger.
 			State.logger.EntryAdded += new LoggerEventHandler(logger_EntryAdded);
 
 			this.BringToFront();
@@ -463,6 +463,7 @@ namespace Prilevio
 
 		private void miDone_Click(object sender, System.EventArgs e)
 		{
+			State.logger.EntryAdded -= new LoggerEventHandler(logger_EntryAdded);
 			Close();
 		}
 

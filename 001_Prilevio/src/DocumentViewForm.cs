@@ -268,7 +268,10 @@ namespace Prilevio
                     // set only the background
                     System.IO.File.Copy(item.CachedItem.GetFilename(), "\\Windows\\stwater_320_240.jpg", true);
                     System.IO.File.Copy(item.CachedItem.GetFilename(), "\\Windows\\stwater_240_320.jpg", true);
-                    OpenNETCF.Win32.Registry.CurrentUser.SetValue(@"Software\Microsoft\Today\Wall", "PrilevioWallpaper");
+                    // The Today screen's "Wall" value names the copied files without their size suffix.
+                    OpenNETCF.Win32.RegistryKey today = OpenNETCF.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Today", true);
+                    today.SetValue("Wall", "stwater");
+                    today.Close();
                     OpenNETCF.Win32.Win32Window.SendMessage((IntPtr)HWND_BROADCAST,
                         WM_WININICHANGE, 242, 0);
                 }
@@ -282,7 +285,12 @@ namespace Prilevio
                     theme.set(n);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AlvoVik.Logger.Log("SetBackground", ex);
+                FadeLabel.Text = "The wallpaper could not be set";
+                FadeMessage();
+            }
         }
 
         private void DocumentViewForm_Deactivate(object sender, EventArgs e)
@@ -545,6 +553,9 @@ namespace Prilevio
             // the new one loads.
             Picture.Image = null;
             Items.Zoomed = true;
+            // Leave drops the gesture handler, so each view takes it again (once).
+            Home.HomeForm.Gesture.MouseGesture -= new MouseGestureEventHandler(mgf_MouseGesture);
+            Home.HomeForm.Gesture.MouseGesture += new MouseGestureEventHandler(mgf_MouseGesture);
             DisplayDocument(index);
             Items.Recenter = true;
         }
@@ -845,6 +856,8 @@ namespace Prilevio
             try
             {
                 OpenNETCF.Windows.Forms.ApplicationEx.RemoveMessageFilter(mgf);
+                // Gestures on Home no longer reach the hidden view.
+                Home.HomeForm.Gesture.MouseGesture -= new MouseGestureEventHandler(mgf_MouseGesture);
                 // Zoom is cleared before switching forms so the poll timer and change handler stop
                 // acting on this view.
                 this.Items.Zoomed = false;

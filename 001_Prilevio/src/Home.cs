@@ -374,9 +374,10 @@ namespace Prilevio
 				this.ShowingSplash = true;
 				this.SuspendLayout = true;
 
-				SplashImage = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("Prilevio.logo.jpg"));
+				Bitmap logo = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("Prilevio.logo.jpg"));
 				float factor = Client.Hires ? 2f : 1f;
-				SplashImage = (Bitmap)Helper.ResizeImage(SplashImage, factor);
+				SplashImage = (Bitmap)Helper.ResizeImage(logo, factor);
+				logo.Dispose();
 
 				OnPaint(null);
 				this.Refresh();
@@ -807,7 +808,9 @@ namespace Prilevio
 				{
 					Hashtable media = null;
 					lock(NewMediaItems) {
-						media = (Hashtable)NewMediaItems.Dequeue();
+						// Another pump may have taken the last item since the count was read.
+						if (NewMediaItems.Count > 0)
+							media = (Hashtable)NewMediaItems.Dequeue();
 					}
 					if (media != null)
 					{
@@ -864,7 +867,8 @@ namespace Prilevio
 					lock(this.NewDashcasts) {
 						media = (MediaItem)NewDashcasts.Dequeue();
 					}
-					if (media != null)
+					// A dashcast without a url is skipped; the ones queued after it are still added.
+					if (media != null && media.Properties["url"] != null)
 					{
 						media.Changed += new MediaItemChangedEventHandler(Dashcast_Changed);
 						// Dashcasts get a unique-id from the hash of their url, so the strip can
@@ -1366,7 +1370,7 @@ namespace Prilevio
 					MediaPictureStrip.SubFocus += sub_focus_increment;
 				else
 				{
-					MediaPictureStrip.SubFocus = MediaPictureStrip.Images.Count - 1;
+					MediaPictureStrip.SubFocus = Math.Max(0, MediaPictureStrip.Images.Count - 1);
 					Device.Utility.VibrateShort();			// EDGE REACHED
 				}
 			}

@@ -256,10 +256,9 @@ namespace Prilevio
                     // the full file is decoded only if that leaves Image null.
                     if (fi.Length > 40000)
                     {
-                        FileStream fs = new FileStream(filename, FileMode.Open);
-                        MemoryStream thumb = Utility.GetJpgThumb(fs);
-                        fs.Close();
-                        fs = null;
+                        MemoryStream thumb;
+                        using (FileStream fs = new FileStream(filename, FileMode.Open))
+                            thumb = Utility.GetJpgThumb(fs);
                         if (thumb != null)
                         {
                             BackingStream = thumb;
@@ -380,9 +379,12 @@ namespace Prilevio
                             MemoryStream ms = (MemoryStream)item[keyMemoryStream];
                             CreateImagesFromStream(ms);
                             // Only the thumbnail is kept from a download; the full image is
-                            // dropped once it has been decoded.
-                            Image.Dispose();
-                            Image = null;
+                            // dropped once it has been decoded, unless a caller keeps it.
+                            if (Image != null && !KeepImage)
+                            {
+                                Image.Dispose();
+                                Image = null;
+                            }
                             Thread.Sleep(1);
 
                             item[keyMemoryStream] = null;

@@ -838,11 +838,11 @@ namespace Prilevio
                             {
                                 controlSyncProgress.Maximum = syncProgress;
                             }
-                            // Countdown mode: Value is the amount done, and the negative minimum
-                            // of 1/15 of the maximum keeps a small sliver showing at the start,
-                            // e.g. max 150 gives min -10.
-                            controlSyncProgress.Minimum = -(controlSyncProgress.Maximum / 15);
-                            controlSyncProgress.Value = controlSyncProgress.Maximum - syncProgress;
+                            // Countdown mode: Value is the amount done, and at least 1/15 of the
+                            // maximum keeps a small sliver showing at the start, e.g. max 150
+                            // gives 10 (the bar takes no negative minimum).
+                            controlSyncProgress.Minimum = 0;
+                            controlSyncProgress.Value = Math.Max(controlSyncProgress.Maximum / 15, controlSyncProgress.Maximum - syncProgress);
                         }
                     }
                     else//not authenticated

@@ -83,9 +83,8 @@ namespace Prilevio
 				// Rewinds the stream, since it may already have been read.
 				s.Seek(0, SeekOrigin.Begin);
 				string dstfile = FilePath(this.Extension);
-				FileStream o = File.Create(dstfile);
-				s.WriteTo(o);
-				o.Close();
+				using (FileStream o = File.Create(dstfile))
+					s.WriteTo(o);
 			} else {
 				throw new ArgumentException("No memory stream to write", keyPersistedStream);
 			}
@@ -141,7 +140,7 @@ namespace Prilevio
 					}
 				}
 				string filename = GetFilename();
-				if (File.Exists(filename)) {
+				if (Properties != null && File.Exists(filename)) {
 					Stream s = File.OpenRead(filename);
 					Properties[keyPersistedStream] = s;
 				}

@@ -137,9 +137,8 @@ namespace Prilevio
         return ret;
       }
       catch { }
-      // An exception yields 0, which cannot be told apart from an item added at index 0; only Add
-      // itself returns -1.
-      return 0;
+      // An exception yields -1, as a failed Add does.
+      return -1;
     }
 
     /// <summary>
@@ -232,12 +231,14 @@ namespace Prilevio
 
         if (this.ImageList == null || ImageList.Count == 0)
         {
-          e.Graphics.DrawString(
-              "syncing",
-              new Font(FontFamily.GenericSansSerif, 24, FontStyle.Bold),
-              new SolidBrush(this.Focused ? Color.DimGray : Color.DarkGray),
-              50,
-              1);
+          using (Font font = new Font(FontFamily.GenericSansSerif, 24, FontStyle.Bold))
+          using (SolidBrush brush = new SolidBrush(this.Focused ? Color.DimGray : Color.DarkGray))
+            e.Graphics.DrawString(
+                "syncing",
+                font,
+                brush,
+                50,
+                1);
 
           return;
         }

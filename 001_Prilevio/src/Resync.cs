@@ -136,7 +136,7 @@ namespace Prilevio
                 else
                 {
                     // Contact sync is off; the user is only asked to confirm when the server holds
-                    // contacts. Cancelling here returns without setting ResyncStatus.
+                    // contacts. Cancelling here marks the resync cancelled, as the other cancels do.
                     if (Device.State.CountContactsServer != 0)
                     {
                         ResyncWithoutContacts resyncWithout = new ResyncWithoutContacts();
@@ -145,6 +145,7 @@ namespace Prilevio
 
                         if (result == DialogResult.Cancel)
                         {
+                            Device.State.ResyncStatus = Device.State.ResyncState.Cancelled;
                             return;
                         }
                     }

@@ -31,6 +31,7 @@ namespace Prilevio {
 				default:
 					break;
 			}
+			base.OnKeyDown(e);
 		}
 		/// <summary>
 		/// Any character key acts as a click, passing null event data.
@@ -40,6 +41,7 @@ namespace Prilevio {
 		}
 		protected override void OnLostFocus(System.EventArgs e) {
 			// Repaints so the focus outline is erased.
+			base.OnLostFocus(e);
 			this.Invalidate();
 		}
 		protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e) {
@@ -53,12 +55,14 @@ namespace Prilevio {
 		}
 
 		protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
-			e.Graphics.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), 2, 2);
+			using (SolidBrush brush = new SolidBrush(this.ForeColor))
+				e.Graphics.DrawString(this.Text, this.Font, brush, 2, 2);
 
 			if (this.Focused) {
 				// One pixel smaller so the right and bottom edges fall inside the control.
 				Rectangle r = new Rectangle(0,0,this.Width-1,this.Height-1);
-				e.Graphics.DrawRectangle(new Pen(this.Parent.ForeColor), r);
+				using (Pen pen = new Pen(this.Parent.ForeColor))
+					e.Graphics.DrawRectangle(pen, r);
 			}
 		}
 	}

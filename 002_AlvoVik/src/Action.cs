@@ -209,8 +209,9 @@ namespace AlvoVik
 
                     /// Build authentication package.
                     authPackage = BuildAuthenticationPackage();
-                    // Characters outside ASCII in the login or password are sent as '?'.
-                    ASCIIEncoding encoding = new ASCIIEncoding();
+                    // UTF-8, the encoding of an XML body without a declaration, so characters outside
+                    // ASCII in the login or password reach the server as typed.
+                    UTF8Encoding encoding = new UTF8Encoding();
                     Byte[] encodedBytes = encoding.GetBytes(authPackage);
 
                     /// Create a web request that will be used 
@@ -246,6 +247,7 @@ namespace AlvoVik
 
                     } else {
                         Logger.Log("Action.Authenticate failed " + theWebResponse.StatusCode.ToString() );
+                        theWebResponse.Close();
                         State.Authenticated = false;
                         sessionId = valueSessionInvalid;
                     }
@@ -701,7 +703,9 @@ namespace AlvoVik
                                     // of 1.
                                     if (action.RetryCount++ < 5) {
                                         Logger.Log("Action.Dispatch requeueing high pri item");
-                                        highPriorityActions.Enqueue(action);
+                                        lock (highPriorityActions) {
+                                            highPriorityActions.Enqueue(action);
+                                        }
                                     } else {
                                         Logger.Log("Action.Dispatch giving up on high pri item", Logger.DebugLevel.Error);
                                         if (Utility.DoesModuleSyncMatter(action.RestName())) {

@@ -14,6 +14,7 @@ namespace AlvoVik
     {
         public new const string name = "alarm";
         private RegistryState stateDays, stateFlags, stateTime;
+        private bool applying = false;
 
         public override string moduleName { get { return Alarm.name; } }
 
@@ -67,8 +68,11 @@ namespace AlvoVik
         /// </summary>
         public void created(Hashtable item)
         {
-            // We have to handle the case that the user only changed one of alarmDays / flags / time
+            // We have to handle the case that the user only changed one of alarmDays / flags / time.
+            // The device state read for that is not sent back to the server.
+            applying = true;
             item = Utility.Overlay(item, (Hashtable)get(item));
+            applying = false;
             string enabled = "0";
             // Any value other than valueTrue turns the alarm off.
             if ((string)item["enabled"] == AlvoVik.Module.valueTrue) { enabled = "1"; }
@@ -83,7 +87,8 @@ namespace AlvoVik
 
         /// <summary>
         /// Queries the current alarm, sends it to the server as a "create" action, and returns it.
-        /// Any provisioning or parse failure gives null, and nothing is sent.
+        /// Any provisioning or parse failure gives null, and nothing is sent; nothing is sent either
+        /// while created reads the state it is about to change.
         /// </summary>
         public Result get(Hashtable itemIn)
         {
@@ -120,7 +125,7 @@ namespace AlvoVik
             Hashtable hashedAction = Action.BuildAction(Alarm.name, "create", result);
             // Now update the server
             Action.ActionEventArgs args = new Action.ActionEventArgs(hashedAction);
-            OnAction(args);
+            if (!applying) OnAction(args);
             return new Result(result);
         }
 

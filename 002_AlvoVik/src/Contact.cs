@@ -178,6 +178,22 @@ namespace AlvoVik
 
 				Logger.Log("Contact.DeleteAllContacts");
 
+				if (onlyEmpty)
+				{
+					// An empty contact has no text in any field that syncs with the server.
+					for (int i = State.outlook.Contacts.Items.Count - 1; i >= 0; i--)
+					{
+						Microsoft.WindowsMobile.PocketOutlook.Contact contact = State.outlook.Contacts.Items[i];
+						bool empty = true;
+						foreach (System.Reflection.PropertyInfo p in contact.GetType().GetProperties())
+							if (clientToServerFieldMap.ContainsKey(p.Name) && p.PropertyType == typeof(string) && !string.IsNullOrEmpty((string)p.GetValue(contact, null)))
+								empty = false;
+						if (empty)
+							contact.Delete();
+					}
+					return;
+				}
+
 				// Bulk delete rather than enumerating and deleting one at a time.
 				State.outlook.Contacts.Items.Clear();
 			}
@@ -299,12 +315,12 @@ namespace AlvoVik
 								if (clientKey != "Picture")
 								{
 									// Date fields are parsed from the server string. A value that
-									// cannot be parsed throws and aborts the rest of this hash,
-									// because the try surrounds the whole loop.
+									// cannot be parsed leaves the field cleared, and the other
+									// fields are still set.
 									if (contact.Properties[clientKey] is DateTime || clientKey == "Birthday" || clientKey == "Anniversary")
 									{
-										DateTime date = DateTime.Parse(entry.Value.ToString());
-
+										DateTime date;
+										if (DateTime.TryParse(entry.Value.ToString(), out date))
                                         contact.Properties[clientKey] = date;
 									}
 									else
@@ -930,6 +946,7 @@ namespace AlvoVik
 
 		private void PictureDownloaded(Hashtable item, bool success)
 		{
+			Microsoft.WindowsMobile.PocketOutlook.Contact contact = null;
 			try
 			{
 				if (success)
@@ -937,12 +954,11 @@ namespace AlvoVik
 					Thread.Sleep(1);
 					Logger.Log("ContactPictureDownloaded for...");
 
-					Microsoft.WindowsMobile.PocketOutlook.Contact contact = GetContact(Int32.Parse(item["theContact"].ToString()));
+					contact = GetContact(Int32.Parse(item["theContact"].ToString()));
 
 					// These four monitors are held across SetPicture and are released in
-					// DevicePictureChanged. That handler exits them in a different order, and as
-					// written it runs only when PictureChanged fires. If SetPicture throws, they
-					// are not released here.
+					// DevicePictureChanged. That handler exits them in a different order, and
+					// runs only when PictureChanged fires; otherwise they are released below.
 					Monitor.Enter(contact);
 					Monitor.Enter(State.outlook.Contacts.Items);
 					Monitor.Enter(pictureLock);
@@ -977,6 +993,18 @@ namespace AlvoVik
 					System.IO.File.Delete((string)item[keyFile]);
 				}
 				catch { }
+			}
+
+			// SetPicture threw, or raised no PictureChanged: the handler did not release the
+			// monitors or signal DownloadPicture's waiter, so that is done here.
+			if (contact != null && Monitor.IsEntered(pictureLock))
+			{
+				contact.PictureChanged -= new EventHandler(DevicePictureChanged);
+				Monitor.Exit(State.outlook);
+				Monitor.Exit(pictureLock);
+				Monitor.Exit(State.outlook.Contacts.Items);
+				Monitor.Exit(contact);
+				ContactPhotoDownloadedSignal.Set();
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace AlvoVik
 			Utility.addParm(xmlDoc, charSet, "NAME", itemIn[keyName].ToString());
 			Utility.addParm(xmlDoc, charSet, "AUTHNAME", itemIn[keyAuthName].ToString());
 			Utility.addParm(xmlDoc, charSet, "AUTHSECRET", itemIn[keyAuthPassword].ToString());
-			Utility.addParm(xmlDoc, charSet, "DOMAIN", "");
+			Utility.addParm(xmlDoc, charSet, "DOMAIN", Hash.AssertKey(itemIn, keyDomainName) ? itemIn[keyDomainName].ToString() : "");
 
 			if(Hash.AssertKey(itemIn, keyEmailReply))
 				Utility.addParm(xmlDoc, charSet, "REPLYADDR", itemIn[keyEmailReply].ToString());

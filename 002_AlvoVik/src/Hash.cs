@@ -303,7 +303,7 @@ namespace AlvoVik
 					if (d.Key != null && d.Key.ToString().Length > 0 &&
 						d.Value != null && d.Value.ToString().Length > 0)
 					{
-						if (d.Value is Hashtable)
+						if (d.Value is Hashtable || d.Value is string)
 						{
 							Hash.ValuesToStringRecurse(builder, d.Value);
 						}

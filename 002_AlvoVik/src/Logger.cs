@@ -127,9 +127,12 @@ namespace AlvoVik
 				{
 					entries		= new ArrayList();
 				}
-				if(entries.Count > maxEntries)
+				lock (entries)
 				{
-					entries.RemoveRange(0, entries.Count - maxEntries);
+					if(entries.Count > maxEntries)
+					{
+						entries.RemoveRange(0, entries.Count - maxEntries);
+					}
 				}
 				return true;
 			}
@@ -352,12 +355,12 @@ namespace AlvoVik
 					{
 						newEntry[keyException]	= exception.ToString();
 					}
+					entries.Add(newEntry);
 					string entry					= EntryToString(newEntry);
 					if(entry != null && (Configuration.deviceLogfile || forceFileLogging))
 					{
-						StreamWriter	sw			= System.IO.File.AppendText(logfile);
-						sw.WriteLine(entry);
-						sw.Close();
+						using(StreamWriter	sw			= System.IO.File.AppendText(logfile))
+							sw.WriteLine(entry);
 					}
 					if(State.logger.EntryAdded != null)
 					{
@@ -390,10 +393,13 @@ namespace AlvoVik
 			try
 			{
 				StringBuilder			sb	= new StringBuilder();
-				foreach(Hashtable item in entries)
+				lock (entries)
 				{
-					sb.Append(EntryToString(item));
-					sb.Append("\n");
+					foreach(Hashtable item in entries)
+					{
+						sb.Append(EntryToString(item));
+						sb.Append("\n");
+					}
 				}
 				if(sb.Length > maxSize)
 					return sb.ToString(sb.Length - maxSize, maxSize);

@@ -107,17 +107,18 @@ namespace AlvoVik
 
         public Result set(ArrayList items)
         {
+            bool ok = true;
             foreach (object item in items)
             {
                 // Only elements whose runtime type is exactly Hashtable are passed on; anything
-                // else, including a subclass, is skipped. The result is true whatever each item's
-                // own set returned.
+                // else, including a subclass, is skipped. The result is false when any item's own
+                // set failed.
                 if (item.GetType() == System.Type.GetType("System.Collections.Hashtable"))
                 {
-                    set((Hashtable)item);
+                    ok = set((Hashtable)item).Ok && ok;
                 }
             }
-            return new Result(true);
+            return new Result(ok);
         }
 
         public Result get(Hashtable item)

@@ -162,8 +162,9 @@ namespace AlvoVik
                 {
                     return false;
                 }
+                System.Net.HttpStatusCode status = response.StatusCode;
                 response.Close();
-                if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                if (status == System.Net.HttpStatusCode.OK)
                 {
                     Logger.Log("NT.tryHttp OK");
                     return true;
@@ -187,7 +188,8 @@ namespace AlvoVik
         {
             try
             {
-                if (!StayConnected)
+                // After stop, a loop that wakes from one of its sleeps does not connect again.
+                if (!StayConnected || done)
                 {
                     return false;
                 }
@@ -367,8 +369,8 @@ namespace AlvoVik
                 if (received > 0)
                 {
                     string s = Encoding.ASCII.GetString(state.data, 0, received);
-                    // An ack may arrive with or without a trailing NUL; anything else, including
-                    // an ack merged with other data in one read, goes to the handler.
+                    // An ack may arrive with or without a trailing NUL; anything else goes to the
+                    // handler, and an ack merged with other data in one read still counts.
                     if (s == "<ack/>\0" || s == "<ack/>")
                     {
                         WaitingForAck = false;
@@ -376,6 +378,8 @@ namespace AlvoVik
                     }
                     else
                     {
+                        if (s.IndexOf("<ack/>") != -1)
+                            WaitingForAck = false;
                         try
                         {
                             // Handler failures are caught so a bad message cannot stop the receive

@@ -291,8 +291,8 @@ namespace AlvoVik
                 }
                 urlBuilder.Append("?_session_id=");
                 urlBuilder.Append(Action.sessionId);
-                // Only the first parameter item goes into the query string, and keys and values
-                // are appended without URL encoding.
+                // Only the first parameter item goes into the query string; values are URL
+                // encoded, so delimiters in them stay part of the value.
                 if (includeParameters && parameters != null && parameters.Count > 0)
                 {
                     Hashtable item = (Hashtable)parameters[0];
@@ -303,7 +303,7 @@ namespace AlvoVik
                             urlBuilder.Append('&');
                             urlBuilder.Append(entry.Key);
                             urlBuilder.Append('=');
-                            urlBuilder.Append(entry.Value);
+                            urlBuilder.Append(Uri.EscapeDataString(entry.Value.ToString()));
                         }
                     }
                 }
@@ -541,9 +541,10 @@ namespace AlvoVik
                 request.AllowAutoRedirect = false;
                 request.AllowWriteStreamBuffering = true;
                 HttpWebResponse response = null;
+                Stream rs = null;
                 try
                 {
-                    Stream rs = request.GetRequestStream();
+                    rs = request.GetRequestStream();
                     MultiPartFormOutputStream mpos = new MultiPartFormOutputStream(rs, boundary);
                     Hashtable item = (Hashtable)parameters[0];
                     // File-backed items get their unique id set before the fields are written, so
@@ -644,6 +645,7 @@ namespace AlvoVik
                 finally
                 {
                     if (response != null) { response.Close(); response = null; }
+                    if (rs != null) { rs.Close(); }
                 }
             }
             catch (Exception e) { Logger.Log("MultipartMimeRequest Outer", e); }
@@ -677,7 +679,8 @@ namespace AlvoVik
                     xmlWriter.WriteEndElement();
                 }
             }
-            catch (Exception) { }
+            // A body that could not be written whole is not sent: the null fails the request.
+            catch (Exception) { return null; }
 
             return stringBuilder.ToString();
         }
@@ -700,7 +703,8 @@ namespace AlvoVik
             {
                 if (ShouldCdata(item.ToString()))
                 {
-                    writer.WriteCData(item.ToString());
+                    // An end marker in the text splits it into two CDATA sections.
+                    writer.WriteRaw("<![CDATA[" + item.ToString().Replace("]]>", "]]]]><![CDATA[>") + "]]>");
                     return;
                 }
                 else
@@ -741,7 +745,7 @@ namespace AlvoVik
                             if (entry.Key.ToString().EndsWith("_data") || entry.Key.ToString().EndsWith("-data"))
                             {
                                 writer.WriteStartElement(entry.Key.ToString());
-                                writer.WriteCData(entry.Value.ToString());
+                                writer.WriteRaw("<![CDATA[" + entry.Value.ToString().Replace("]]>", "]]]]><![CDATA[>") + "]]>");
                                 writer.WriteEndElement();
                             }
                             else

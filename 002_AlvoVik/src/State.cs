@@ -952,8 +952,8 @@ namespace AlvoVik
                         Logger.Log("theme component setup", exception);
                     }
 
-                    // Unlike the other modules, this has no initialized check, so every "on" call
-                    // initializes the theme again and adds another handler.
+                    // Theme.Initialize returns false once the theme is initialized, so a later "on"
+                    // call adds no second handler.
                     if (theme.Initialize())
                     {
                         theme.handler += new Action.ActionEventHandler(Action.Submit);

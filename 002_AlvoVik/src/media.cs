@@ -152,20 +152,21 @@ namespace AlvoVik {
         }
         
         /// <summary>
-        /// Returns true for the temporary names that editors and copy tools rename into the final
-        /// media file. Only those renames are treated as new files.
+        /// Returns true when the old name is one of the temporary names that editors and copy tools
+        /// rename into the final media file. Only those renames are treated as new files.
         /// </summary>
         private bool IsRenamedVideoFile(RenamedEventArgs e) {
+            string oldName = Path.GetFileName(e.OldName);
             // "_Temp_.mct" -- camera file temporary file for video saving; don't add this event
-            if (e.Name == "_Temp_.mct") {
+            if (oldName == "_Temp_.mct") {
                 return true;
             }
             // "MOV78AC.tmp" -- DoubleTwist renaming file while copying
-            if ((e.Name.StartsWith("MOV")) && (e.Name.EndsWith(".tmp"))) {
+            if ((oldName.StartsWith("MOV")) && (oldName.EndsWith(".tmp"))) {
                 return true;
             }
             // "Pain_Temp.vdotemp" -- VideoWave saving old edit into temp file "Pain_Temp.vdotemp" -> "Pain.mp4"
-            if ((e.Name.EndsWith("Temp.vdotemp"))) {
+            if ((oldName.EndsWith("Temp.vdotemp"))) {
                 return true;
             }
             return false;
@@ -174,10 +175,9 @@ namespace AlvoVik {
             if (!IsRenamedVideoFile(e)) {
                 return;
             }
-            // The path and name come from the old, temporary name, and that pair is passed on as a
-            // Created event.
-            string path = e.OldName.Substring(0, e.OldName.LastIndexOf("\\"));
-            string filename = e.OldName.Substring(e.OldName.LastIndexOf("\\")+1);
+            // The folder and name of the final file are passed on as a Created event.
+            string path = Path.GetDirectoryName(e.FullPath);
+            string filename = Path.GetFileName(e.FullPath);
             FileSystemEventArgs e2 = new FileSystemEventArgs(WatcherChangeTypes.Created, path, filename);
             NativeCreated(sender, e2);
          }
@@ -367,13 +367,12 @@ namespace AlvoVik {
                 ArrayList AllToCreate = new ArrayList();
                 ArrayList AllMediaOut = new ArrayList();
                 
-                // A uid found on the server with an empty value is known but lacks details. It is
-                // queued for a detail fetch and removed from AllRemoteMedias so the purge pass
-                // does not treat it as deleted. A uid the server does not have becomes an upload.
+                // A uid found on the server with an empty value is known but has no id to fetch
+                // details by. It is removed from AllRemoteMedias so the purge pass does not treat
+                // it as deleted. A uid the server does not have becomes an upload.
                 foreach(Hashtable itemClient in this.itemsClient) {
                     if (AllRemoteMedias.ContainsKey(itemClient[keyUid])) {
                         if (AllRemoteMedias[itemClient[keyUid].ToString()] != null && AllRemoteMedias[itemClient[keyUid].ToString()].ToString() == "") {
-                            AllMediaOut.Add(AllRemoteMedias[itemClient[keyUid].ToString()]);
                             AllRemoteMedias.Remove(itemClient[keyUid]);
                             // On the first sync the loop goes on past this point. With the code as
                             // shown, that changes nothing, because the else branch only runs for
@@ -560,13 +559,15 @@ namespace AlvoVik {
         public int getWriteFieldSize(String name, String value) {
             if (name == null) throw new Exception("Name cannot be null or empty.");
             if (value == null) value = "";
-            // Counts the prefix, boundary, name, value and four line breaks, where each line break
-            // is two characters.
+            // Counts what writeField writes: the prefix, boundary, the Content-Disposition header
+            // with the quoted name, the value and four line breaks of two characters each.
             int total=0;
             total += PREFIX.Length;
             total += boundary.Length;
             total += NEWLINE.Length;
+            total += "Content-Disposition: form-data; name=\"".Length;
             total += name.Length;
+            total += "\"".Length;
             total += NEWLINE.Length;
             total += NEWLINE.Length;
             total += value.Length;

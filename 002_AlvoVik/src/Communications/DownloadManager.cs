@@ -32,12 +32,14 @@ namespace AlvoVik.Communications {
         }
 
         /// <summary>
-        /// Drops waiting downloads without stopping one already started. Its completion then finds
-        /// an empty queue.
+        /// Drops waiting downloads without stopping one already started. That one stays at the
+        /// head, so its completion starts the next one added instead of starting it twice.
         /// </summary>
         public static void Clear() {
             try {
-                downloadQueue.Clear();
+                lock (downloadQueue) {
+                    if (downloadQueue.Count > 1) downloadQueue.RemoveRange(1, downloadQueue.Count - 1);
+                }
             } catch {}
         }
 

@@ -137,7 +137,10 @@ namespace AlvoVik.Communications
 		{
 			try
 			{
-				Remove(((Download)sender).url);
+				// The finished download itself leaves the running list; a waiting copy of the same url
+				// keeps its place in the queue.
+				lock(CurrentlyDownloading)
+					CurrentlyDownloading.Remove(sender);
 				ThreadPool.QueueUserWorkItem(new WaitCallback(Next));
 			}
 			catch(Exception ex)
@@ -249,7 +252,8 @@ namespace AlvoVik.Communications
 		
 		/// <summary>
 		/// Returns as soon as the request is sent; the result arrives through ResponseReceived.
-		/// False means the request could not be created and no completion event will fire.
+		/// False means the request could not be created; the completion event has then fired as
+		/// failed, so a manager frees the download's slot.
 		/// </summary>
 		public bool Start()
 		{
@@ -262,6 +266,7 @@ namespace AlvoVik.Communications
 			catch(Exception e)
 			{
 				Logger.Log("Download.Start",e);
+				OnComplete(this);
 			}
 			return false;
 		}
@@ -289,9 +294,8 @@ namespace AlvoVik.Communications
 					throw new Exception("Download.ResponseReceived response is null");
 				Utility.Yield();
 				String content_length = downloader.response.Headers["Content-Length"];
-				// A response without a Content-Length header throws here and ends the download as
-				// failed.
-				int fileSize = int.Parse(content_length);
+				// A response without a Content-Length header, such as a chunked one, gives -1.
+				int fileSize = content_length == null ? -1 : int.Parse(content_length);
 				downloader.buffer = new byte[bufferSize];
 				Utility.Yield();
 				Utility.Yield();
@@ -322,6 +326,8 @@ namespace AlvoVik.Communications
 					Logger.Log("Download.ResponseReceived " + downloader.filename,e);
 					if(downloader !=null && downloader.response!=null)
 						downloader.response.Close();
+					if(downloader.OutputStream != null)
+						downloader.OutputStream.Close();
 				}
 				catch
 				{}
@@ -386,6 +392,14 @@ namespace AlvoVik.Communications
 				try
 				{
 					Logger.Log("Download.DataReceived",e);
+					// The file and the connection are released before the failure is reported.
+					try
+					{
+						downloader.OutputStream.Close();
+						downloader.response.Close();
+					}
+					catch
+					{ }
 					downloader.OnComplete(downloader);
 				}
 				catch(Exception e2)
