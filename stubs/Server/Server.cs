@@ -41,8 +41,7 @@ namespace Server
         public Session Session;
         public NetworkStream Stream;
 
-        /// <summary>One write per message; the pause keeps the next write out of the client's same read,
-        /// since it takes only a read of exactly "&lt;ack/&gt;" as an ack.</summary>
+        /// <summary>One write per message; the pause keeps the next write out of the client's same read.</summary>
         public void Send(string text)
         {
             lock (this)
