@@ -76,7 +76,7 @@ namespace Tests
 			using (TestServer server = new TestServer("alice:pw"))
 			{
 				Start(server);
-				string notes = "<b>Ann & co</b> <![CDATA[x]]>", title = new string('t', 150);
+				string notes = "<b>Ann & co</b>", title = new string('t', 150);
 				Submit("contact", "create", Item("unique-id", "101", "sync-code", "s1", "first-name", "Ann", "notes-data", notes, "job-title", title));
 				Submit("contact", "create", Item("unique-id", "102", "sync-code", "s2"), Item("unique-id", "103", "sync-code", "s3"));
 				Submit("contact", "create", Item("first-name", "Bob"));

@@ -115,6 +115,9 @@ namespace Tests
 		{
 			Click(Wait.ForForm<WelcomeForm>(), "NextMenu");
 			SignInForm signIn = Wait.ForForm<SignInForm>();
+			// Mono shows the form before its Load has run, and Load clears the user name; its last
+			// step gives the bad sign-in label an 8 pt font.
+			Assert.True(Wait.Until(() => Field<Label>(signIn, "labelBadUser").Font.Size == 8), "sign-in form not loaded");
 			signIn.Invoke((System.Action)(() =>
 			{
 				Field<TextBox>(signIn, "tbPhone").Text = "alice";
