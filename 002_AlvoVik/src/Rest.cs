@@ -303,7 +303,7 @@ namespace AlvoVik
                             urlBuilder.Append('&');
                             urlBuilder.Append(entry.Key);
                             urlBuilder.Append('=');
-                            urlBuilder.Append(Uri.EscapeDataString(entry.Value.ToString()));
+                            urlBuilder.Append(Uri.EscapeDataString(Convert.ToString(entry.Value)));
                         }
                     }
                 }
