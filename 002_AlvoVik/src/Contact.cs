@@ -998,14 +998,23 @@ namespace AlvoVik
 			// SetPicture threw, or raised no PictureChanged: the handler did not release the
 			// monitors or signal DownloadPicture's waiter, so that is done here.
 			if (contact != null && Monitor.IsEntered(pictureLock))
-			{
-				contact.PictureChanged -= new EventHandler(DevicePictureChanged);
-				Monitor.Exit(State.outlook);
-				Monitor.Exit(pictureLock);
-				Monitor.Exit(State.outlook.Contacts.Items);
-				Monitor.Exit(contact);
-				ContactPhotoDownloadedSignal.Set();
-			}
+				EndPictureDownload(contact);
+		}
+
+		/// <summary>
+		/// Releases the monitors PictureDownloaded took, drops the handler and wakes DownloadPicture's
+		/// waiter.
+		/// </summary>
+		private void EndPictureDownload(Microsoft.WindowsMobile.PocketOutlook.Contact contact)
+		{
+			Monitor.Exit(contact);
+			Monitor.Exit(State.outlook);
+			Monitor.Exit(pictureLock);
+			Monitor.Exit(State.outlook.Contacts.Items);
+
+			contact.PictureChanged -= new EventHandler(DevicePictureChanged);
+
+			ContactPhotoDownloadedSignal.Set();
 		}
 
 		private void DevicePictureChanged(object sender, EventArgs e)
@@ -1046,14 +1055,7 @@ namespace AlvoVik
 			{
 				try
 				{
-					Monitor.Exit(sender);
-					Monitor.Exit(State.outlook);
-					Monitor.Exit(pictureLock);
-					Monitor.Exit(State.outlook.Contacts.Items);
-
-					((Microsoft.WindowsMobile.PocketOutlook.Contact)sender).PictureChanged -= new EventHandler(DevicePictureChanged);
-
-					ContactPhotoDownloadedSignal.Set();
+					EndPictureDownload((Microsoft.WindowsMobile.PocketOutlook.Contact)sender);
 				}
 				catch (Exception er)
 				{

@@ -697,14 +697,21 @@ namespace AlvoVik
             return false;
         }
 
+        /// <summary>
+        /// An end marker in the text splits it into two CDATA sections, which read back as the same text.
+        /// </summary>
+        private static void WriteCData(XmlTextWriter writer, string text)
+        {
+            writer.WriteRaw("<![CDATA[" + text.Replace("]]>", "]]]]><![CDATA[>") + "]]>");
+        }
+
         private void RecurseHashToXml(XmlTextWriter writer, object item)
         {
             if (item is string)
             {
                 if (ShouldCdata(item.ToString()))
                 {
-                    // An end marker in the text splits it into two CDATA sections.
-                    writer.WriteRaw("<![CDATA[" + item.ToString().Replace("]]>", "]]]]><![CDATA[>") + "]]>");
+                    WriteCData(writer, item.ToString());
                     return;
                 }
                 else
@@ -745,7 +752,7 @@ namespace AlvoVik
                             if (entry.Key.ToString().EndsWith("_data") || entry.Key.ToString().EndsWith("-data"))
                             {
                                 writer.WriteStartElement(entry.Key.ToString());
-                                writer.WriteRaw("<![CDATA[" + entry.Value.ToString().Replace("]]>", "]]]]><![CDATA[>") + "]]>");
+                                WriteCData(writer, entry.Value.ToString());
                                 writer.WriteEndElement();
                             }
                             else
