@@ -1,5 +1,5 @@
 // Stand-in for the program's sync server: an HttpListener answering the
-// REST calls of 002_AlvoVik (Rest.cs, Action.cs) and a TcpListener for the push channel
+// REST calls of AlvoVik (Rest.cs, Action.cs) and a TcpListener for the push channel
 // (NotificationThread.cs). Users come from the command line; sessions, records and uploaded files
 // are kept in memory for the life of the process.
 // Usage: mono Server.exe <http-port> <push-port> login:password [login:password ...]
