@@ -639,7 +639,7 @@ namespace Prilevio
                         if (m.Msg == CotulaKeys.WM_HOTKEY)
                         {
                             // Hot key id 2 leaves the viewer.
-                            if (((IntPtr)(m.WParam)).ToInt32() == 2)
+                            if (m.WParam.ToInt32() == 2)
                             {
                                 this.Invoke(new EventHandler(Leave));
                                 return true;
@@ -647,8 +647,8 @@ namespace Prilevio
                         }
                         if (m.Msg == WM_KEYUP)
                         {
-                            // Virtual key 27 is Escape. It leaves on key up, not key down.
-                            if (((IntPtr)(m.WParam)).ToInt32() == (int)27)
+                            // Escape leaves on key up, not key down.
+                            if (m.WParam.ToInt32() == (int)Keys.Escape)
                             {
                                 this.Invoke(new EventHandler(Leave));
                                 return true;
@@ -657,7 +657,7 @@ namespace Prilevio
                     }
                     if (m.Msg == WM_KEYDOWN)
                     {
-                        System.Windows.Forms.Keys keyData = (System.Windows.Forms.Keys)((IntPtr)m.WParam).ToInt32();
+                        System.Windows.Forms.Keys keyData = (System.Windows.Forms.Keys)m.WParam.ToInt32();
                         // The arrow keys browse only when the title editor is disabled, so they
                         // can move the caret while editing.
                         if (!this.ControlTitleEdit.Enabled)
@@ -672,10 +672,10 @@ namespace Prilevio
                                     return true;
                             }
                         }
-                        int keyPressed = ((IntPtr)m.WParam).ToInt32();
+                        int keyPressed = m.WParam.ToInt32();
                         // Enter toggles title editing: the first press opens the editor and the
                         // second press commits it.
-                        if (keyPressed == 13)
+                        if (keyPressed == (int)Keys.Enter)
                         {
                             this.Invoke(new EventHandler(miTitle_Click));
                             return true;

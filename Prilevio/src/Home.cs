@@ -1465,7 +1465,7 @@ namespace Prilevio
 				// WM_HOTKEY with wParam 2, and Esc key-up, are swallowed for one second after the
 				// home form is made main, so the key that switched forms does not act on this form
 				// too. Both are checked before the visibility test.
-				if (m.Msg == 0x312 && ((IntPtr)m.WParam).ToInt32() == 0x2 || m.Msg == 0x101 && ((IntPtr)m.WParam).ToInt32() == 0x1B) // WM_HOTKEY // WM_KEYUP // ESC
+				if (m.Msg == CotulaKeys.WM_HOTKEY && m.WParam.ToInt32() == 0x2 || m.Msg == WM_KEYUP && m.WParam.ToInt32() == (int)Keys.Escape)
 					if (OpenNETCF.EnvironmentEx.TickCount - FormActivationTime < 1000)
 						return true;
 
@@ -1478,7 +1478,7 @@ namespace Prilevio
 
 					if (m.Msg == WM_KEYDOWN)
 					{
-						Keys keyCode = (Keys)(int)((System.IntPtr)m.WParam).ToInt32();
+						Keys keyCode = (Keys)m.WParam.ToInt32();
 						switch (keyCode)
 						{
 							case Keys.Enter:				// SELECT (center directional tap)
@@ -1515,8 +1515,8 @@ namespace Prilevio
 						}
 						// Enter has already been dispatched to NavCenter above; returning true
 						// here stops it from also reaching the focused control.
-						int keypress = ((IntPtr)m.WParam).ToInt32();
-						if (keypress == 13)				// SELECT (keyboard: enter only)
+						int keypress = m.WParam.ToInt32();
+						if (keypress == (int)Keys.Enter)				// SELECT (keyboard: enter only)
 							return true;
 					}
 				}

@@ -72,7 +72,7 @@ namespace Prilevio
 		/// </summary>
 		private static Point PointOf(Microsoft.WindowsCE.Forms.Message m)
 		{
-			int l = ((IntPtr)m.LParam).ToInt32();
+			int l = m.LParam.ToInt32();
 			return new Point((short)(l & 0xFFFF), (short)(l >> 16));
 		}
 

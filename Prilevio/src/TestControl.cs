@@ -15,14 +15,14 @@ namespace Prilevio {
 		}
 		protected override void OnKeyDown(KeyEventArgs e) {
 			switch (e.KeyValue) {
-				case 38: // up
+				case (int)Keys.Up:
 					{
 					// Focus moves in the parent's Controls order and does not wrap at either end.
 					int n = this.Parent.Controls.IndexOf(this);
 					if (n > 0)
 						this.Parent.Controls[n-1].Focus();
 					break; }
-				case 40: // down
+				case (int)Keys.Down:
 					{
 					int n = this.Parent.Controls.IndexOf(this);
 					if (n < this.Parent.Controls.Count-1)
