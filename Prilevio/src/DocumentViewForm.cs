@@ -239,9 +239,9 @@ namespace Prilevio
                         // Only the media id and the list of e-mail addresses go into the share
                         // action.
                         p["media_id"] = item.Properties["id"];
-                        ArrayList e1 = new ArrayList();
-                        e1.Add(contact.Email1Address);
-                        p["emails"] = e1;
+                        ArrayList emails = new ArrayList();
+                        emails.Add(contact.Email1Address);
+                        p["emails"] = emails;
 
                         System.Collections.Hashtable action = AlvoVik.Action.BuildAction("share", "create", p);
                         AlvoVik.Action.ActionEventArgs args = new AlvoVik.Action.ActionEventArgs(action);
@@ -720,23 +720,23 @@ namespace Prilevio
                 return;
             // item is a MediaItem hashtable.
             System.Collections.Hashtable modelItem = new Hashtable();
-            bool boolToggle = true;
+            bool makePrivate = true;
             try
             {
                 // The new value is private when the stored flag reads "false" in any case. A
                 // missing or unreadable flag also makes the photo private. Example: "False"
                 // becomes "true".
-                boolToggle = item["private"].ToString().ToLower() == "false";
+                makePrivate = item["private"].ToString().ToLower() == "false";
             }
             catch { }
             modelItem["id"] = item["id"];
-            modelItem["private"] = boolToggle.ToString().ToLower();
+            modelItem["private"] = makePrivate.ToString().ToLower();
             // The local table is updated too, so the next redraw shows the new state before the
             // server replies.
-            item["private"] = boolToggle.ToString().ToLower();
+            item["private"] = makePrivate.ToString().ToLower();
             SetMedia(modelItem);
             UpdateUI();
-            if (boolToggle)
+            if (makePrivate)
                 FadeLabel.Text = "Photo is now private";
             else
                 FadeLabel.Text = "Published to prilevio.com/" + Client.phoneNumber;
