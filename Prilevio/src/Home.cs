@@ -1127,8 +1127,8 @@ namespace Prilevio
 				// This compares the top-level window found by class name and form title with the
 				// active window.
 				IntPtr hWin = Win32Window.FindWindow("#NETCF_AGL_BASE_", this.Text);
-				IntPtr hWin2 = Win32Window.GetActiveWindow();
-				return hWin == hWin2;
+				IntPtr hActive = Win32Window.GetActiveWindow();
+				return hWin == hActive;
 			}
 			catch (System.Exception){}
 			return false;
