@@ -24,11 +24,11 @@ namespace Prilevio {
 			// Both accessors lock this instance, so concurrent subscribe and unsubscribe calls
 			// cannot lose a handler.
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { d += value; }
+			add { itemChanged += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { d -= value; }
+			remove { itemChanged -= value; }
 		}
-		private MediaItemChangedEventHandler d;
+		private MediaItemChangedEventHandler itemChanged;
 
 		private PersistentItemCollection CachedItems;
 		private int maxItems;
@@ -245,8 +245,8 @@ namespace Prilevio {
 		/// Re-raises each item's Changed event with this list as the sender.
 		/// </summary>
 		private void item_Changed(object sender, MediaItemChangedEventArgs e) {
-			if (d != null)
-				d(this, e);
+			if (itemChanged != null)
+				itemChanged(this, e);
 		}
 
 		/// <summary>
