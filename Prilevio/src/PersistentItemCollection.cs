@@ -70,16 +70,16 @@ namespace Prilevio
 			DirectoryInfo d = new DirectoryInfo(Location);
 			ArrayList subs = new ArrayList();
 			FileSystemInfo[] infos = d.GetFileSystemInfos();
-			foreach (FileSystemInfo i in infos) {
+			foreach (FileSystemInfo info in infos) {
 				if (Client.ExitApplication)
 					return;
-				if ((i is FileInfo) && i.Name.EndsWith(".xml")) {
-					PersistentItem j = new PersistentItem();
-					j.Key = Path.GetFileNameWithoutExtension(i.Name);
-					j.Location = Location;
-					j.Extension = Extension;
-					j.ReadProperties();
-					subs.Add(j);
+				if ((info is FileInfo) && info.Name.EndsWith(".xml")) {
+					PersistentItem item = new PersistentItem();
+					item.Key = Path.GetFileNameWithoutExtension(info.Name);
+					item.Location = Location;
+					item.Extension = Extension;
+					item.ReadProperties();
+					subs.Add(item);
 				}
 			}
 			subs.Sort(new HashtableTimestampComparer());
