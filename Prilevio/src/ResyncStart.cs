@@ -85,7 +85,7 @@ namespace Prilevio
       this.Menu = this.mainMenu1;
       this.Text = "Prilevio Resync Required";
       this.Resize += new EventHandler(ResyncStart_Resize);
-      this.Load += new System.EventHandler(SignUp_LoadImages);
+      this.Load += new System.EventHandler(ResyncStart_Load);
     }
     #endregion
 
@@ -98,7 +98,7 @@ namespace Prilevio
     /// <summary>
     /// Fonts double with BigFonts (10pt to 20pt) and heights double on Hires screens.
     /// </summary>
-    private void SignUp_LoadImages(object sender, EventArgs e)
+    private void ResyncStart_Load(object sender, EventArgs e)
     {
       foreach (Control c in Controls)
       {

@@ -66,12 +66,12 @@ namespace Prilevio
 
 		private void WelcomeForm_Load( object sender, EventArgs e )
 		{
-			int h = Client.Hires ? 2 : 1;
+			int factor = Client.Hires ? 2 : 1;
 			foreach ( Control ctrl in Controls )
 			{
 				// Every control gets one height, doubled on hires: 120 in portrait, 84 in
 				// landscape.
-				ctrl.Height = ( Landscape ? 42 : 60 ) * h;
+				ctrl.Height = ( Landscape ? 42 : 60 ) * factor;
 			}
 		}
 	}
