@@ -829,8 +829,6 @@ namespace Prilevio
                                 controlSyncProgress.Maximum = State.SyncProgress+1;
                             }
                             controlSyncProgress.Value = State.SyncProgress;
-                            int thisRange = controlSyncProgress.Value;
-                            int maxRange = controlSyncProgress.Maximum;
                         }
                         else
                         {
