@@ -168,8 +168,8 @@ namespace Prilevio
                 }
                 catch (Exception e) { }
 
-                // Presumably clears the startup shortcut until login succeeds; it is set again
-                // after the welcome flow.
+                // Writes the startup shortcut when there is none yet; after the welcome flow it is
+                // written afresh.
                 Client.SetStartupShortcut(false);
                 Panels panels;
                 if (arguments.Length > 0 && arguments[0] == "devicestartup")
