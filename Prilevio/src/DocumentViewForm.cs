@@ -280,9 +280,9 @@ namespace Prilevio
                     // this is for the emulator
                     System.IO.File.Copy(item.CachedItem.GetFilename(), "\\Windows\\PrilevioWallpaper.jpg", true);
                     AlvoVik.Theme theme = (AlvoVik.Theme)AlvoVik.State.GetModuleObject("theme");
-                    System.Collections.Hashtable n = new System.Collections.Hashtable();
-                    n["wallpaper"] = @"\Windows\PrilevioWallpaper.jpg";
-                    theme.set(n);
+                    System.Collections.Hashtable settings = new System.Collections.Hashtable();
+                    settings["wallpaper"] = @"\Windows\PrilevioWallpaper.jpg";
+                    theme.set(settings);
                 }
             }
             catch (Exception ex)
