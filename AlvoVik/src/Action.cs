@@ -26,14 +26,14 @@ namespace AlvoVik
         /// null and add 0.
         /// </summary>
         public int QueueSize(bool onlyMedia) {
-            int sizeString = 0;
+            int totalSize = 0;
             if (highPriorityActions != null) {
                 lock (highPriorityActions) {
                     foreach (Rest rest in highPriorityActions) {
                         if (rest.RestName() == "media") {
-                            if (onlyMedia) sizeString += rest.Size;
+                            if (onlyMedia) totalSize += rest.Size;
                         } else {
-                            if (!onlyMedia) sizeString += rest.Size;
+                            if (!onlyMedia) totalSize += rest.Size;
                         }
                     }
                 }
@@ -42,14 +42,14 @@ namespace AlvoVik
                 lock (lowPriorityActions) {
                     foreach (Rest rest in lowPriorityActions) {
                         if (rest.RestName() == "media" || rest.RestName().ToLower() == "contacts/media") {
-                            if (onlyMedia) sizeString += rest.Size;
+                            if (onlyMedia) totalSize += rest.Size;
                         } else {
-                            if (!onlyMedia) sizeString += rest.Size;
+                            if (!onlyMedia) totalSize += rest.Size;
                         }
                     }
                 }
             }
-            return sizeString;
+            return totalSize;
         }
 
         /// <summary>
@@ -192,8 +192,7 @@ namespace AlvoVik
             if (State.Authenticating) return;
             if (!Decider.OkToConnect()) return;
 
-            object dummy;
-            lock (dummy = authenticatingLock) {
+            lock (authenticatingLock) {
                 // Once banned is set, every later sign-in returns here. Nothing in this class
                 // clears it.
                 if (banned) return;
@@ -693,7 +692,7 @@ namespace AlvoVik
                                     State.QueueLengthEvent.Value = State.QueueLength;
                                     Logger.Log("Processed high priority item.");
                                 } else {
-                                    /// failed operation, if okishrety, reenqueue it
+                                    /// failed operation, if ok to retry, reenqueue it
                                     /// decider is low on power maybe
                                     Logger.Log("Action.Dispatch: high priority item failed, retrying");
                                     action.Processed = false;
@@ -759,7 +758,7 @@ namespace AlvoVik
                                 State.QueueLengthEvent.Value = State.QueueLength;
                                 Logger.Log("Processed low priority rest action: " + action.ToString());
                             } else {
-                                /// failed operation, if okishrety, reenqueue it
+                                /// failed operation, if ok to retry, reenqueue it
                                 /// decider is low on power maybe
                                 if (action.RetryCount < 5) {                                    
                                     action.Processed = false;
