@@ -30,8 +30,7 @@ namespace AlvoVik
 				directories.Add(@"\Application Data");
 				parameters[File.keyDirectory]	= directories;
 				parameters[File.keyNodeName]	= name;
-				ArrayList results				= File.NodeList(parameters);
-				return results;
+				return File.NodeList(parameters);
 			}
 			catch(Exception e)
 			{
