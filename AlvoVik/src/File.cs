@@ -174,7 +174,7 @@ namespace AlvoVik
 				DirectoryInfo		directory		= new DirectoryInfo(dir);
 				if(!directory.Exists)
 				{
-					Logger.Log("File.all no such directory " + directory.FullName.ToString());
+					Logger.Log("File.all no such directory " + directory.FullName);
 					continue;
 				}
 
@@ -197,7 +197,7 @@ namespace AlvoVik
 				FileInfo				theFile		= new FileInfo(item[name].ToString());
 
 				int sec	= theFile.CreationTime.Second + theFile.CreationTime.Minute*60;
-				item[keyUid]	= theFile.Name.ToString().GetHashCode().ToString()
+				item[keyUid]	= theFile.Name.GetHashCode().ToString()
 								+ "." + sec.ToString()
 								+ "." + theFile.Length.ToString();
 			}
@@ -262,7 +262,7 @@ namespace AlvoVik
 			string[]	keys	= {name, keyUrl};
 			if(!Hash.AssertRequiredKeys(item, keys))
 				return;
-			Download	theDownload	= new Download(item[keyUrl].ToString(), item[name].ToString(), (object)item);
+			Download	theDownload	= new Download(item[keyUrl].ToString(), item[name].ToString(), item);
 			if(item.ContainsKey(keyDownloadCompleteDelegate))
 				theDownload.DownloadCompleted	+= new DownloadEventHandler(theDownload_DownloadCompleted);
 			DownloadManager.Add(theDownload);
