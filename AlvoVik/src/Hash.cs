@@ -21,7 +21,7 @@ namespace AlvoVik
 				{
 					if (o.Value is Hashtable)
 					{
-						al.Add((Hashtable)o.Value);
+						al.Add(o.Value);
 					}
 					if (o.Value is ArrayList)
 					{
@@ -133,17 +133,13 @@ namespace AlvoVik
         public static Hashtable HashBuilder(string content)
         {
             Hashtable h;
-            string filecontents;
             string nextLine;
             string nextKey;
 
             try
             {
-                // parse the file contents
-                filecontents = content;
-
                 // Read the file contents
-                StringReader reader = new StringReader(filecontents);
+                StringReader reader = new StringReader(content);
                 h = new Hashtable();
                 while (true)
                 {
