@@ -365,17 +365,17 @@ namespace AlvoVik
                 string xmlFromServer = QueryServer(moduleName, query);
                 if (xmlFromServer != null)
                 {
-                    Hashtable s1 = Hash.FromXml(xmlFromServer);
+                    Hashtable reply = Hash.FromXml(xmlFromServer);
                     // tell it to locally create the object it found on the server
-                    Hashtable h1 = new Hashtable();
-                    h1[keyModule] = moduleName;
-                    h1["method"] = "created";
+                    Hashtable command = new Hashtable();
+                    command[keyModule] = moduleName;
+                    command["method"] = "created";
                     // The server reply is keyed by the remote resource name and is handed on as a
                     // "created" command, so the local item gets built through the normal command
                     // path.
-                    h1["parameters"] = s1[Utility.LocalToRemoteResourceName(moduleName)];
+                    command["parameters"] = reply[Utility.LocalToRemoteResourceName(moduleName)];
                     ArrayList items = new ArrayList();
-                    items.Add(h1);
+                    items.Add(command);
                     Command.Process(items);
                 }
             }
@@ -525,8 +525,8 @@ namespace AlvoVik
                         // Create and update actions go out through the handler event. If no
                         // handler is attached they are silently dropped.
                         Hashtable action = Action.BuildAction(moduleName, "create", chunk);
-                        Action.ActionEventArgs EventArgs = new Action.ActionEventArgs(action);
-                        OnAction(EventArgs);
+                        Action.ActionEventArgs args = new Action.ActionEventArgs(action);
+                        OnAction(args);
 
                         chunk = Utility.ChunkItems(toBeCreated);
                     }
@@ -538,8 +538,8 @@ namespace AlvoVik
                     while (chunk != null)
                     {
                         Hashtable action = Action.BuildAction(moduleName, "update", chunk);
-                        Action.ActionEventArgs EventArgs = new Action.ActionEventArgs(action);
-                        OnAction(EventArgs);
+                        Action.ActionEventArgs args = new Action.ActionEventArgs(action);
+                        OnAction(args);
 
                         chunk = Utility.ChunkItems(toBeUpdated);
                     }
