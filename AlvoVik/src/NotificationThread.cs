@@ -61,8 +61,8 @@ namespace AlvoVik
         /// Five minutes minus ten seconds, i.e. 290000 ms; the up-to-10000 ms jitter added per wait
         /// keeps a full cycle at or under five minutes.
         /// </summary>
-        private int intervalStart = 5 * 60 * 1000 - 10000;
-        private int interval = 5*60*1000-10000;
+        private int intervalStart = 5 * 60 * 1000 - WaitForAckTimeout;
+        private int interval = 5*60*1000-WaitForAckTimeout;
 
         private NotificationHandlerDelegate notificationhandler;
 
@@ -94,11 +94,11 @@ namespace AlvoVik
         {
             try
             {
-                bool b;
+                bool createdNew;
                 // Named system mutex so only one process runs this thread; if the name already
                 // exists the app closes instead of opening a second connection.
-                this.singleton = new OpenNETCF.Threading.MutexEx(true, "PrilevioNotificationThread", out b);
-                if (!b)
+                this.singleton = new OpenNETCF.Threading.MutexEx(true, "PrilevioNotificationThread", out createdNew);
+                if (!createdNew)
                 {
                     AlvoVik.State.Close();
                     Logger.Log("NotificationThread mutex failure");
@@ -561,9 +561,9 @@ namespace AlvoVik
 
                         // Random jitter of 0 to 10 s keeps many devices from sending heartbeats in
                         // step.
-                        int add = r.Next(0, WaitForAckTimeout);
+                        int jitter = r.Next(0, WaitForAckTimeout);
 
-                        Signal.signalSocketAwake.WaitOne(this.HeartbeatInterval + add, false);
+                        Signal.signalSocketAwake.WaitOne(this.HeartbeatInterval + jitter, false);
                     }
                     else
                         Signal.signalSocketAwake.WaitOne();
