@@ -18,7 +18,7 @@ namespace AlvoVik
         /// Lock object guarding m_bProcessed, since Processed may be read and written from
         /// different threads.
         /// </summary>
-        private readonly object m_processed = new object();
+        private readonly object m_processedLock = new object();
         public const string keyImage = "image";
         private string module;
         private string method;
@@ -90,12 +90,12 @@ namespace AlvoVik
             get
             {
                 bool result;
-                lock (m_processed) { result = m_bProcessed; }
+                lock (m_processedLock) { result = m_bProcessed; }
                 return result;
             }
             set
             {
-                lock (m_processed) { m_bProcessed = value; }
+                lock (m_processedLock) { m_bProcessed = value; }
             }
         }
 
@@ -435,9 +435,10 @@ namespace AlvoVik
                     Logger.Log("Rest.XmlHttpRequest", e);
                     Logger.Log(request.Method + " " + RedactSession(requestUrl) + " " + xmlBody);
                     // HandleServerException returns true only for errors it does not recognize,
-                    // and those are reported as success here, so the item is not retried.
-                    bool stopProcessing = HandleServerException(e);
-                    if (stopProcessing) { result = false; } else { result = true; }
+                    // and only those fail here; the others are reported as success, so the item
+                    // is not retried.
+                    bool worthRetrying = HandleServerException(e);
+                    if (worthRetrying) { result = false; } else { result = true; }
                 }
                 catch (Exception e) { Logger.Log("Rest.XmlHttpRequest", e); }
                 finally
@@ -576,12 +577,12 @@ namespace AlvoVik
                                     RetryCount = 5000;
                                     throw new Exception("Rest.MultipartMimeHttpRequest: rest timestamp parameter does not match file timestamp.");
                                 }
-                                FileStream stream2 = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+                                FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                                 string extension = file.Substring(file.LastIndexOf(".") + 1);
                                 extension = extension.ToLower();
                                 if (!Action.mimeHash.Contains(extension)) { throw new Exception("No mime type for file extension"); }
                                 String mime = (String)Action.mimeHash[extension];
-                                mpos.writeFile("media[file]", mime, file, stream2);
+                                mpos.writeFile("media[file]", mime, file, fileStream);
                                 Logger.Log("Multipart MIME uploaded file section");
                             }
                             else if (key == keyImage)
@@ -636,10 +637,10 @@ namespace AlvoVik
                 catch (WebException e)
                 {
                     Logger.Log("Rest.MultipartMimeHttpRequest", e);
-                    bool stopProcessing = HandleServerException(e);
-                    // Unlike XmlHttpRequest, an unrecognized error leaves result false here, so
+                    bool worthRetrying = HandleServerException(e);
+                    // Unlike XmlHttpRequest, a recognized error also leaves result false here, so
                     // the upload is not counted as done.
-                    if (stopProcessing) { result = false; }
+                    if (worthRetrying) { result = false; }
                 }
                 catch (Exception e) { Logger.Log("MultipartMimeRequest 2", e); }
                 finally
@@ -732,7 +733,7 @@ namespace AlvoVik
                         if (entry.Value is Hashtable)
                         {
                             writer.WriteStartElement(entry.Key.ToString());
-                            RecurseHashToXml(writer, (Hashtable)entry.Value);
+                            RecurseHashToXml(writer, entry.Value);
                             writer.WriteEndElement();
                         }
                         else if (entry.Value is ArrayList)
