@@ -62,8 +62,7 @@ namespace AlvoVik
 
             if (!Hash.AssertRequiredKeys(item, requiredKeys))
             {
-                Exception exception = new Exception();
-                throw exception;
+                throw new Exception();
             }
 
             Hashtable itemToAdd = new Hashtable();
