@@ -158,12 +158,12 @@ namespace AlvoVik
 				XmlDocument document = new XmlDocument();
 				// The document is built in code, not from a template, so the parm name can be the
 				// mapped theme value. The inner characteristic targets HKCU\ControlPanel\Home.
-				XmlElement element1 = (XmlElement)document.AppendChild(document.CreateElement("wap-provisioningdoc"));
-				XmlElement element2 = (XmlElement)element1.AppendChild(document.CreateElement("characteristic"));
-				element2.SetAttributeNode(document.CreateAttribute(keyType)).InnerText = "Home";
-				element2 = (XmlElement)element2.AppendChild(document.CreateElement("characteristic"));
-				element2.SetAttributeNode(document.CreateAttribute(keyType)).InnerText = @"HKCU\ControlPanel\Home";
-				Utility.addParm(document, element2, themeType, item[keyFile].ToString());
+				XmlElement wapDoc = (XmlElement)document.AppendChild(document.CreateElement("wap-provisioningdoc"));
+				XmlElement charSet = (XmlElement)wapDoc.AppendChild(document.CreateElement("characteristic"));
+				charSet.SetAttributeNode(document.CreateAttribute(keyType)).InnerText = "Home";
+				charSet = (XmlElement)charSet.AppendChild(document.CreateElement("characteristic"));
+				charSet.SetAttributeNode(document.CreateAttribute(keyType)).InnerText = @"HKCU\ControlPanel\Home";
+				Utility.addParm(document, charSet, themeType, item[keyFile].ToString());
 				string xmlData = document.OuterXml;
 				xmlData = Utility.Provision(xmlData);
 				this.SetUniqueId(item);
