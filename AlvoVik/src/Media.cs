@@ -138,8 +138,8 @@ namespace AlvoVik {
         private void NativeOnMediaCreated(object sender, StateChangeEventArgs args) {
             Hashtable item = (Hashtable)args.newValue;
             Hashtable action = Action.BuildAction(name, "create", item);
-            Action.ActionEventArgs a = new Action.ActionEventArgs(action);
-            OnAction(a);
+            Action.ActionEventArgs actionArgs = new Action.ActionEventArgs(action);
+            OnAction(actionArgs);
         }
 
         public bool IsMediaDirectoryAllowed(string path) {
@@ -178,17 +178,17 @@ namespace AlvoVik {
             // The folder and name of the final file are passed on as a Created event.
             string path = Path.GetDirectoryName(e.FullPath);
             string filename = Path.GetFileName(e.FullPath);
-            FileSystemEventArgs e2 = new FileSystemEventArgs(WatcherChangeTypes.Created, path, filename);
-            NativeCreated(sender, e2);
+            FileSystemEventArgs createdArgs = new FileSystemEventArgs(WatcherChangeTypes.Created, path, filename);
+            NativeCreated(sender, createdArgs);
          }
 
         public void NativeCreated(object sender, FileSystemEventArgs e) {
             try {
                 // because this notification is triggered DURING a filesystem
                 // write event this could propagate locks so we call asynchronously
-                string f = e.Name.Substring(e.Name.LastIndexOf(".")+1);
-                f = f.ToLower();
-                if (Action.mimeHash.Contains(f)) {
+                string extension = e.Name.Substring(e.Name.LastIndexOf(".")+1);
+                extension = extension.ToLower();
+                if (Action.mimeHash.Contains(extension)) {
                     Logger.Log("native file create notification: "+e.FullPath);
                     // The wait for the file runs on a pool thread, so the watcher callback returns
                     // at once and the writer holding the file is not blocked.
@@ -351,10 +351,10 @@ namespace AlvoVik {
                     return;
                 }
                 Hashtable AllRemoteMedias;
-                Hashtable AllLocalMedias;
+                Hashtable AllNewRemoteMedias;
                 // Stops when server data cannot be fetched; itemsClient is left untouched in that
                 // case.
-                if (!GetServerData(out AllRemoteMedias, out AllLocalMedias, this.moduleName, keyId)) return;
+                if (!GetServerData(out AllRemoteMedias, out AllNewRemoteMedias, this.moduleName, keyId)) return;
                 
                 bool firstSync = false;
                 // The first run scans every watched folder. After that, itemsClient only grows
@@ -395,8 +395,8 @@ namespace AlvoVik {
                         if (info.Length < State.maxUploadedFileSize) {
                             item[keyPrivate] = State.PrivacyMode ? valueTrue : valueFalse;
                             Hashtable action = Action.BuildAction(name, "create", item);
-                            Action.ActionEventArgs a = new Action.ActionEventArgs(action);
-                            OnAction(a);
+                            Action.ActionEventArgs actionArgs = new Action.ActionEventArgs(action);
+                            OnAction(actionArgs);
                         }
                         else {
                             Logger.Log("Media:  skipping large file "+item[keyFile].ToString());
@@ -426,10 +426,10 @@ namespace AlvoVik {
                 }
 
                 Logger.Log("purging deleted end");
-                foreach (DictionaryEntry kv in AllLocalMedias) {
+                foreach (DictionaryEntry kv in AllNewRemoteMedias) {
                     if (kv.Key != null) AllMediaOut.Add(kv.Key.ToString());
                 }                
-                string m = "";
+                string idList = "";
                 int itemCount = 0;
                 int counter = 0;
                 
@@ -446,25 +446,25 @@ namespace AlvoVik {
                     if (State.stopSyncing == true) {
                         return;
                     }
-                    if (m.Length > 0) {
-                        m = m+",";
+                    if (idList.Length > 0) {
+                        idList = idList+",";
                     }
-                    m = m+AllMediaOut[i].ToString();
+                    idList = idList+AllMediaOut[i].ToString();
                     
                     // Ids are sent in comma-separated batches of 50. The leftover ids after the
                     // loop go in one last call at the end.
                     if ((++counter) >= 50) {
-                        SetFromServer(m,false);
+                        SetFromServer(idList,false);
                         counter = 0;
-                        m = "";
+                        idList = "";
                     }
                     // The check comes after the id is appended. With photoCount 250 the loop
                     // breaks once the 252nd id is added, and with 10 it breaks after the 12th.
                     if (itemCount++ > photoCount)
                         break;
                 }
-                if (m != "" && !State.stopSyncing) {
-                    SetFromServer(m, false);
+                if (idList != "" && !State.stopSyncing) {
+                    SetFromServer(idList, false);
                 }
             
                 // Set only after a run that was not cut short by stopSyncing, so an interrupted
