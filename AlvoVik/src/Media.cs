@@ -682,7 +682,6 @@ namespace AlvoVik {
             // write final boundary
             ASCIIEncoding a = new ASCIIEncoding();
             byte[] bytes = a.GetBytes(PREFIX);
-            bytes = a.GetBytes(PREFIX);
             // The final marker is "--" + boundary + "--" followed by a line break; it must come
             // after the last part.
             os.Write(bytes, 0, bytes.Length);
