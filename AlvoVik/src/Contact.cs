@@ -688,7 +688,7 @@ namespace AlvoVik
 
 						if (serverData.ContainsKey(contact.ItemId.ToString()))
 						{
-							Hashtable deviceData2 = BuildParameters(contact);
+							Hashtable deviceRecord = BuildParameters(contact);
 
 							bool needsUpdate = true;
 
@@ -707,10 +707,10 @@ namespace AlvoVik
 							}
 							else
 							{
-								string key = serverData[contact.ItemId.ToString()].ToString();
-								string key2 = deviceData2[Module.keySyncCode].ToString();
+								string serverSyncCode = serverData[contact.ItemId.ToString()].ToString();
+								string deviceSyncCode = deviceRecord[Module.keySyncCode].ToString();
 
-								needsUpdate = key != key2;
+								needsUpdate = serverSyncCode != deviceSyncCode;
 							}
 
 							// This deals with picture URL to picture blob conversion
@@ -809,8 +809,8 @@ namespace AlvoVik
 				string notInServerIds = "";
 
 				Thread.Sleep(1);
-				int count2 = 0;
-				foreach (DictionaryEntry player in deviceData)
+				int idCount = 0;
+				foreach (DictionaryEntry serverId in deviceData)
 				{
 					if (State.stopSyncing)
 					{
@@ -818,10 +818,10 @@ namespace AlvoVik
 					}
 
 					// See if the device object exists in our uid <-> pim map
-					if (idToUniqueId.Contains(player.Key.ToString()))
+					if (idToUniqueId.Contains(serverId.Key.ToString()))
 					{
-						int contactId = Int32.Parse(idToUniqueId[(string)player.Key.ToString()].ToString());
-						Update(contactId, Int32.Parse(player.Key.ToString()));
+						int contactId = Int32.Parse(idToUniqueId[serverId.Key.ToString()].ToString());
+						Update(contactId, Int32.Parse(serverId.Key.ToString()));
 
 					}
 					else
@@ -830,11 +830,11 @@ namespace AlvoVik
 						{
 							notInServerIds += ",";
 						}
-						notInServerIds += (string)player.Key.ToString();
+						notInServerIds += serverId.Key.ToString();
 						// Unlinked server ids are fetched in groups of 20. For example, 45 ids
 						// become calls of 20, 20 and 5, and progress advances by 20 for each full
 						// group.
-						if ((count2 += 1) >= 20)
+						if ((idCount += 1) >= 20)
 						{
 							SetFromServer(notInServerIds, false);
 							if (State.ResyncProgressMax != -1)
@@ -842,7 +842,7 @@ namespace AlvoVik
 								State.SyncProgress += 20;
 							}
 
-							count2 = 0;
+							idCount = 0;
 							notInServerIds = "";
 						}
 					}
@@ -858,14 +858,14 @@ namespace AlvoVik
 
 				Logger.Log("Contact.Reconcile about to download " + serverData.Count.ToString() + "contacts.");
 
-				foreach (DictionaryEntry playerNamesOnServer in serverData)
+				foreach (DictionaryEntry uidOnServer in serverData)
 				{
 					if (State.stopSyncing)
 					{
 						return;
 					}
 
-					Hashtable DoMoData = Read(playerNamesOnServer.Key.ToString());
+					Hashtable DoMoData = Read(uidOnServer.Key.ToString());
 
 					if (DoMoData == null)
 					{
@@ -964,7 +964,7 @@ namespace AlvoVik
 					Monitor.Enter(pictureLock);
 					Monitor.Enter(State.outlook);
 
-					Logger.Log("..." + contact.ToString() + " " + (string)item["theContact"].ToString());
+					Logger.Log("..." + contact.ToString() + " " + item["theContact"].ToString());
 
 					FileInfo fi = new FileInfo((string)item[keyFile]);
 					Logger.Log("contact picture file is " + (string)item[keyFile] + " size = " + fi.Length.ToString());
@@ -1104,7 +1104,7 @@ namespace AlvoVik
 				{
 					Hashtable data = new Hashtable();
 					data["image"] = theContact.Picture;
-					data[keyUid] = Int32.Parse((String)theContact.ItemId.ToString());
+					data[keyUid] = Int32.Parse(theContact.ItemId.ToString());
 
 					string myImageHashString = Utility.ImageHash((System.Drawing.Bitmap)theContact.Picture).ToString();
 
@@ -1378,24 +1378,24 @@ namespace AlvoVik
 							{
 								string endKey = server[1].Substring(1);
 
-								Hashtable item2 = (Hashtable)item[server[0]];
+								Hashtable group = (Hashtable)item[server[0]];
 								
-								if (!item2.Contains(endKey))
+								if (!group.Contains(endKey))
 								{
-									item2[endKey] = new ArrayList();
+									group[endKey] = new ArrayList();
 								}
 
-								ArrayList arrayI = (ArrayList)item2[endKey];
+								ArrayList list = (ArrayList)group[endKey];
 								String key = entry.Key.ToString();
 
                                 // The numbered key goes after the plain one (Home2 after Home), as
                                 // SetArrayFields reads the list back.
-                                arrayI.Insert(Utility.IndexOfFirstNumber(key) == -1 ? 0 : arrayI.Count, itemIn.Properties[key]);
+                                list.Insert(Utility.IndexOfFirstNumber(key) == -1 ? 0 : list.Count, itemIn.Properties[key]);
 							}
 							else
 							{
-								Hashtable item2 = (Hashtable)item[server[0].ToString()];
-                                item2[server[1].ToString()] = itemIn.Properties[entry.Key.ToString()];
+								Hashtable group = (Hashtable)item[server[0].ToString()];
+                                group[server[1].ToString()] = itemIn.Properties[entry.Key.ToString()];
 							}
 						}
 						else
@@ -1408,15 +1408,15 @@ namespace AlvoVik
 								{
 									// Three empty strings, so indexed assignment works whatever
 									// order the properties are enumerated in.
-									ArrayList ar = new ArrayList(3);
-									ar.Add("");
-									ar.Add("");
-									ar.Add("");
+									ArrayList slots = new ArrayList(3);
+									slots.Add("");
+									slots.Add("");
+									slots.Add("");
 
-									item[endKey] = ar;
+									item[endKey] = slots;
 								}
 
-								ArrayList arrayI = (ArrayList)item[endKey];
+								ArrayList list = (ArrayList)item[endKey];
 
 								string key = entry.Key.ToString();
 
@@ -1427,7 +1427,7 @@ namespace AlvoVik
 									// the three preset slots, and other values throw.
 									int arrayIndex = Int32.Parse(key[index].ToString()) - 1;
 
-                                    arrayI[arrayIndex] = itemIn.Properties[key];
+                                    list[arrayIndex] = itemIn.Properties[key];
 								}
 							}
 							else {
@@ -1612,13 +1612,13 @@ namespace AlvoVik
 				switch (Message)
 				{
 
-					case 33029: // item created
+					case MessageFilter.PIM_ITEM_CREATED_REMOTE: // item created
 
 						Create(ItemOID.ToInt32());
 
 						break;
 
-					case 33031: // item changed
+					case MessageFilter.PIM_ITEM_CHANGED_REMOTE: // item changed
 
 						lock (updateLock)
 						{
@@ -1627,7 +1627,7 @@ namespace AlvoVik
 
 						break;
 
-					case 33030: // item deleted
+					case MessageFilter.PIM_ITEM_DELETED_REMOTE: // item deleted
 
 						Destroy(ItemOID.ToInt32());
 
