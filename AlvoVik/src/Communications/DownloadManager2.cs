@@ -37,8 +37,8 @@ namespace AlvoVik.Communications
                 {
                     for (int i = 0; i < downloadQueue.Count; i++)
                     {
-                        Download temp = (Download)downloadQueue[i];
-                        if (temp.url == url)
+                        Download download = (Download)downloadQueue[i];
+                        if (download.url == url)
                         {
                             downloadQueue.RemoveAt(i);
                             return true;
@@ -51,11 +51,11 @@ namespace AlvoVik.Communications
                 lock(CurrentlyDownloading)
                     for (int i=0; i < CurrentlyDownloading.Count; i++)
                     {
-                        Download temp = (Download) CurrentlyDownloading[i];
-                        if (temp.url == url)
+                        Download download = (Download) CurrentlyDownloading[i];
+                        if (download.url == url)
                         {
                             CurrentlyDownloading.RemoveAt(i);
-                            temp.Stop();
+                            download.Stop();
                             return true;
                         }
                     }
@@ -119,8 +119,8 @@ namespace AlvoVik.Communications
                 {
                     for (int i = 0; i < CurrentlyDownloading.Count; i++)
                     {
-                        Download temp = (Download)CurrentlyDownloading[i];
-                        temp.Stop();
+                        Download download = (Download)CurrentlyDownloading[i];
+                        download.Stop();
                     }
                     CurrentlyDownloading.Clear();
                 }
@@ -169,13 +169,13 @@ namespace AlvoVik.Communications
 					// always taken in this order.
 					while(downloadQueue.Count>0 && CurrentlyDownloading.Count<MaxConcurrentDownloads)
 					{
-						Download temp = ((Download)downloadQueue[0]);
+						Download download = ((Download)downloadQueue[0]);
 						downloadQueue.RemoveAt(0);
 						lock(CurrentlyDownloading)
 						{
-							CurrentlyDownloading.Add(temp);
+							CurrentlyDownloading.Add(download);
 						}
-						temp.Start();
+						download.Start();
 					}
 				}
 			}
@@ -197,7 +197,7 @@ namespace AlvoVik.Communications
 	public class Download
 	{
 		const int bufferSize = 8192;
-		private DownloadEventHandler h;
+		private DownloadEventHandler downloadCompleted;
 		private bool success=false;
 		private bool InMemory=false;
 		private bool Aborted=false;
@@ -214,12 +214,12 @@ namespace AlvoVik.Communications
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add 
 			{
-				h += value;
+				downloadCompleted += value;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove 
 			{
-				this.h -= value;
+				this.downloadCompleted -= value;
 			}
 		}
 
@@ -419,9 +419,9 @@ namespace AlvoVik.Communications
 			{
 				DownloadEventArgs e = new DownloadEventArgs(downloader.callbackObject, downloader.success);
 
-				if(downloader.h!=null)
+				if(downloader.downloadCompleted!=null)
 				{
-					downloader.h(downloader,e);
+					downloader.downloadCompleted(downloader,e);
 					Utility.Yield();
 				}
 			}
