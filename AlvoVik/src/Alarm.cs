@@ -71,7 +71,7 @@ namespace AlvoVik
             // We have to handle the case that the user only changed one of alarmDays / flags / time.
             // The device state read for that is not sent back to the server.
             applying = true;
-            item = Utility.Overlay(item, (Hashtable)get(item));
+            item = Utility.Overlay(item, get(item));
             applying = false;
             string enabled = "0";
             // Any value other than valueTrue turns the alarm off.

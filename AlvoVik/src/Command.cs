@@ -101,7 +101,7 @@ namespace AlvoVik
                         State.RemoteUserUpdated.Trigger();
                         continue;
                     }
-                    object target = module.ToLower() == Logger.name ? State.logger : (object)State.GetModuleObject(module);
+                    object target = module.ToLower() == Logger.name ? State.logger : State.GetModuleObject(module);
                     MethodInfo info = target.GetType().GetMethod(method, new Type[] { typeof(Hashtable) });
                     if (info == null)
                         target.GetType().GetMethod(method, Type.EmptyTypes).Invoke(target, null);
