@@ -19,14 +19,14 @@ namespace Prilevio
 		private System.Windows.Forms.MenuItem miShowLog;
 		private System.Windows.Forms.MainMenu mainMenu1;
 		private System.Windows.Forms.MenuItem miBookmark;
-		private System.Windows.Forms.MenuItem menuItem1;
+		private System.Windows.Forms.MenuItem miReconcile;
 		private System.Windows.Forms.MenuItem miAlarm;
 		private System.Windows.Forms.MenuItem miRingtone;
 		private System.Windows.Forms.MenuItem miSpeedDial;
 		private System.Windows.Forms.MenuItem miTheme;
 		private System.Windows.Forms.MenuItem miWallpaper;
 		private System.Windows.Forms.MenuItem miColor;
-		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem miModules;
 		private System.Windows.Forms.MenuItem miBookmarks;
 		private System.Windows.Forms.MenuItem miContacts;
 		private System.Windows.Forms.MenuItem miCalls;
@@ -57,7 +57,7 @@ namespace Prilevio
 		private System.Windows.Forms.MenuItem miMessagesSyncAll;
 		private OpenNETCF.Windows.Forms.WebBrowser browser;
 		private System.Windows.Forms.MenuItem miDevServer;
-		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem miRealServer;
 		private System.Windows.Forms.MenuItem miUploadLog;
 		private System.Windows.Forms.MenuItem miDataConnection;
 		private System.Windows.Forms.MenuItem miSetWindowPos;
@@ -81,7 +81,7 @@ namespace Prilevio
 			this.miShow = new System.Windows.Forms.MenuItem();
 			this.miShowLog = new System.Windows.Forms.MenuItem();
 			this.miDevServer = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.miRealServer = new System.Windows.Forms.MenuItem();
 			this.miUploadLog = new System.Windows.Forms.MenuItem();
 			this.miTest = new System.Windows.Forms.MenuItem();
 			this.miStressTestAll = new System.Windows.Forms.MenuItem();
@@ -108,7 +108,7 @@ namespace Prilevio
 			this.miHeartbeat15Minutes = new System.Windows.Forms.MenuItem();
 			this.miHeartbeat20Minutes = new System.Windows.Forms.MenuItem();
 			this.miHeartbeat30Minutes = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.miReconcile = new System.Windows.Forms.MenuItem();
 			this.miAlarm = new System.Windows.Forms.MenuItem();
 			this.miBookmark = new System.Windows.Forms.MenuItem();
 			this.miRingtone = new System.Windows.Forms.MenuItem();
@@ -118,7 +118,7 @@ namespace Prilevio
 			this.miColor = new System.Windows.Forms.MenuItem();
 			this.miSound = new System.Windows.Forms.MenuItem();
 			this.miTheme = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.miModules = new System.Windows.Forms.MenuItem();
 			this.miBookmarks = new System.Windows.Forms.MenuItem();
 			this.miContacts = new System.Windows.Forms.MenuItem();
 			this.miCalls = new System.Windows.Forms.MenuItem();
@@ -142,15 +142,15 @@ namespace Prilevio
 			this.miMenu.MenuItems.Add(this.miTest);
 			this.miMenu.MenuItems.Add(this.miUtility);
 			this.miMenu.MenuItems.Add(this.miHeartbeat);
-			this.miMenu.MenuItems.Add(this.menuItem1);
-			this.miMenu.MenuItems.Add(this.menuItem2);
+			this.miMenu.MenuItems.Add(this.miReconcile);
+			this.miMenu.MenuItems.Add(this.miModules);
 			this.miMenu.Text = "Menu";
 			// 
 			// miShow
 			// 
 			this.miShow.MenuItems.Add(this.miShowLog);
 			this.miShow.MenuItems.Add(this.miDevServer);
-			this.miShow.MenuItems.Add(this.menuItem3);
+			this.miShow.MenuItems.Add(this.miRealServer);
 			this.miShow.MenuItems.Add(this.miUploadLog);
 			this.miShow.Text = "Main";
 			// 
@@ -162,12 +162,12 @@ namespace Prilevio
 			// miDevServer
 			// 
 			this.miDevServer.Text = "Point to Dev Server";
-			this.miDevServer.Click += new System.EventHandler(this.menuItem3_Click_2);
+			this.miDevServer.Click += new System.EventHandler(this.miDevServer_Click);
 			// 
-			// menuItem3
+			// miRealServer
 			// 
-			this.menuItem3.Text = "Point to Real Server";
-			this.menuItem3.Click += new System.EventHandler(this.menuItem3_Click_3);
+			this.miRealServer.Text = "Point to Real Server";
+			this.miRealServer.Click += new System.EventHandler(this.miRealServer_Click);
 			// 
 			// miUploadLog
 			// 
@@ -195,7 +195,7 @@ namespace Prilevio
 			// miMediaSyncAll
 			// 
 			this.miMediaSyncAll.Text = "Media SyncAll";
-			this.miMediaSyncAll.Click += new System.EventHandler(this.miGetAllPhotos_Click);
+			this.miMediaSyncAll.Click += new System.EventHandler(this.miMediaSyncAll_Click);
 			// 
 			// miContactsSyncAll
 			// 
@@ -215,22 +215,22 @@ namespace Prilevio
 			// miFiles
 			// 
 			this.miFiles.Text = "Test Files";
-			this.miFiles.Click += new System.EventHandler(this.miFiles_Click_1);
+			this.miFiles.Click += new System.EventHandler(this.miFiles_Click);
 			// 
 			// miDataConnection
 			// 
 			this.miDataConnection.Text = "Data Plan";
-			this.miDataConnection.Click += new System.EventHandler(this.menuItem4_Click_1);
+			this.miDataConnection.Click += new System.EventHandler(this.miDataConnection_Click);
 			// 
 			// miSetWindowPos
 			// 
 			this.miSetWindowPos.Text = "SetWindowPos";
-			this.miSetWindowPos.Click += new System.EventHandler(this.menuItem5_Click);
+			this.miSetWindowPos.Click += new System.EventHandler(this.miSetWindowPos_Click);
 			// 
 			// miRetry
 			// 
 			this.miRetry.Text = "Test Retry";
-			this.miRetry.Click += new System.EventHandler(this.menuItem6_Click);
+			this.miRetry.Click += new System.EventHandler(this.miRetry_Click);
 			// 
 			// miUtility
 			// 
@@ -282,7 +282,7 @@ namespace Prilevio
 			// miHeartbeat1Minute
 			// 
 			this.miHeartbeat1Minute.Text = "1 minute";
-			this.miHeartbeat1Minute.Click += new System.EventHandler(this.menuItem1_Click);
+			this.miHeartbeat1Minute.Click += new System.EventHandler(this.miHeartbeat1Minute_Click);
 			// 
 			// miHeartbeat2Minutes
 			// 
@@ -319,18 +319,18 @@ namespace Prilevio
 			this.miHeartbeat30Minutes.Text = "30 minutes";
 			this.miHeartbeat30Minutes.Click += new System.EventHandler(this.miHeartbeat30Minutes_Click);
 			// 
-			// menuItem1
+			// miReconcile
 			// 
-			this.menuItem1.MenuItems.Add(this.miAlarm);
-			this.menuItem1.MenuItems.Add(this.miBookmark);
-			this.menuItem1.MenuItems.Add(this.miRingtone);
-			this.menuItem1.MenuItems.Add(this.miSpeedDial);
-			this.menuItem1.MenuItems.Add(this.miLayout);
-			this.menuItem1.MenuItems.Add(this.miWallpaper);
-			this.menuItem1.MenuItems.Add(this.miColor);
-			this.menuItem1.MenuItems.Add(this.miSound);
-			this.menuItem1.MenuItems.Add(this.miTheme);
-			this.menuItem1.Text = "Reconcile";
+			this.miReconcile.MenuItems.Add(this.miAlarm);
+			this.miReconcile.MenuItems.Add(this.miBookmark);
+			this.miReconcile.MenuItems.Add(this.miRingtone);
+			this.miReconcile.MenuItems.Add(this.miSpeedDial);
+			this.miReconcile.MenuItems.Add(this.miLayout);
+			this.miReconcile.MenuItems.Add(this.miWallpaper);
+			this.miReconcile.MenuItems.Add(this.miColor);
+			this.miReconcile.MenuItems.Add(this.miSound);
+			this.miReconcile.MenuItems.Add(this.miTheme);
+			this.miReconcile.Text = "Reconcile";
 			// 
 			// miAlarm
 			// 
@@ -340,7 +340,7 @@ namespace Prilevio
 			// miBookmark
 			// 
 			this.miBookmark.Text = "Bookmarks";
-			this.miBookmark.Click += new System.EventHandler(this.miBatch_Click);
+			this.miBookmark.Click += new System.EventHandler(this.miBookmark_Click);
 			// 
 			// miRingtone
 			// 
@@ -355,7 +355,7 @@ namespace Prilevio
 			// miLayout
 			// 
 			this.miLayout.Text = "Layouts";
-			this.miLayout.Click += new System.EventHandler(this.miTheme_Click);
+			this.miLayout.Click += new System.EventHandler(this.miLayout_Click);
 			// 
 			// miWallpaper
 			// 
@@ -370,22 +370,22 @@ namespace Prilevio
 			// miSound
 			// 
 			this.miSound.Text = "Sound";
-			this.miSound.Click += new System.EventHandler(this.menuItem3_Click);
+			this.miSound.Click += new System.EventHandler(this.miSound_Click);
 			// 
 			// miTheme
 			// 
 			this.miTheme.Text = "Theme";
-			this.miTheme.Click += new System.EventHandler(this.menuItem4_Click);
+			this.miTheme.Click += new System.EventHandler(this.miTheme_Click);
 			// 
-			// menuItem2
+			// miModules
 			// 
-			this.menuItem2.MenuItems.Add(this.miBookmarks);
-			this.menuItem2.MenuItems.Add(this.miContacts);
-			this.menuItem2.MenuItems.Add(this.miCalls);
-			this.menuItem2.MenuItems.Add(this.miMedia);
-			this.menuItem2.MenuItems.Add(this.miMessages);
-			this.menuItem2.MenuItems.Add(this.miDeviceObjects);
-			this.menuItem2.Text = "Modules";
+			this.miModules.MenuItems.Add(this.miBookmarks);
+			this.miModules.MenuItems.Add(this.miContacts);
+			this.miModules.MenuItems.Add(this.miCalls);
+			this.miModules.MenuItems.Add(this.miMedia);
+			this.miModules.MenuItems.Add(this.miMessages);
+			this.miModules.MenuItems.Add(this.miDeviceObjects);
+			this.miModules.Text = "Modules";
 			// 
 			// miBookmarks
 			// 
@@ -481,7 +481,7 @@ namespace Prilevio
 		{
 		}
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void miHeartbeat1Minute_Click(object sender, System.EventArgs e)
 		{
 			// HeartbeatInterval is in milliseconds: 60000 ms is 1 minute.
 			AlvoVik.Configuration.HeartbeatInterval = 60000;
@@ -526,7 +526,7 @@ namespace Prilevio
 			AlvoVik.Configuration.HeartbeatInterval = 300000 + 120000;
 		}
 
-		private void miGetAllPhotos_Click(object sender, System.EventArgs e)
+		private void miMediaSyncAll_Click(object sender, System.EventArgs e)
 		{
 		}
 
@@ -534,7 +534,7 @@ namespace Prilevio
 		{
 		}
 
-		private void miFiles_Click_1(object sender, System.EventArgs e)
+		private void miFiles_Click(object sender, System.EventArgs e)
 		{
 		}
 
@@ -550,7 +550,7 @@ namespace Prilevio
 		{
 		}
 
-		private void miBatch_Click(object sender, System.EventArgs e)
+		private void miBookmark_Click(object sender, System.EventArgs e)
 		{
 		}
 
@@ -558,7 +558,7 @@ namespace Prilevio
 		{
 		}
 
-		private void miTheme_Click(object sender, System.EventArgs e)
+		private void miLayout_Click(object sender, System.EventArgs e)
 		{
 		}
 
@@ -606,11 +606,11 @@ namespace Prilevio
 		{
 		}
 
-		private void menuItem3_Click(object sender, System.EventArgs e)
+		private void miSound_Click(object sender, System.EventArgs e)
 		{
 		}
 
-		private void menuItem4_Click(object sender, System.EventArgs e)
+		private void miTheme_Click(object sender, System.EventArgs e)
 		{
 		}
 
@@ -618,7 +618,7 @@ namespace Prilevio
 		{
 		}
 
-		private void menuItem3_Click_2(object sender, System.EventArgs e)
+		private void miDevServer_Click(object sender, System.EventArgs e)
 		{
 			// The stored client setting and the live action are both switched, so the choice
 			// persists and also takes effect now. Authenticating afterward logs in again against
@@ -629,7 +629,7 @@ namespace Prilevio
 			AlvoVik.Action.Authenticate(false);
 		}
 
-		private void menuItem3_Click_3(object sender, System.EventArgs e)
+		private void miRealServer_Click(object sender, System.EventArgs e)
 		{
 			// Mirrors the dev-server handler with "off"; the order is the same, so authentication
 			// always goes to the server just selected.
@@ -644,11 +644,11 @@ namespace Prilevio
 			Logger.upload();
 		}
 
-		private void menuItem4_Click_1(object sender, System.EventArgs e)
+		private void miDataConnection_Click(object sender, System.EventArgs e)
 		{
 		}
 
-		private void menuItem5_Click(object sender, System.EventArgs e)
+		private void miSetWindowPos_Click(object sender, System.EventArgs e)
 		{
 			// The form is pushed behind first and the front window is then focused, so focus lands
 			// on whatever is now on top instead of staying on this form.
@@ -656,7 +656,7 @@ namespace Prilevio
 			Client.FocusFrontWindow();
 		}
 
-		private void menuItem6_Click(object sender, System.EventArgs e)
+		private void miRetry_Click(object sender, System.EventArgs e)
 		{
 			// Drives the backoff well past any limit with 200 straight failures, then checks that
 			// one success resets it and that a short run of six failures builds up again from

@@ -123,7 +123,7 @@ namespace Prilevio
             // BackMenuControl
             // 
             this.BackMenuControl.Text = "Go Back";
-            this.BackMenuControl.Click += new System.EventHandler(this.menuItem1_Click);
+            this.BackMenuControl.Click += new System.EventHandler(this.BackMenuControl_Click);
             // 
             // SetBackgroundMenu
             // 
@@ -870,7 +870,7 @@ namespace Prilevio
             }
         }
 
-        private void menuItem1_Click(object sender, EventArgs e)
+        private void BackMenuControl_Click(object sender, EventArgs e)
         {
             Leave(null, null);
         }

@@ -76,7 +76,7 @@ namespace Prilevio
             // miDone
             // 
             this.miDone.Text = "Done";
-            this.miDone.Click += new System.EventHandler(this.menuItem2_Click);
+            this.miDone.Click += new System.EventHandler(this.miDone_Click);
             // 
             // miAll
             // 
@@ -184,7 +184,7 @@ namespace Prilevio
         }
 		#endregion
 
-		private void menuItem2_Click(object sender, System.EventArgs e)
+		private void miDone_Click(object sender, System.EventArgs e)
 		{
 			this.Close();
 		}
